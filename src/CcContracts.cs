@@ -4,19 +4,6 @@ using System.Collections.Generic;
 namespace CALBEREL.Atlas.CallCenter
 {
     /// <summary>
-    /// Flag values, so one user can hold several roles, e.g. SuperVisor | Agent = 0x3; Unknown (0)
-    /// means no role bit is set.
-    /// </summary>
-    [Flags]
-    internal enum UserRole
-    {
-        Unknown = 0x0,
-        SuperVisor = 0x1,
-        Agent = 0x2,
-        ProspectiveAgent = 0x4
-    }
-
-    /// <summary>
     /// One bit per day so a set of days fits in one value, e.g. Monday | Friday = 0x22. There is no
     /// zero member, so an empty set is an unnamed 0. Inside this namespace this type takes
     /// precedence over System.DayOfWeek.

@@ -1,5 +1,4 @@
 using CALBEREL.Atlas.Log;
-using CALBEREL.Atlas.Srv;
 
 namespace CALBEREL.Atlas.CallCenter
 {
