@@ -14,7 +14,7 @@ namespace CALBEREL.Atlas.CallCenter
 {
 	internal partial class CCContainer
 	{
-		private void OnAgentChanged(object sender, EventArgs a_evt)
+		private void HandleAgentEvent(EventArgs a_evt, object sender)
 		{
 			CCAgentEventArgs eventArg = a_evt as CCAgentEventArgs;
 			CCContainerUser  user     = sender as CCContainerUser;
@@ -200,57 +200,6 @@ namespace CALBEREL.Atlas.CallCenter
 			{
 				// Only the message is logged here, without the stack trace.
 				Log.Module.ERROR(() => string.Format("{0} {1} {2}", this, a_evt, e.Message));
-			}
-		}
-
-		private void OnQueueChanged(object sender, EventArgs a_evt)
-		{
-			if(a_evt == null)
-			{
-				Log.Module.ERROR(() => string.Format("{0} 'a_evt' may not be null!", this));
-				return;
-			}
-
-			CCQueueEventArgs eventArg = a_evt as CCQueueEventArgs;
-			if(eventArg == null)
-			{
-				Log.Module.ERROR(() => string.Format("{0} 'a_evt' is not valid!", this));
-				return;
-			}
-
-			Guid containerID      = m_ID;
-			Guid queueID          = eventArg.Queue.ID;
-
-
-            // Unlike OnAgentChanged, these events are fired while m_syncRoot is still held.
-            lock (m_syncRoot)
-			{
-				CCQueue queue;
-				// The queue is looked up by ID in this container, and its current State is
-				// reported rather than a state taken from the event.
-				m_queues.TryGetValue(queueID, out queue);
-
-				if (queue == null)
-				{
-					Log.Module.ERROR(() => string.Format("{0} no queue found!", this));
-					return;
-				}
-
-				switch (eventArg.QueueEventType)
-				{
-					case QueueEventType.Changed:
-					{
-						ATCallCenterQueueState newState = queue.State;
-
-						ATCallCenterQueueStateChangedEventArgs events_args = new ATCallCenterQueueStateChangedEventArgs(queueID, containerID, newState);
-						this.FireQueueEvent(events_args);
-
-						ATCallCenterQueueInfoStateChangedEventArgs events_info = new ATCallCenterQueueInfoStateChangedEventArgs(containerID, queueID, DateTime.UtcNow, newState);
-						CallCenterData.Instance.FireInfoEvent(events_info);
-
-						break;
-					}
-				}
 			}
 		}
 	}

@@ -22,7 +22,7 @@ namespace CALBEREL.Atlas.CallCenter
     partial class CCContainer
     {
         //called from XCC
-        void OnQueueChanged(CCQueue queue, CCQueueEventArgs eventArg)
+        void HandleQueueEvent(CCQueueEventArgs eventArg, CCQueue queue)
         {
             var queueID = queue.ID;
             var containerID = ID;
