@@ -75,7 +75,7 @@ namespace CALBEREL.Atlas.CallCenter
                                                     a_responseEventArgs =>
                                                     {
                                                         Log.Module.INFO(() =>
-                                                            $"({agentName}) AgentSetStatus response={a_responseEventArgs.Status} reason={a_responseEventArgs.StatusReason}");
+                                                            $"({agentName}) AgentSetStatus response={a_responseEventArgs.Success} reason={a_responseEventArgs.Message}");
                                                     });
 
                                                 // This leaves the case before the agent lookup, so

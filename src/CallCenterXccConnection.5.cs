@@ -250,7 +250,7 @@ namespace CALBEREL.Atlas.CallCenter
         {
             try
             {
-                AgentState newState = a_state;
+                enumCcAgentState newState;
                 enumCcAgentStatus newStatus;
                 bool notifyOnly = false;
                 bool ignoreCommand = false;
@@ -458,7 +458,7 @@ namespace CALBEREL.Atlas.CallCenter
         /// <summary>
         /// Ends the agent's call by setting variables on the member call's channel. A redirect sets
         /// calberel_redirecting, a transfer sets calberel_blind_transfer, and both set destination.
-        /// All IDs must be non-empty, and the cause must not be UndefinedBreak.
+        /// All IDs must be non-empty, and the cause must not be Unknown.
         /// </summary>
         public void AgentBreakCall(string           a_agentName,
                                    string           a_agentCallID, 
@@ -479,7 +479,7 @@ namespace CALBEREL.Atlas.CallCenter
             {
                 throw new ArgumentException("a_memberCallID");
             }
-            if (a_cause == AgentBreakCause.UndefinedBreak)
+            if (a_cause == AgentBreakCause.Unknown)
             {
                 throw new ArgumentException("a_cause");
             }

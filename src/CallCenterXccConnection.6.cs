@@ -167,7 +167,7 @@ namespace CALBEREL.Atlas.CallCenter
                 setStatus.ReplyReceived += (a_commandQ, a_replyQ) =>
                 {
                     //Stop and remove timer
-                    RemoveRequestTimer(timerID);
+                    DeleteRequestTimer(timerID);
                     //Do resonse
                     var args = new ResponseEventArgs(a_replyQ.Success, "SetAgentState: " + a_replyQ.ErrorMessage);
                     if (a_action == null)
@@ -258,7 +258,7 @@ namespace CALBEREL.Atlas.CallCenter
 
             // Manual and EMPTY modes start no timer, and the method returns false. The agent then
             // stays in wrapup until something else changes its state.
-            if (a_wrapup == WrapupMode.Manual || a_wrapup == WrapupMode.EMPTY)
+            if (a_wrapup == WrapupMode.Manual || a_wrapup == WrapupMode.None)
                 return false; //No timer needed
 
             // The timer is one-shot: the due time is the wrapup span and the period is

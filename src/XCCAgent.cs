@@ -666,7 +666,7 @@ namespace CALBEREL.Atlas.CallCenter
         /// </summary>
         /// <param name="a_timeStamp"></param>
         /// <returns>The converted timestamp as datetime.</returns>
-        internal static DateTime UnixTimeStampToDateTime(double a_timeStamp)
+        internal static DateTime UnixTimeStampToDateTime(this double a_timeStamp)
         {
             DateTime l_datetime = DateTime.MinValue;
             try
