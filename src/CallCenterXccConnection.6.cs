@@ -256,7 +256,7 @@ namespace CALBEREL.Atlas.CallCenter
             //Stop timer if any
             StopWrapupTimer(a_agentName);
 
-            // Manual and EMPTY modes start no timer, and the method returns false. The agent then
+            // Manual and None modes start no timer, and the method returns false. The agent then
             // stays in wrapup until something else changes its state.
             if (a_wrapup == WrapupMode.Manual || a_wrapup == WrapupMode.None)
                 return false; //No timer needed
