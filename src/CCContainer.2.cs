@@ -32,7 +32,7 @@ namespace CALBEREL.Atlas.CallCenter
         /// the formatted caller name. Either element may be null: both are null when no service is
         /// found, and the name is null when the number is empty or formatting throws.
         /// </summary>
-        private (CnoServiceClass callerCNO, string callerName) GetCallerInfo(ATGuid a_queueCnoID, string a_sipGwCnoID, string a_callerNumber)
+        private (CnoServiceClass cnoService, string callerName) GetCallerInfo(ATGuid a_queueCnoID, string a_sipGwCnoID, string a_callerNumber)
         {
             // Kept outside the try so an exception still returns whatever service was already
             // found.
@@ -295,7 +295,7 @@ namespace CALBEREL.Atlas.CallCenter
                                     (reEv) =>
                                     {
                                         if (!reEv.Success)
-                                            Log.Module.ERROR(() => string.Format("{0} Setting agent parameters failed! {1}", this, reEv.ErrorText));
+                                            Log.Module.ERROR(() => string.Format("{0} Setting agent parameters failed! {1}", this, reEv.Message));
                                     });
                                 // At logon the contact is keyed by the agent's XMPP address.
                                 // Elsewhere in this method the agent name is used as the key.
@@ -303,7 +303,7 @@ namespace CALBEREL.Atlas.CallCenter
                                     (cEv) =>
                                     {
                                         a_resultAction?.Invoke(string.Format("{0} ChangeState", this), new ATCallCenterResultEventArgs(a_detail.JobId,
-                                            cEv.Success, cEv.ErrorText, cEv.ErrorDetailCode));
+                                            cEv.Success, cEv.Message));
                                     });
                             }
                             else
@@ -326,7 +326,7 @@ namespace CALBEREL.Atlas.CallCenter
                                 (aEv) =>
                                 {
                                     a_resultAction?.Invoke(string.Format("{0} ChangeState", this), new ATCallCenterResultEventArgs(a_detail.JobId,
-                                        aEv.Success, aEv.ErrorText, aEv.ErrorDetailCode));
+                                        aEv.Success, aEv.Message));
                                 });
                         }
                         break;
@@ -340,7 +340,7 @@ namespace CALBEREL.Atlas.CallCenter
                             (ev2Ev) =>
                             {
                                 a_resultAction?.Invoke(string.Format("{0} ChangeContact", this), new ATCallCenterResultEventArgs(a_detail.JobId,
-                                    ev2Ev.Success, ev2Ev.ErrorText, ev2Ev.ErrorDetailCode));
+                                    ev2Ev.Success, ev2Ev.Message));
                             });
                         break;
                     case ATCallCenterAgentChangeAction.Params:
@@ -355,7 +355,7 @@ namespace CALBEREL.Atlas.CallCenter
                             (ev3Ev) =>
                             {
                                 a_resultAction?.Invoke(string.Format("{0} ChangeParams", this), new ATCallCenterResultEventArgs(a_detail.JobId,
-                                    ev3Ev.Success, ev3Ev.ErrorText, ev3Ev.ErrorDetailCode));
+                                    ev3Ev.Success, ev3Ev.Message));
                             });
                         break;
                 }

@@ -622,7 +622,7 @@ namespace CALBEREL.Atlas.CallCenter
                                         // runs outside the lock.
                                         m_lower.QueueAddOrUpdateParams(queue.LowerName, configParams, (responseArgs) =>
                                         {
-                                            if (responseArgs.IsSuccess)
+                                            if (responseArgs.Success)
                                             {
                                                 FireQueueEvent(evt);
                                             }
@@ -630,7 +630,7 @@ namespace CALBEREL.Atlas.CallCenter
                                             {
                                                 Log.Module.ERROR(() => "DoQueueChange", LogTags.CC);
                                             }
-                                            a_resultAction?.Invoke($"{this} - QueueChangeStrategy", new ATCallCenterResultEventArgs(a_detail.JobId, responseArgs.IsSuccess, responseArgs.Message));
+                                            a_resultAction?.Invoke($"{this} - QueueChangeStrategy", new ATCallCenterResultEventArgs(a_detail.JobId, responseArgs.Success, responseArgs.Message));
                                         });
                                     }
                                 }

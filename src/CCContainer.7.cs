@@ -264,7 +264,7 @@ namespace CALBEREL.Atlas.CallCenter
                             // Agents are matched by XMPP address without regard to case. Each
                             // agent event below depends on this match. If no agent matches, the
                             // event is only logged.
-                            var agent = queue.Agents.FirstOrDefault(a => a.User.XPhoneXmppAddress.Equals(evt.AgentXppAddress, StringComparison.OrdinalIgnoreCase));
+                            var agent = queue.Agents.FirstOrDefault(a => a.User.XPhoneXmppAddress.Equals(evt.AgentName, StringComparison.OrdinalIgnoreCase));
                             if (agent != null)
                             {
                                 // Linking the call to the agent here is what later lets
@@ -305,7 +305,7 @@ namespace CALBEREL.Atlas.CallCenter
                                 this.ERROR();
                                 return;
                             }
-                            var agent = queue.Agents.FirstOrDefault(a => a.User.XPhoneXmppAddress.Equals(evt.AgentXppAddress, StringComparison.OrdinalIgnoreCase));
+                            var agent = queue.Agents.FirstOrDefault(a => a.User.XPhoneXmppAddress.Equals(evt.AgentName, StringComparison.OrdinalIgnoreCase));
                             if (agent != null)
                             {
                                 memberEvent = new ATCallCenterQueueAgentBridgeStartEventArgs(queueID, containerID, agent.User.XPhoneXmppAddress, call.Name, call.Number, call.ID,
@@ -342,7 +342,7 @@ namespace CALBEREL.Atlas.CallCenter
                                 this.ERROR();
                                 return;
                             }
-                            var agent = queue.Agents.FirstOrDefault(a => a.User.XPhoneXmppAddress.Equals(evt.AgentXppAddress, StringComparison.OrdinalIgnoreCase));
+                            var agent = queue.Agents.FirstOrDefault(a => a.User.XPhoneXmppAddress.Equals(evt.AgentName, StringComparison.OrdinalIgnoreCase));
                             if (agent != null)
                             {
                                 this.TRACE();
@@ -380,7 +380,7 @@ namespace CALBEREL.Atlas.CallCenter
                                 this.TRACE();
                             }
 
-                            var agent = queue.Agents.FirstOrDefault(a => a.User.XPhoneXmppAddress.Equals(evt.AgentXppAddress, StringComparison.OrdinalIgnoreCase));
+                            var agent = queue.Agents.FirstOrDefault(a => a.User.XPhoneXmppAddress.Equals(evt.AgentName, StringComparison.OrdinalIgnoreCase));
                             if (agent != null)
                             {
                                 this.TRACE();
@@ -421,7 +421,7 @@ namespace CALBEREL.Atlas.CallCenter
                             {
                                 this.ERROR();
                             }
-                            var agent = queue.Agents.FirstOrDefault(a => a.User.XPhoneXmppAddress.Equals(evt.AgentXppAddress, StringComparison.OrdinalIgnoreCase));
+                            var agent = queue.Agents.FirstOrDefault(a => a.User.XPhoneXmppAddress.Equals(evt.AgentName, StringComparison.OrdinalIgnoreCase));
                             if (agent == null)
                             {
                                 this.ERROR();
