@@ -3,9 +3,9 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using CALBEREL.Atlas.TeamDesk;
-using UserService.ServerModule;
 using CALBEREL.Atlas.CallCenter.Info;
 using System.Text;
+using CALBEREL.Atlas.CallCenter.API;
 
 namespace CALBEREL.Atlas.CallCenter
 {
@@ -304,7 +304,7 @@ namespace CALBEREL.Atlas.CallCenter
                     agent = AgentData.Last();
                     if (agent.End == DateTime.MinValue)
                     {
-                        agent.SetEnd(a_time, ATCallCenterAgentEndCause.REJECT);
+                        agent.SetEnd(a_time, ATCallCenterAgentEndCause.Rejected);
                     }
                 }
             }
@@ -349,7 +349,7 @@ namespace CALBEREL.Atlas.CallCenter
                 {
                     if (x.End == DateTime.MinValue)
                     {
-                        x.SetEnd(DateTime.UtcNow, ATCallCenterAgentEndCause.REJECT);
+                        x.SetEnd(DateTime.UtcNow, ATCallCenterAgentEndCause.Rejected);
                     }
 
                     // A missing wrap-up end is set to the agent's End, so wrap-up time counts as
@@ -360,7 +360,7 @@ namespace CALBEREL.Atlas.CallCenter
                     }
                 }
 
-                EndCause = ATCallCenterQueueEndCause.UNDEFINED;
+                EndCause = ATCallCenterQueueEndCause.None;
                 m_isFinisched = true;
             }
             Log.Module.TRACE(()=> $"{LogPrefix} {nameof(ForceToFinish)} End-{nameof(m_isFinisched)}:{m_isFinisched}");

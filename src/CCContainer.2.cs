@@ -3,23 +3,13 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using CALBEREL.Atlas;
-using CALBEREL.Atlas.CallCenter.Agent;
 using CALBEREL.Atlas.CallCenter.API;
-using CALBEREL.Atlas.CallCenter.Events;
 using CALBEREL.Atlas.CallCenter.Info;
 using CALBEREL.Atlas.CallCenter.Objects;
-using CALBEREL.Atlas.FreeswitchDialplanXML;
 using CALBEREL.Atlas.ScheduleCollection;
-using CALBEREL.Atlas.Srv.License;
-using CALBEREL.Atlas.Srv.Telephony.Routing;
 using CALBEREL.Atlas.Telephony;
 using CALBEREL.Atlas.User;
-using CALBEREL.Atlas.User.Security.CryptoServices;
 using CALBEREL.Atlas.VDir;
-using CALBEREL.Atlas.VDir.Extensions;
-using CALBEREL.Atlas.VDir.Mapping;
-using CALBEREL.Atlas.XPhone.Lower;
-using CALBEREL.XPhone.Object.CallCenter;
 using FreeSwitch.EventSocket;
 using ScheduledTime = CALBEREL.Atlas.ScheduleCollection.ATScheduledTime;
 
@@ -275,14 +265,14 @@ namespace CALBEREL.Atlas.CallCenter
                         // Available is handled the same as Waiting, both for the state that gets
                         // sent and for the logon check below.
                         if (ev.State == ATCallCenterAgentSimpleState.Available)
-                            agentSimpleState = ATCallCenterAgentSimpleState.Waiting;
+                            agentSimpleState = ATCallCenterAgentSimpleState.Available;
                         var newState = agentSimpleState.ATCallCenterAgentSimpleStateToAgentState();
                         Log.Module.TRACE(() => string.Format("{0} Agent simple state: {1} - AutoLogon state: {2}", this, agentSimpleState, newState));
 
                         // An agent with no contact who asks to wait is treated as logging on. This
                         // needs a line number that becomes the contact. Every other case only
                         // changes the state.
-                        if (string.IsNullOrEmpty(user.Agent.Contact) && agentSimpleState == ATCallCenterAgentSimpleState.Waiting)
+                        if (string.IsNullOrEmpty(user.Agent.Contact) && agentSimpleState == ATCallCenterAgentSimpleState.Available)
                         {
                             // Logon
                             if (!string.IsNullOrEmpty(a_agentLineAddressNumber))
@@ -317,7 +307,7 @@ namespace CALBEREL.Atlas.CallCenter
                         {
                             // LogOn caused by an outbound call first clears the agent's stored
                             // contact, then the state is set as usual.
-                            if (ev.State == ATCallCenterAgentSimpleState.LogOn && ev.ChangeCause == ATCallCenterAgentChangeStateCause.OutboundCall)
+                            if (ev.State == ATCallCenterAgentSimpleState.Available && ev.ChangeCause == ATCallCenterAgentChangeStateCause.OutboundCall)
                             {
                                 Log.Module.ERROR(() => String.Format("{0} Unknown AgentStateCause not possible here. Will reset Contact before logon!", this));
                                 user.Agent.ChangeContact("");

@@ -1,21 +1,15 @@
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.CallCenter;
 using CALBEREL.Atlas.CallCenter.Info;
-using CALBEREL.Atlas.CallCenter.Lowers;
 using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.Log.Utils;
 using CALBEREL.Atlas.TeamDesk;
-using CALBEREL.Atlas.Telephony.TelephonyService;
-using CALBEREL.XPhone.Services;
-using CALBEREL.XPhone.Services.Availability;
-using CALBEREL.XPhone.Services.ClientConfigExternal;
-using CALBEREL.XPhone.Services.ContactList;
-using CALBEREL.XPhone.Services.User;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using CALBEREL.Atlas.CallCenter.API;
 
 namespace CALBEREL.Atlas.CallCenter
 {
@@ -185,7 +179,7 @@ namespace CALBEREL.Atlas.CallCenter
 
                         // Manual addition is refused while automatic assignment is on. Each
                         // requested agent is placed at the position it carries.
-                        case ATCallCenterQueueChangeAction.AddAgent:
+                        case ATCallCenterQueueChangeAction.AddAgents:
                             {
                                 if (queue.AddAgentsAutomatically)
                                 {
@@ -206,17 +200,17 @@ namespace CALBEREL.Atlas.CallCenter
                                     {
                                         // Requested agents that are not known container users are
                                         // skipped silently.
-                                        if (m_user.TryGetValue(agent.ID, out CCContainerUser usr))
+                                        if (m_user.TryGetValue(agent.XmppAddress, out CCContainerUser usr))
                                         {
                                             CCAgent ccAgent;
 
                                             // An agent already in the queue is reused, so only its
                                             // position and assignment are reset.
-                                            if (!queue.TryGetAgent(agent.ID, out ccAgent))
+                                            if (!queue.TryGetAgent(agent.XmppAddress, out ccAgent))
                                             {
                                                 ccAgent = new CCAgent(usr);
                                             }
-                                            ccAgent.SetQueueAssign(queue.ID, agent.Position, LogOutReason.NotSpecified);
+                                            ccAgent.SetQueueAssign(queue.ID, agent.QueueAgentPosition, LogOutReason.NotSpecified);
 
                                             queue.AddAgent(ccAgent);
                                             addedAgents.Add(agent);
@@ -367,27 +361,27 @@ namespace CALBEREL.Atlas.CallCenter
 
                                         agents.AgentsAddOrUpdate.ForEach((agent) =>
                                         {
-                                            if (m_user.TryGetValue(agent.ID, out CCContainerUser usr))
+                                            if (m_user.TryGetValue(agent.XmppAddress, out CCContainerUser usr))
                                             {
                                                 // Agents already in the queue are only queued for
                                                 // repositioning. Unknown agents are added, stored
                                                 // and set up on the lower layer.
-                                                if (queue.TryGetAgent(agent.ID, out _))
+                                                if (queue.TryGetAgent(agent.XmppAddress, out _))
                                                 {
-                                                    addList.Add((agent.ID, agent.Position));
+                                                    addList.Add((agent.XmppAddress, agent.QueueAgentPosition));
                                                 }
                                                 else
                                                 {
                                                     queue.AddAgent(new CCAgent(usr));
 
-                                                    Services.CCConfigManager.QueueChangeAddAgent(queue.ID, agent.ID, agent.Position);
+                                                    Services.CCConfigManager.QueueChangeAddAgent(queue.ID, agent.XmppAddress, agent.QueueAgentPosition);
 
                                                     addedAgents.Add(agent);
 
                                                     // The lower layer gets the agent name as the string
                                                     // form of the agent ID.
-                                                    updateAgentResponseTasks.Add(m_lower.AgentCreateAsync(new QueueAgentDTO { AgentName = agent.ID.ToString() }));
-                                                    updateAgentResponseTasks.Add(m_lower.QueueAddAgentAsync(queue.LowerName, usr.XPhoneUserGuid.Guid, agent.Position));
+                                                    updateAgentResponseTasks.Add(m_lower.AgentCreateAsync(new QueueAgentDTO { AgentName = agent.XmppAddress.ToString() }));
+                                                    updateAgentResponseTasks.Add(m_lower.QueueAddAgentAsync(queue.LowerName, usr.XPhoneUserGuid.Guid, agent.QueueAgentPosition));
                                                     updateAgentResponseTasks.Add(m_lower.AgentLoginAsync(usr.XPhoneUserGuid.Guid));
 
                                                     updateAgentResponseTasks.Add(m_lower.AssignChannelToAgentAsync(usr.XPhoneUserGuid.Guid, usr.XPhoneUserGuid.Guid, queue.LowerName));

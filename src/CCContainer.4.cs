@@ -1,6 +1,4 @@
 using CALBEREL.Atlas.CallCenter.API;
-using CALBEREL.Atlas.CallCenter.Objects.ProcessingList;
-using CALBEREL.Atlas.CallCenter.Services.Telephony;
 
 using System;
 using System.Collections.Concurrent;
@@ -131,7 +129,7 @@ namespace CALBEREL.Atlas.CallCenter
         /// The deleted user is notified first, separately, because it may no longer be present in
         /// m_user. If it is still there, it is notified twice.
         /// </summary>
-        private void FireUserEvent(ATCallCenterUserEventArgs a_evt, CCContainerUser a_deletedUser)
+        private void FireUserEvent(ATCallCenterUserEventArgs a_evt, CCContainerUser a_deletedUser = null)
         {
             if (a_evt == null)
             {

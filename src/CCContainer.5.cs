@@ -10,6 +10,7 @@ using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.TeamDesk;
 using CALBEREL.Atlas.CallCenter;
 using CALBEREL.Atlas.CallCenter.Info;
+using CALBEREL.Atlas.CallCenter.API;
 
 namespace CALBEREL.Atlas.CallCenter
 {
@@ -286,7 +287,7 @@ namespace CALBEREL.Atlas.CallCenter
                     // Agents are sorted ordinally by XMPP address so that clients receive a stable
                     // order. For example, "a@x" comes before "b@x".
                     orderedQueueAgents.Sort((a, b) => (a.User.XPhoneXmppAddress.Address.CompareTo(b.User.XPhoneXmppAddress.Address)));
-                    orderedQueueAgents.ForEach(a => orderedAgents.Add(a.User.AxUri));
+                    orderedQueueAgents.ForEach(a => orderedAgents.Add(a.User.XPhoneXmppAddress));
 
                     var agentEvt = new ATCallCenterQueueAgentsChangedEventArgs(queue.ID, this.ID,
                         addedAgents?.ToArray(), null, removedAgents?.ToArray(), orderedAgents?.ToArray());
@@ -388,7 +389,7 @@ namespace CALBEREL.Atlas.CallCenter
                     orderedAgents = new List<ATUri>();
                     var orderedQueueAgents = queue.Agents.ToList();
                     orderedQueueAgents.Sort((a, b) => (a.User.XPhoneXmppAddress.Address.CompareTo(b.User.XPhoneXmppAddress.Address)));
-                    orderedQueueAgents.ForEach(a => orderedAgents.Add(a.User.AxUri));
+                    orderedQueueAgents.ForEach(a => orderedAgents.Add(a.User.XPhoneXmppAddress));
 
                     var agentEvt = new ATCallCenterQueueAgentsChangedEventArgs(queue.ID, this.ID,
                         addedAgents?.ToArray(), null, null, orderedAgents?.ToArray());

@@ -2,13 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using AtlasHelper;
 using CALBEREL.Atlas.CallCenter.API;
 using CALBEREL.Atlas.CallCenter.Info;
 using CALBEREL.Atlas.Log;
-using CALBEREL.Atlas.ObjectModel.Objects;
-using XPhone = CALBEREL.Data.XPhone;
-using User = CALBEREL.Atlas.UserService.Objects.User;
 
 namespace CALBEREL.Atlas.CallCenter
 {

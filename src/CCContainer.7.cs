@@ -6,14 +6,11 @@ using System.Linq;
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.CallCenter.API;
 using CALBEREL.Atlas.CallCenter.Info;
-using CALBEREL.Atlas.UserService.API;
-using CALBEREL.Atlas.DataProviderService.API;
 using CALBEREL.Atlas.Telephony;
 using CALBEREL.Atlas.VDir;
 
 using MIHelper;
 
-using ClientConfig;
 
 using IECCS = CALBEREL.Atlas.CallCenter.Info;
 
@@ -144,7 +141,7 @@ namespace CALBEREL.Atlas.CallCenter
                         // The journal entries are searched linearly by caller leg UUID. An unknown
                         // UUID is ignored without logging.
                         CCCallerInfoData foundInfo =
-                            m_callInfo.Values.FirstOrDefault(ci => ci.CallerLegUuid == evt.XccMemberUuid);
+                            m_callInfo.Values.FirstOrDefault(ci => ci.CallID == evt.XccMemberUuid);
                         
                         if (foundInfo != null)
                             foundInfo.SetFallbackFwdInfo(evt.FwdDestination);
@@ -178,7 +175,7 @@ namespace CALBEREL.Atlas.CallCenter
                                 // event.
                                 callInfo.SetEndInfo(CCHelper.QueueEndCauseToATCallCenterQueueEndCause(evt.Cause), DateTime.UtcNow,
                                     evt.NewDestination);
-                                callInfoEvent = callInfo.GetInfoEventArgs(IECCS.ATCallCenterInfoEventChangedFlags.EndInfo);
+                                callInfoEvent = callInfo.GetInfoEventArgs(IECCS.ATCallCenterInfoEventChangedFlags.End);
                             }
                             else
                             {

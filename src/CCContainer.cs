@@ -1,17 +1,7 @@
-using CALBEREL.Atlas.APIContract;
-using CALBEREL.Atlas.CallCenter.Error;
 using CALBEREL.Atlas.CallCenter.Info;
-using CALBEREL.Atlas.CallCenter.Stats;
-using CALBEREL.Atlas.DAL.UserService;
-using CALBEREL.Atlas.ServiceContract.UserService;
 using CALBEREL.Atlas.Telephony;
-using CALBEREL.Atlas.Telephony.Connection;
-using CALBEREL.Atlas.Telephony.Device;
-using CALBEREL.Atlas.Telephony.Session;
-using CALBEREL.Atlas.Telephony.Session.EventArgs;
 using CALBEREL.Atlas.TeamDesk;
 using CALBEREL.Atlas.TPL;
-using CallCenter;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -19,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using CALBEREL.Atlas.CallCenter.API;
 
 namespace CALBEREL.Atlas.CallCenter
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.CallCenter.API;
 using CALBEREL.Atlas.CallCenter.Info;
-using CALBEREL.Atlas.CallCenter.Statistics;
 using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.TeamDesk;
 using CALBEREL.Atlas.User;

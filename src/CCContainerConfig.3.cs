@@ -2,13 +2,13 @@ using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.ScheduleCollection;
 using CALBEREL.Atlas.ScheduleCollection.Public;
 using CALBEREL.Atlas.TeamDesk;
-using CALBEREL.Atlas.XPhoneSrv.CallCenter.Services;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using CALBEREL.Atlas.CallCenter.API;
 
 namespace CALBEREL.Atlas.CallCenter
 {

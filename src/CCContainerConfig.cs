@@ -1,9 +1,4 @@
 using CALBEREL.Atlas.CallCenter.API;
-using CALBEREL.Atlas.CallCenter.Objects.Config;
-using CALBEREL.Atlas.CallCenter.Objects.Config.Input;
-using CALBEREL.Atlas.CallCenter.Objects.ProcessingList;
-using CALBEREL.Atlas.CallCenter.Services;
-using CALBEREL.Atlas.Call;
 using CALBEREL.Atlas.TeamDesk;
 
 using System;
@@ -94,8 +89,8 @@ namespace CALBEREL.Atlas.CallCenter
                     {
                         stateForNewAgent = CCHelper.ATCallCenterAgentSimpleStateToAgentState(agentlastState);
                         // An unknown last state is treated as logged out, so a new agent never
-                        // starts in the None state.
-                        if (stateForNewAgent == AgentState.None)
+                        // starts in the Unknown state.
+                        if (stateForNewAgent == AgentState.Unknown)
                         {
                             stateForNewAgent = AgentState.LoggedOut;
                         }
@@ -110,7 +105,7 @@ namespace CALBEREL.Atlas.CallCenter
                     // initial loading reads from that configuration and must not write back to it.
                     if (a_addAgent)
                     {
-                        CCConfigManager.QueueAddAgent(ID, a_queue.ID, new CCConfigurationAgent(a_user.XPhoneUserGuid.Guid, a_queue.ID, a_agentLevel, a_agentPosition));
+                        Services.CCConfigManager.QueueAddAgent(ID, a_queue.ID, new CCConfigurationAgent(a_user.XPhoneUserGuid.Guid, a_queue.ID, a_agentLevel, a_agentPosition));
                     }
                     // No added events are raised during initialization, so start-up does not flood
                     // clients with notifications.
@@ -182,7 +177,7 @@ namespace CALBEREL.Atlas.CallCenter
                 }
 
                 a_queue.UpdateAgent(a_user.Agent, a_agentLevel, a_agentPosition);
-                CCConfigManager.QueueUpdateAgent(ID, a_queue.ID, new CCConfigurationAgent(a_user.XPhoneUserGuid.Guid, a_queue.ID, a_agentLevel, a_agentPosition));
+                Services.CCConfigManager.QueueUpdateAgent(ID, a_queue.ID, new CCConfigurationAgent(a_user.XPhoneUserGuid.Guid, a_queue.ID, a_agentLevel, a_agentPosition));
             }
             catch (Exception e)
             {

@@ -1,11 +1,7 @@
-using CALBEREL.Atlas.CltCCExp;
 using CALBEREL.Atlas.Log;
-using CALBEREL.Atlas.SrvCCExp;
-using CALBEREL.Atlas.SrvContactListExp;
-using CALBEREL.Atlas.SrvTelphonyExp;
-using CALBEREL.Atlas.SrvUserServiceExp;
 using CALBEREL.Atlas.Telephony;
 using System;
+using CALBEREL.Atlas.CallCenter.Info;
 
 namespace CALBEREL.Atlas.CallCenter
 {

@@ -5,10 +5,8 @@ using System.Linq;
 using CALBEREL.Atlas.CallCenter.API;
 using CALBEREL.Atlas.CallCenter.Info;
 using CALBEREL.Atlas.CallCenter.Srv;
-using CALBEREL.Atlas.ClientConfig.Classes;
 using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.TeamDesk;
-using CALBEREL.Atlas.TeamDesk.Srv;
 using CALBEREL.Atlas.User;
 
 namespace CALBEREL.Atlas.CallCenter
@@ -240,6 +238,15 @@ namespace CALBEREL.Atlas.CallCenter
         }
 
         #endregion
+
+        /// <summary>
+        /// Reads a boolean setting; a missing or unreadable value counts as false.
+        /// </summary>
+        public static bool GetBool(IDictionary<string, string> a_values, string a_key)
+        {
+            bool value;
+            return a_values != null && a_values.TryGetValue(a_key, out string text) && bool.TryParse(text, out value) && value;
+        }
 
         /// <summary>
         /// Packs the dictionary into "key=value;key=value" form. Returns false with a message for

@@ -171,7 +171,7 @@ namespace CALBEREL.Atlas.CallCenter
 			bool local = false;
 			ParseExtensions(m_extensions, ref local);
 			// RingAll always has max-missed-calls forced to 0, overriding the configured value.
-			if (Strategy == ATCallCenterQueueStrategy.RingAll)
+			if (Strategy == ATCallCenterQueueStrategy.AllAtTheSameTime)
 			{
 				m_maxMissedCalls = 0;
 			}
@@ -442,7 +442,7 @@ namespace CALBEREL.Atlas.CallCenter
 				}
 				// This keeps the rule that RingAll holds max-missed-calls at 0 after a strategy
 				// change made just above.
-				if (m_maxMissedCalls != 0 && Strategy == ATCallCenterQueueStrategy.RingAll)
+				if (m_maxMissedCalls != 0 && Strategy == ATCallCenterQueueStrategy.AllAtTheSameTime)
 				{
 					a_configChanged = true;
 					m_maxMissedCalls = 0;
@@ -452,7 +452,7 @@ namespace CALBEREL.Atlas.CallCenter
 					a_configChanged = true;
 					// The RingAll rule is applied again here so the configured value cannot bring
 					// back a non-zero count.
-					m_maxMissedCalls = Strategy == ATCallCenterQueueStrategy.RingAll ? 0 : a_queue.MaxMissedCalls;
+					m_maxMissedCalls = Strategy == ATCallCenterQueueStrategy.AllAtTheSameTime ? 0 : a_queue.MaxMissedCalls;
 				}
 				if (m_maxWaitTime != a_queue.MaxWaitTime)
 				{

@@ -1,8 +1,6 @@
 using CALBEREL.Atlas.CallCenter.API;
-using CALBEREL.Atlas.CallCenter.Config;
 using CALBEREL.Atlas.CallCenter.Objects;
 using CALBEREL.Atlas.Config;
-using CALBEREL.Atlas.Config.Factories;
 using CALBEREL.Atlas.ScheduleCollection.Public;
 using System;
 using System.Collections.Concurrent;
@@ -10,7 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CALBEREL.Atlas.Log;
-using CALBEREL.Atlas.Config.Enum;
+using CALBEREL.Atlas.CallCenter.Info;
 
 namespace CALBEREL.Atlas.CallCenter;
 
@@ -156,7 +154,7 @@ internal class CCUser : CCBaseUserData
                             // CancelAutoBreak and takes m_syncAutoBreak again. Monitor locks are
                             // reentrant, and m_autoBreak is already null here. This call can block
                             // the lock for up to Timeout (20 s).
-                            if (TryChangeAgentState(m_autoBreakRollback, ATCallCenterAgentChangeStateCause.Rollback))
+                            if (TryChangeAgentState(m_autoBreakRollback, ATCallCenterAgentChangeStateCause.AutoBreakRollback))
                             {
                                 Log.Module.TRACE(() => string.Format("AutoBreak({0}) - Rollback for user '{1}' done", m_autoBreakTag, XPhoneXmppAddress));
                             }
@@ -202,13 +200,13 @@ internal class CCUser : CCBaseUserData
                             // Only these states are paused automatically; the others, such as a
                             // running call or Break, are left untouched. WrapUp itself is
                             // accepted, and the rollback then returns to WrapUp.
-                            if (state == ATCallCenterAgentSimpleState.Idle ||
-                                state == ATCallCenterAgentSimpleState.Ready ||
+                            if (state == ATCallCenterAgentSimpleState.Available ||
+                                state == ATCallCenterAgentSimpleState.AvailableWithWrapUp ||
                                 state == ATCallCenterAgentSimpleState.WrapUp)
                             {
                                 Log.Module.TRACE(() => string.Format("AutoBreak({0}) - TryChangeAgentState 'WrapUp' for user '{1}'", autoBreakTag, XPhoneXmppAddress));
 
-                                if (TryChangeAgentState(ATCallCenterAgentSimpleState.WrapUp, ATCallCenterAgentChangeStateCause.Break))
+                                if (TryChangeAgentState(ATCallCenterAgentSimpleState.WrapUp, ATCallCenterAgentChangeStateCause.AutoBreak))
                                 {
                                     resetAutoBreak = false;
                                     // Recorded only after success. A non-Unknown value is the
@@ -498,9 +496,9 @@ internal class CCUser : CCBaseUserData
                                     aTCallCenterAgentChangedEventArgs.Type == ATCallCenterAgentEventType.StateChanged)
                                 {
                                     ATCallCenterAgentStateChangedEventArgs aTCallCenterAgentStateChangedEventArgs = aTCallCenterAgentChangedEventArgs as ATCallCenterAgentStateChangedEventArgs;
-                                    if (aTCallCenterAgentStateChangedEventArgs.State == ATCallCenterAgentSimpleState.Break)
+                                    if (aTCallCenterAgentStateChangedEventArgs.State == ATCallCenterAgentSimpleState.OnBreak)
                                     {
-                                        aTCallCenterAgentStateChangedEventArgs.UpdateCause(ATCallCenterAgentChangeStateCause.NotReachable);
+                                        aTCallCenterAgentStateChangedEventArgs.UpdateCause(ATCallCenterAgentChangeStateCause.NoAnyDeviceLine);
                                     }
                                 }
 
@@ -552,7 +550,7 @@ internal class CCUser : CCBaseUserData
         // Any explicit state change other than Break ends a pending automatic pause. This runs
         // before the null and license checks, which is why the pattern match guards against null.
         if (a_detail is ATCallCenterAgentActionChangeState atCallCenterAgentActionChangeState &&
-            atCallCenterAgentActionChangeState.ChangeCause != ATCallCenterAgentChangeStateCause.Break)
+            atCallCenterAgentActionChangeState.ChangeCause != ATCallCenterAgentChangeStateCause.AutoBreak)
         {
                 CancelAutoBreak();
         }
@@ -569,7 +567,7 @@ internal class CCUser : CCBaseUserData
 
         // Parameter changes need an AnyDevice line. Unknown status is let through; only a
         // confirmed No is rejected.
-        if (a_detail.ActionType == ATCallCenterAgentChangeAction.SetParameters && m_hasAnyDevice == HasAnyDeviceStatus.No)
+        if (a_detail.ActionType == ATCallCenterAgentChangeAction.Params && m_hasAnyDevice == HasAnyDeviceStatus.No)
         {
             Log.Module.ERROR(() => $"{this} Agent {this.XPhoneDisplayName} has no AnyDevice line!");
             throw new ATException(StringHelper.AgentHasNoAnyDeviceLineResourceString);
@@ -614,7 +612,7 @@ internal class CCUser : CCBaseUserData
         try
         {
             // An automatic Break must not cancel its own auto-break. Every other cause ends it.
-            if (a_cause != ATCallCenterAgentChangeStateCause.Break)
+            if (a_cause != ATCallCenterAgentChangeStateCause.AutoBreak)
             {
                 CancelAutoBreak();
             }
@@ -657,7 +655,7 @@ internal class CCUser : CCBaseUserData
     internal bool TryChangeAgentParameters(string a_agentCallTimeout, string a_agentRejectDelayTime, string a_agentBusyDelayTime, string a_agentNoAnswerDelayTime, AgentParameterChangeStatus a_agentParamsChangedStatus)
     {
         bool changeAgentResult = false;
-        if (a_agentParamsChangedStatus == AgentParameterChangeStatus.NoChanges)
+        if (a_agentParamsChangedStatus == AgentParameterChangeStatus.Unknown)
         {
             return changeAgentResult;
         }
@@ -849,7 +847,7 @@ internal class CCUser : CCBaseUserData
                         if (c.User.TryGetValue(base.XPhoneXmppAddress, out var value) && value.IsAgent)
                         {
                             Guid actionId = Guid.NewGuid();
-                            c.DoAgentChange(base.XPhoneXmppAddress, new ATCallCenterAgentActionChangeState(actionId, c.ID, ATCallCenterAgentSimpleState.Break, ATCallCenterAgentChangeStateCause.Unknown), this.AgentLineAddressNo, delegate (string a_ID, ATCallCenterResultEventArgs a_args)
+                            c.DoAgentChange(base.XPhoneXmppAddress, new ATCallCenterAgentActionChangeState(actionId, c.ID, ATCallCenterAgentSimpleState.OnBreak, ATCallCenterAgentChangeStateCause.Unknown), this.AgentLineAddressNo, delegate (string a_ID, ATCallCenterResultEventArgs a_args)
                             {
                                 if (!a_args.Success)
                                 {
@@ -907,7 +905,7 @@ internal class CCUser : CCBaseUserData
         a_queue.CallingNumberData = new List<Tuple<string, string>>();
         a_queue.Agents?.ForEach(delegate (ATCallCenterAgentDTO a)
         {
-            a.State = ATCallCenterAgentSimpleState.Break;
+            a.State = ATCallCenterAgentSimpleState.OnBreak;
             a.MaxCapabilities = ATCallCenterAgentCaps.None;
         });
     }

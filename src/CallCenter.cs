@@ -244,7 +244,7 @@ namespace CALBEREL.Atlas.CallCenter
 						// virtual line Guid, matching the key used when adding.
 						if (AgentNumbers.TryRemove(a_guid, out valueTuple))
 						{
-							CallCenterData.Instance.SetAgentState(attvirtualLineObjectSerial.ParentGuid, ATCallCenterAgentSimpleState.__ENUM_ATCALLCENTER_AGENT_SIMPLE_STATE__SIGNED_OUT, ATCallCenterAgentChangeStateCause.__ENUM_ATCALLCENTER_AGENT_STATE_CHANGE_CAUSE_OFFICE);
+							CallCenterData.Instance.SetAgentState(attvirtualLineObjectSerial.ParentGuid, ATCallCenterAgentSimpleState.LoggedOut, ATCallCenterAgentChangeStateCause.__ENUM_ATCALLCENTER_AGENT_STATE_CHANGE_CAUSE_OFFICE);
 						}
 					}
 				}

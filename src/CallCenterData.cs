@@ -437,7 +437,7 @@ namespace CALBEREL.Atlas.CallCenter
     /// Gets the call center-wide status of the given user.
     /// </summary>
     /// <param name="a_userGuid">The user to get the state.</param>
-    /// <returns>The user status or <see cref="ATCallCenterAgentSimpleState.Undefined"/>, in case the user does not exist (e.g. not logged in).</returns>
+    /// <returns>The user status or <see cref="ATCallCenterAgentSimpleState.Unknown"/>, in case the user does not exist (e.g. not logged in).</returns>
     public ATCallCenterAgentSimpleState GetAgentState(ATGuid a_userGuid)
     {
       // Verify runs before the guid check, so a disposed instance throws ObjectDisposedException
@@ -450,7 +450,7 @@ namespace CALBEREL.Atlas.CallCenter
         throw new ArgumentNullException(nameof(a_userGuid));
       }
 
-      ATCallCenterAgentSimpleState state = ATCallCenterAgentSimpleState.Undefined;
+      ATCallCenterAgentSimpleState state = ATCallCenterAgentSimpleState.Unknown;
       CCUser ccUser = GetUser(a_userGuid);
 
       if (ccUser != null)
@@ -469,7 +469,7 @@ namespace CALBEREL.Atlas.CallCenter
     /// <param name="a_state">The new state.</param>
     /// <param name="a_cause">The cause.</param>
     /// <returns>True if the new status a_state <c>HAS</c> been set, false otherwise. Throws if a_userGuid was not found.</returns>
-    public bool SetAgentState(ATGuid a_userGuid, ATCallCenterAgentSimpleState a_state, ATCallCenterAgentChangeStateCause a_cause = ATCallCenterAgentChangeStateCause.Unspecified)
+    public bool SetAgentState(ATGuid a_userGuid, ATCallCenterAgentSimpleState a_state, ATCallCenterAgentChangeStateCause a_cause = ATCallCenterAgentChangeStateCause.Unknown)
     {
       Verify();
 
@@ -478,7 +478,7 @@ namespace CALBEREL.Atlas.CallCenter
       {
         // The state is always changed with cause Unspecified; a_cause only decides whether the
         // device flag is cleared afterwards.
-        bool success = ccUser.TryChangeAgentState(a_state, ATCallCenterAgentChangeStateCause.Unspecified);
+        bool success = ccUser.TryChangeAgentState(a_state, ATCallCenterAgentChangeStateCause.Unknown);
         // A logout by supervisor marks the user as having no device, whether or not the state
         // change succeeded.
         if (a_cause == ATCallCenterAgentChangeStateCause.LogoutUserViaSuperVisor)
@@ -606,12 +606,12 @@ namespace CALBEREL.Atlas.CallCenter
                   ATCallCenterAgentSimpleState currentState = GetAgentState(containerUser.XPhoneUserGuid);
                   switch (currentState)
                   {
-                    case ATCallCenterAgentSimpleState.Undefined:
+                    case ATCallCenterAgentSimpleState.Unknown:
                     case ATCallCenterAgentSimpleState.LoggedOut: // Do nothing.
                       continue;
 
                     case ATCallCenterAgentSimpleState.Available:
-                    case ATCallCenterAgentSimpleState.NotAvailable:
+                    case ATCallCenterAgentSimpleState.OnBreak:
                     default:
                       // Agents in these states are changed to ready state when the container is added/updated.
                       AgentState aState = CCHelper.ATCallCenterAgentSimpleStateToAgentState(currentState);

@@ -43,7 +43,7 @@ namespace CALBEREL.Atlas.CallCenter
     /// </summary>
     internal class CCQueueCallingNumberUpdateEvtArgs : CCQueueEvtArgs
     {
-        internal List<(string, string)> CallingDataList { get; private set; }
+        internal List<(string number, string comment)> CallingDataList { get; private set; }
 
         internal CCQueueCallingNumberUpdateEvtArgs( Guid a_queueID, Guid a_containerID, List<(string, string)> a_callingData = null ) : base( a_queueID, a_containerID, QueueGwChangedEventType.CallingNumberUpdate )
         {

@@ -1,17 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using CALBEREL.AC.CallCenter.Services;
 using CALBEREL.Atlas;
-using CALBEREL.Atlas.Contact;
 using CALBEREL.Atlas.Log;
-using CALBEREL.Atlas.Services;
 using CALBEREL.Atlas.VDir;
 using CALBEREL.Atlas.Loader;
-using CALBEREL.CallCenterModule;
-using CALBEREL.Xp.Telephony;
-using CALBEREL.XpDesk.Gui;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Injection;
+using CALBEREL.Atlas.CallCenter.API;
+using CALBEREL.Atlas.CallCenter.Info;
 
 namespace CALBEREL.Atlas.CallCenter
 {

@@ -5,11 +5,10 @@ using System.Linq;
 using System.Threading;
 
 using CALBEREL.Atlas;
-using CALBEREL.Atlas.Communication;
 using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.TPL;
-using CALBEREL.Atlas.Telephony.FreeSwitch.EventSocket;
-using CALBEREL.Atlas.Telephony.FreeSwitch.EventSocket.Commands;
+using FreeSwitch.EventSocket;
+using FreeSwitch.EventSocket.Commands;
 using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib;
 
 

@@ -11,9 +11,8 @@ using CALBEREL.Atlas.TeamDesk;
 using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.Configuration;
 using CALBEREL.Atlas.CallCenter;
-using CALBEREL.Atlas.XPhone.CallCenter.Common;
-using CALBEREL.Atlas.Exceptions;
 using System.Linq;
+using CALBEREL.Atlas.CallCenter.API;
 
 namespace CALBEREL.Atlas.CallCenter
 {

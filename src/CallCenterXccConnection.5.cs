@@ -8,31 +8,21 @@ using System.Text;
 using System.Timers;
 
 using CALBEREL.Atlas;
-using CALBEREL.Atlas.Export.Lib;
-using CALBEREL.Atlas.Service;
-using CALBEREL.Atlas.Timer;
 
 using FreeSwitch.EventSocket;
 using FreeSwitch.EventSocket.Commands;
-using FreeSwitch.EventSocket.Commands.Application;
 using FreeSwitch.EventSocket.Commands.CallCenter;
-using FreeSwitch.EventSocket.Commands.Events;
-using FreeSwitch.EventSocket.Commands.Originate;
-using FreeSwitch.EventSocket.Commands.Uuid;
 using FreeSwitch.EventSocket.General;
 using FreeSwitch.EventSocket.General.CallCenter;
 
 using NAudio.Wave;
 
-using Atlas.CallCenterCtrl.CALBERELEventing;
 using CALBEREL;
 using static CALBEREL.Atlas.CallCenter.XCCHelper;
 using static CALBEREL.Atlas.CallCenter.CallCenterHelper;
-using static CALBEREL.Atlas.CallCenter.CallCenterMediaHelper;
 
 
 
-using AtlasCompGlobal;
 
 
 

@@ -16,10 +16,6 @@ using FreeSwitch.EventSocket.General.CallCenter;
 
 namespace CALBEREL.Atlas.CallCenter
 {
-    using Commands;
-    using Commands.Admin;
-    using GlobalSettings;
-    using Originate;
 
     internal partial class CallCenterXccConnection : ICallCenterLowerConnection
     {
@@ -81,7 +77,7 @@ namespace CALBEREL.Atlas.CallCenter
             try
             {
                 //Sanity checks
-                if (string.IsNullOrEmpty(a_agentName) || a_status == enumCcAgentStatus.EMPTYSTATUS)
+                if (string.IsNullOrEmpty(a_agentName) || a_status == enumCcAgentStatus.None)
                 {
                     throw new ArgumentException(String.Format("Invalid arguments a_agentName:{0} a_status:{1}", a_agentName, a_status));
                 }
@@ -114,7 +110,7 @@ namespace CALBEREL.Atlas.CallCenter
                         if (replyQ.Success == false)
                         {
                             Log.Module.ERROR(() => String.Format("[Caller:{0}, Agent:{1}] SetStatus '{2}' failed. Message: {3}",
-                                                                 a_memberName, a_agentName, a_status, replyQ.Message));
+                                                                 a_memberName, a_agentName, a_status, replyQ.ErrorMessage));
                         }
                     }
                 }
@@ -130,12 +126,12 @@ namespace CALBEREL.Atlas.CallCenter
                     else
                     {
                         Log.Module.ERROR(() => String.Format("[Caller:{0}, Agent:{1}] SetStatus '{2}' failed. Message: {3}",
-                                                             a_memberName, a_agentName, a_status, replyQ.Message));
+                                                             a_memberName, a_agentName, a_status, replyQ.ErrorMessage));
                     }
 
                     // a_action gets the switch's success flag and message for the final status
                     // command.
-                    a_action?.Invoke(new ResponseEventArgs(replyQ.Success, replyQ.Message));
+                    a_action?.Invoke(new ResponseEventArgs(replyQ.Success, replyQ.ErrorMessage));
                 }
             }
             catch (Exception e)
@@ -151,7 +147,7 @@ namespace CALBEREL.Atlas.CallCenter
         private void AgentSetState(string a_agentName, enumCcAgentState a_state, Action<ResponseEventArgs> a_action = null)
         {
             //Sanity checks
-            if (String.IsNullOrEmpty(a_agentName) || a_state == enumCcAgentState.EMPTY)
+            if (String.IsNullOrEmpty(a_agentName) || a_state == enumCcAgentState.None)
             {
                 throw new ArgumentException(String.Format("Invalid arguments a_agentName:{0} a_status:{1}", a_agentName, a_state));
             }
@@ -379,11 +375,11 @@ namespace CALBEREL.Atlas.CallCenter
                 //Parse the event
                 switch (a_evt.CcAction)
                 {
-                    case enumCcAction.MemberCount:
+                    case enumCcAction.members_count:
                         // A missing or non-numeric count is reported as 0 members.
                         args = new CCQueueMemberCountEventArgs(queue, container, int.TryParse(a_evt.CcCount, out var memberCount) ? memberCount : 0);
                         break;
-                    case enumCcAction.MemberEnter:
+                    case enumCcAction.member_queue_start:
                         // When the redirecting variable is set, its number part replaces the
                         // called queue number. For example, "+4912345@host" gives "+4912345". Only
                         // the part before the first '@' is kept.
@@ -407,7 +403,7 @@ namespace CALBEREL.Atlas.CallCenter
                                                                a_evt.CcMemberUuid, a_evt.CcMemberSessionUuid,
                                                                a_evt.CcMemberCidName, a_evt.CcMemberCidNumber);
                         break;
-                    case enumCcAction.MemberLeave:
+                    case enumCcAction.member_queue_end:
                         var sQueueEndCause = QueueEndCause.None;
                         // Causes that are not listed are logged and leave the end cause at None.
                         // Unknown hangup or cancel reasons inside Terminated or Cancel become
@@ -472,7 +468,7 @@ namespace CALBEREL.Atlas.CallCenter
                                                              a_evt.CcMemberLeavingTime.UnixTimeStampToDateTime(), sQueueEndCause,
                                                              a_evt.TransferDestination);
                         break;
-                    case enumCcAction.MemberOutOfWorkingHours:
+                    case enumCcAction.member_queue_out_of_working_hours:
                         // This event has no member uuid of its own. A new random Guid is used for
                         // it, and the current UTC time is used as the event time.
                         args = new CCQueueMemberOutOfWorkingHoursEventArgs(queue, container,
@@ -482,17 +478,17 @@ namespace CALBEREL.Atlas.CallCenter
                                                                            a_evt.CcMemberCidName, a_evt.CcMemberCidNumber,
                                                                            DateTime.UtcNow);
                         break;
-                    case enumCcAction.MemberFallbackFwd:
+                    case enumCcAction.member_fallback_fwd:
                         args = new CCQueueMemberFallbackFwd(queue, container, a_evt.CcMemberSessionUuid, a_evt.CcMemberFallbackFwdDest);
                         break;
-                    case enumCcAction.AgentOffering:
+                    case enumCcAction.agent_offering:
                         args = new CCQueueMemberAgentOfferingEventArgs(queue, container,
                                                                        a_evt.CalledQueueNumber,
                                                                        a_evt.CcAgent,
                                                                        a_evt.CcMemberUuid, a_evt.CcMemberSessionUuid,
                                                                        a_evt.CcMemberCidName, a_evt.CcMemberCidNumber);
                         break;
-                    case enumCcAction.BridgeStart:
+                    case enumCcAction.bridge_agent_start:
                         args = new CCQueueMemberAgentBridgeStartEventArgs(queue, container,
                                                                           a_evt.CalledQueueNumber,
                                                                           a_evt.CcAgent,
@@ -505,8 +501,8 @@ namespace CALBEREL.Atlas.CallCenter
                     // BridgeEnd and BridgeFail share one hangup-cause mapping. Unlisted causes
                     // become Error. The two cases differ only in the event type and in using the
                     // terminated time or the aborted time.
-                    case enumCcAction.BridgeEnd:
-                    case enumCcAction.BridgeFail:
+                    case enumCcAction.bridge_agent_end:
+                    case enumCcAction.bridge_agent_fail:
                         var agentCause = AgentEndCause.None;
                         switch (a_evt.CcHangupCause)
                         {
@@ -533,7 +529,7 @@ namespace CALBEREL.Atlas.CallCenter
                                 break;
                         }
 
-                        if (a_evt.CcAction == enumCcAction.BridgeEnd)
+                        if (a_evt.CcAction == enumCcAction.bridge_agent_end)
                         {
                             Log.Module.TRACE(()=>$"Called: case BridgeEnd: agentCause:{agentCause}");
                             args = new CCQueueMemberAgentBridgeEndEventArgs(queue, container,

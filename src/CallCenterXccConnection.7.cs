@@ -5,11 +5,7 @@ using FreeSwitch.EventSocket.Commands;
 using FreeSwitch.EventSocket.General.CallCenter;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using CALBEREL.Atlas.Core;
-using CALBEREL.Atlas.Core.Telephony;
 using CALBEREL.Atlas.Log;
-using CALBEREL.Atlas.TAPI;
-using CALBEREL.Atlas.Threads;
 using FreeSwitch.EventSocket.General;
 
 namespace CALBEREL.Atlas.CallCenter

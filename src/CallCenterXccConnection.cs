@@ -5,7 +5,6 @@ using CALBEREL.Atlas.Log;
 using FreeSwitch.EventSocket;
 using System.Threading;
 using CALBEREL.Atlas.Loader;
-using CALBEREL.Atlas.CallCenter.Channel;
 
 namespace CALBEREL.Atlas.CallCenter
 {

@@ -5,7 +5,6 @@ using CALBEREL.Atlas.Loader;
 using CALBEREL.Atlas.Log;
 using System.Reflection;
 using CALBEREL.Atlas.CallCenter.Info;
-using CALBEREL.Atlas.CallCenter.Offices;
 
 
 namespace CALBEREL.Atlas.CallCenter

@@ -22,6 +22,11 @@ namespace CALBEREL.Atlas.CallCenter
         private static IATTeamDeskLicenseManager m_teamDeskLicenseManager;
         private static IATCCSrvManager m_clientConfigSrvManager;
 
+        /// <summary>
+        /// The user data that the module asks the user manager for.
+        /// </summary>
+        internal const ATUserIncludeFlag ATUserIncludeFlags = ATUserIncludeFlag.S_USER_INCLUDE_DEFAULT;
+
         public static IATUserManager UserManager
         {
             get

@@ -3,9 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using CALBEREL.Atlas.CallCenter.Lower.XCC;
 using CALBEREL.Atlas.IO;
-using CALBEREL.Atlas.Srv;
 using FreeSwitch.EventSocket.General.CallCenter;
-using TPhone.Srv.Proxies;
 
 namespace CALBEREL.Atlas.CallCenter
 {
