@@ -1,4 +1,5 @@
 using CALBEREL.Atlas.CallCenter.API;
+using CALBEREL.Atlas.CallCenter.Info;
 using CALBEREL.Atlas.CallCenter.Objects;
 using System;
 using System.Collections.Concurrent;
@@ -15,7 +16,7 @@ namespace CALBEREL.Atlas.CallCenter
     internal class CCAgent
     {
         public CCAgent(CCContainerUser a_user,
-                       ConcurrentDictionary <Guid, CCQueueAgent> a_queues,
+                       ConcurrentDictionary <Guid, CCQueueAgent> a_queues = null,
                        AgentState a_state = AgentState.LoggedOut,
                        CCQueueCall a_call = null)
         {
@@ -55,6 +56,66 @@ namespace CALBEREL.Atlas.CallCenter
         public string Name
         {
             get { return User.XPhoneXmppAddress.Value; }
+        }
+
+        /// <summary>
+        /// The agent's name on the lower layer.
+        /// </summary>
+        public string LowerName
+        {
+            get { return Name; }
+        }
+
+        /// <summary>
+        /// A logged-in agent is ready for queue calls.
+        /// </summary>
+        public ATCallCenterAgentStatus Status
+        {
+            get { return State == AgentState.LoggedOut ? default(ATCallCenterAgentStatus) : ATCallCenterAgentStatus.Ready; }
+        }
+
+        internal enum ENTITY_TYPE
+        {
+            SIMPLE
+        }
+
+        /// <summary>
+        /// Assigns the agent to the queue at the position and makes it the user's agent.
+        /// </summary>
+        public void SetQueueAssign(CCQueue a_queue, int a_position, LogOutReason a_reason)
+        {
+            Queues[a_queue.ID] = new CCQueueAgent(1, a_position, a_queue) { Reason = a_reason };
+            if (User.Agent != this)
+            {
+                User.SetAgent(this);
+            }
+        }
+
+        public void SetQueuePosition(Guid a_queueID, int a_position)
+        {
+            if (Queues.TryGetValue(a_queueID, out CCQueueAgent queueAgent))
+            {
+                queueAgent.Position = a_position;
+            }
+        }
+
+        public void SyncAgent(CCQueueAgentInfoDTO a_info)
+        {
+            if (Queues.TryGetValue(a_info.QueueID, out CCQueueAgent queueAgent))
+            {
+                queueAgent.Position = a_info.Position;
+                queueAgent.Reason = a_info.Reason;
+            }
+        }
+
+        public ATCallCenterAgentDTO CreateExternalDTO(ENTITY_TYPE a_type)
+        {
+            return GetAgentDto();
+        }
+
+        public QueueAgentDTO CreateLowerDTO()
+        {
+            return new QueueAgentDTO { AgentName = LowerName };
         }
 
         public List<CCQueueAgent> GetQueues()

@@ -111,8 +111,8 @@ namespace CALBEREL.Atlas.CallCenter
                                                     var agentPosition = GetNextAgentPosition(queue);
                                                     list.ForEach((usr) =>
                                                     {
-                                                        CCAgent agent = new CCAgent(usr);
-                                                        agent.SetQueueAssign(queue.ID, agentPosition++, LogOutReason.NotSpecified);
+                                                        CCAgent agent = usr.Agent ?? new CCAgent(usr);
+                                                        agent.SetQueueAssign(queue, agentPosition++, LogOutReason.NotSpecified);
 
                                                         queue.AddAgent(agent);
 
@@ -125,8 +125,6 @@ namespace CALBEREL.Atlas.CallCenter
                                                         addedAgentResponseTasks.Add(m_lower.AgentCreateAsync(agent.CreateLowerDTO()));
                                                         addedAgentResponseTasks.Add(m_lower.QueueAddAgentAsync(queue.LowerName, agent.LowerName, agent.Queues[queue.ID].Position));
                                                         addedAgentResponseTasks.Add(m_lower.AgentLoginAsync(agent.LowerName));
-
-                                                        addedAgentResponseTasks.Add(m_lower.AssignChannelToAgentAsync(agent.LowerName, usr.XPhoneUserGuid.Guid, queue.LowerName));
                                                     });
                                                 }
                                             }
@@ -149,7 +147,7 @@ namespace CALBEREL.Atlas.CallCenter
                                             });
                                             agents.ForEach((agent) =>
                                             {
-                                                orderedAgents.Add(agent.User.XPhoneUserGuid);
+                                                orderedAgents.Add(agent.User.ID);
                                             });
 
                                             ATCallCenterQueueAgentsChangedEventArgs queueEvt = new ATCallCenterQueueAgentsChangedEventArgs(queue.ID, ID, addedAgents?.ToArray(), null, null, orderedAgents?.ToArray());
@@ -208,9 +206,9 @@ namespace CALBEREL.Atlas.CallCenter
                                             // position and assignment are reset.
                                             if (!queue.TryGetAgent(agent.XmppAddress, out ccAgent))
                                             {
-                                                ccAgent = new CCAgent(usr);
+                                                ccAgent = usr.Agent ?? new CCAgent(usr);
                                             }
-                                            ccAgent.SetQueueAssign(queue.ID, agent.QueueAgentPosition, LogOutReason.NotSpecified);
+                                            ccAgent.SetQueueAssign(queue, agent.QueueAgentPosition, LogOutReason.NotSpecified);
 
                                             queue.AddAgent(ccAgent);
                                             addedAgents.Add(agent);
@@ -224,8 +222,6 @@ namespace CALBEREL.Atlas.CallCenter
                                             {
                                                 updateAgentResponseTasks.Add(m_lower.AgentLoginAsync(ccAgent.LowerName));
                                             }
-
-                                            updateAgentResponseTasks.Add(m_lower.AssignChannelToAgentAsync(ccAgent.LowerName, usr.XPhoneUserGuid.Guid, queue.LowerName));
                                         }
                                     });
                                 }
@@ -240,9 +236,9 @@ namespace CALBEREL.Atlas.CallCenter
 
                                     queue.GetAgent(pos.user.ID).SetQueuePosition(queue.ID, pos.newPosition);
 
-                                    Services.CCConfigManager.QueueChangeAddAgentPosition(queue.ID, pos.user.ID, pos.newPosition);
+                                    Services.CCConfigManager.QueueChangeAddAgentPosition(queue.ID, pos.user.XPhoneUserGuid.Guid, pos.newPosition);
 
-                                    updateAgentResponseTasks.Add(m_lower.QueueChangeAgentPositionAsync(queue.LowerName, pos.user.XPhoneUserGuid.Guid, pos.user.XPhoneUserGuid.Guid, pos.newPosition));
+                                    updateAgentResponseTasks.Add(m_lower.QueueChangeAgentPositionAsync(queue.LowerName, pos.user.XPhoneXmppAddress.Value, pos.newPosition));
                                 });
                                 // Every agent in the queue is synced with its current position,
                                 // the automatic flag and its reason.
@@ -261,8 +257,10 @@ namespace CALBEREL.Atlas.CallCenter
                                 });
                                 agents.ForEach((agent) =>
                                 {
-                                    orderedAgents.Add(agent.User.XPhoneUserGuid);
+                                    orderedAgents.Add(agent.User.ID);
                                 });
+
+                                a_resultAction?.Invoke($"{this} - AddAgentsToQueue", new ATCallCenterResultEventArgs(a_detail.JobId, true));
 
                                 ATCallCenterQueueAgentsChangedEventArgs evt = new ATCallCenterQueueAgentsChangedEventArgs(queue.ID, ID, addedAgents?.ToArray(), null, null, orderedAgents.ToArray());
                                 FireQueueEvent(evt);
@@ -294,7 +292,6 @@ namespace CALBEREL.Atlas.CallCenter
 
                                     if (agents.AgentsRemove != null)
                                     {
-                                        List<CCContainerUser> paList = new List<CCContainerUser>();
                                         List<CCContainerUser> paRemovedList = new List<CCContainerUser>();
                                         // Unknown user names are skipped. Known users who are not
                                         // in the queue add an error text and are skipped.
@@ -314,14 +311,13 @@ namespace CALBEREL.Atlas.CallCenter
 
                                         removedAgents = new List<ATUri>();
 
-                                        paList.ToArray().ForEach((agent) =>
+                                        paRemovedList.ToArray().ForEach((agent) =>
                                         {
                                             queue.RemoveAgent(agent.ID);
 
-                                            Services.CCConfigManager.QueueRemoveAgent(queue.ID, agent.ID);
-                                            updateAgentResponseTasks.Add(m_lower.QueueRemoveAgentAsync(queue.LowerName, agent.XPhoneUserGuid.Guid, true));
-                                            updateAgentResponseTasks.Add(m_lower.AssignChannelToAgentAsync(agent.XPhoneUserGuid.Guid, true, true));
-                                            updateAgentResponseTasks.Add(m_lower.AgentDestroyAsync(agent.XPhoneUserGuid.Guid));
+                                            Services.CCConfigManager.QueueRemoveAgent(queue.ID, agent.XPhoneUserGuid.Guid);
+                                            updateAgentResponseTasks.Add(m_lower.QueueRemoveAgentAsync(queue.LowerName, agent.XPhoneXmppAddress.Value, true));
+                                            updateAgentResponseTasks.Add(m_lower.AgentDestroyAsync(agent.XPhoneXmppAddress.Value));
 
                                             removedAgents.Add(agent.ID);
                                         });
@@ -349,7 +345,7 @@ namespace CALBEREL.Atlas.CallCenter
                                             int position = 0;
                                             currentAgents.ForEach((agent) =>
                                             {
-                                                Services.CCConfigManager.QueueChangeAddAgentPosition(queue.ID, agent.User.ID, ++position);
+                                                Services.CCConfigManager.QueueChangeAddAgentPosition(queue.ID, agent.User.XPhoneUserGuid.Guid, ++position);
                                             });
                                         }
                                     }
@@ -372,19 +368,19 @@ namespace CALBEREL.Atlas.CallCenter
                                                 }
                                                 else
                                                 {
-                                                    queue.AddAgent(new CCAgent(usr));
+                                                    CCAgent ccAgent = usr.Agent ?? new CCAgent(usr);
+                                                    ccAgent.SetQueueAssign(queue, agent.QueueAgentPosition, LogOutReason.NotSpecified);
+                                                    queue.AddAgent(ccAgent);
 
-                                                    Services.CCConfigManager.QueueChangeAddAgent(queue.ID, agent.XmppAddress, agent.QueueAgentPosition);
+                                                    Services.CCConfigManager.QueueChangeAddAgent(queue.ID, agent.UserGuid.Guid, agent.QueueAgentPosition);
 
                                                     addedAgents.Add(agent);
 
                                                     // The lower layer gets the agent name as the string
                                                     // form of the agent ID.
                                                     updateAgentResponseTasks.Add(m_lower.AgentCreateAsync(new QueueAgentDTO { AgentName = agent.XmppAddress.ToString() }));
-                                                    updateAgentResponseTasks.Add(m_lower.QueueAddAgentAsync(queue.LowerName, usr.XPhoneUserGuid.Guid, agent.QueueAgentPosition));
-                                                    updateAgentResponseTasks.Add(m_lower.AgentLoginAsync(usr.XPhoneUserGuid.Guid));
-
-                                                    updateAgentResponseTasks.Add(m_lower.AssignChannelToAgentAsync(usr.XPhoneUserGuid.Guid, usr.XPhoneUserGuid.Guid, queue.LowerName));
+                                                    updateAgentResponseTasks.Add(m_lower.QueueAddAgentAsync(queue.LowerName, usr.XPhoneXmppAddress.Value, agent.QueueAgentPosition));
+                                                    updateAgentResponseTasks.Add(m_lower.AgentLoginAsync(usr.XPhoneXmppAddress.Value));
                                                 }
                                             }
                                         });
@@ -407,9 +403,9 @@ namespace CALBEREL.Atlas.CallCenter
                                             pos.user.Queues[queue.ID].Position = pos.newPosition;
 
                                             queue.GetAgent(pos.user.ID).SetQueuePosition(queue.ID, pos.newPosition);
-                                            Services.CCConfigManager.QueueChangeAddAgentPosition(queue.ID, pos.user.ID, pos.newPosition);
+                                            Services.CCConfigManager.QueueChangeAddAgentPosition(queue.ID, pos.user.XPhoneUserGuid.Guid, pos.newPosition);
 
-                                            updateAgentResponseTasks.Add(m_lower.QueueChangeAgentPositionAsync(queue.LowerName, pos.user.XPhoneUserGuid.Guid, pos.user.XPhoneUserGuid.Guid, pos.newPosition));
+                                            updateAgentResponseTasks.Add(m_lower.QueueChangeAgentPositionAsync(queue.LowerName, pos.user.XPhoneXmppAddress.Value, pos.newPosition));
                                         });
                                     }
 
@@ -444,16 +440,16 @@ namespace CALBEREL.Atlas.CallCenter
                                                 var position = orderList.IndexOf(agent.User.ID.Value) + 1;
                                                 Log.Module.INFO(() => $"{queue.Name} -> {agent.User.Name}: change position from {agent.Queues[queue.ID].Position}->{position}", LogTags.CC, nameof(CCContainer), nameof(DoQueueChange));
 
-                                                Services.CCConfigManager.QueueChangeAddAgentPosition(queue.ID, agent.User.ID, position);
-                                                updateAgentResponseTasks.Add(m_lower.QueueChangeAgentPositionAsync(queue.LowerName, agent.User.XPhoneUserGuid.Guid, agent.User.XPhoneUserGuid.Guid, position));
+                                                Services.CCConfigManager.QueueChangeAddAgentPosition(queue.ID, agent.User.XPhoneUserGuid.Guid, position);
+                                                updateAgentResponseTasks.Add(m_lower.QueueChangeAgentPositionAsync(queue.LowerName, agent.User.XPhoneXmppAddress.Value, position));
                                                 orderChanged = true;
                                             }
                                             else
                                             {
                                                 Log.Module.ERROR(() => $"{queue.Name} -> {agent.User.Name} not found in order list!", LogTags.CC, nameof(CCContainer), nameof(DoQueueChange));
 
-                                                Services.CCConfigManager.QueueChangeAddAgentPosition(queue.ID, agent.User.ID, -1);
-                                                updateAgentResponseTasks.Add(m_lower.QueueChangeAgentPositionAsync(queue.LowerName, agent.User.XPhoneUserGuid.Guid, agent.User.XPhoneUserGuid.Guid, -1));
+                                                Services.CCConfigManager.QueueChangeAddAgentPosition(queue.ID, agent.User.XPhoneUserGuid.Guid, -1);
+                                                updateAgentResponseTasks.Add(m_lower.QueueChangeAgentPositionAsync(queue.LowerName, agent.User.XPhoneXmppAddress.Value, -1));
                                                 strErrorMessage += $"   {queue.Name} -> {agent.User.ID} not found in the queue!";
                                             }
                                         });
@@ -500,7 +496,6 @@ namespace CALBEREL.Atlas.CallCenter
                                 // Uses a direct cast result without a null check, so a detail of
                                 // another type throws NullReferenceException.
                                 ATCallCenterQueueActionRemoveAgents removeAgents = a_detail as ATCallCenterQueueActionRemoveAgents;
-                                List<CCContainerUser> paList = new List<CCContainerUser>();
                                 List<CCContainerUser> paRemovedList = new List<CCContainerUser>();
                                 List<Task> updateAgentResponseTasks = new List<Task>();
 
@@ -514,14 +509,13 @@ namespace CALBEREL.Atlas.CallCenter
 
                                 List<ATUri> removedList = new List<ATUri>();
 
-                                paList.ToArray().ForEach((agent) =>
+                                paRemovedList.ToArray().ForEach((agent) =>
                                 {
                                     queue.RemoveAgent(agent.ID);
 
-                                    Services.CCConfigManager.QueueRemoveAgent(queue.ID, agent.ID);
-                                    updateAgentResponseTasks.Add(m_lower.QueueRemoveAgentAsync(queue.LowerName, agent.XPhoneUserGuid.Guid, true));
-                                    updateAgentResponseTasks.Add(m_lower.AssignChannelToAgentAsync(agent.XPhoneUserGuid.Guid, true, true));
-                                    updateAgentResponseTasks.Add(m_lower.AgentDestroyAsync(agent.XPhoneUserGuid.Guid));
+                                    Services.CCConfigManager.QueueRemoveAgent(queue.ID, agent.XPhoneUserGuid.Guid);
+                                    updateAgentResponseTasks.Add(m_lower.QueueRemoveAgentAsync(queue.LowerName, agent.XPhoneXmppAddress.Value, true));
+                                    updateAgentResponseTasks.Add(m_lower.AgentDestroyAsync(agent.XPhoneXmppAddress.Value));
 
                                     removedList.Add(agent.ID);
                                 });
@@ -542,7 +536,7 @@ namespace CALBEREL.Atlas.CallCenter
                                 int position = 0;
                                 agents.ForEach((agent) =>
                                 {
-                                    Services.CCConfigManager.QueueChangeAddAgentPosition(queue.ID, agent.User.ID, ++position);
+                                    Services.CCConfigManager.QueueChangeAddAgentPosition(queue.ID, agent.User.XPhoneUserGuid.Guid, ++position);
                                 });
 
                                 Task.WaitAll(updateAgentResponseTasks.ToArray());
@@ -558,6 +552,8 @@ namespace CALBEREL.Atlas.CallCenter
                                 {
                                     orderedAgents.Add(agent.User.ID);
                                 });
+
+                                a_resultAction?.Invoke($"{this} - RemoveAgentsFromQueue", new ATCallCenterResultEventArgs(a_detail.JobId, true));
 
                                 ATCallCenterQueueAgentsChangedEventArgs evt = new ATCallCenterQueueAgentsChangedEventArgs(queue.ID, ID, null, null, removedList.ToArray(), orderedAgents.ToArray());
                                 FireQueueEvent(evt);

@@ -60,6 +60,35 @@ namespace CALBEREL.Atlas.CallCenter
         public UserRole Role { get; private set; }
 
         public Action<EventArgs, SessionEventType> UserAction { get; private set; }
+
+        /// <summary>
+        /// The user's key in the container and its queues.
+        /// </summary>
+        public ATUri ID
+        {
+            get { return XPhoneXmppAddress; }
+        }
+
+        public string Name
+        {
+            get { return XPhoneDisplayName; }
+        }
+
+        /// <summary>
+        /// The queues of the user's agent; null while the user is no agent.
+        /// </summary>
+        public System.Collections.Concurrent.ConcurrentDictionary<Guid, Objects.CCQueueAgent> Queues
+        {
+            get { return Agent?.Queues; }
+        }
+
+        /// <summary>
+        /// A user who may take the agent role is ready to be added to queues.
+        /// </summary>
+        public ATCallCenterAgentStatus LogInStatus
+        {
+            get { return IsProspectiveAgent ? ATCallCenterAgentStatus.Ready : default(ATCallCenterAgentStatus); }
+        }
         #endregion public Members
 
         #region public Properties

@@ -370,6 +370,15 @@ namespace CALBEREL.Atlas.CallCenter
 			a_agent.TryRemoveQueue(ID, out _);
 			return true;
 		}
+		internal CCAgent GetAgent(ATUri a_xmpp)
+		{
+			TryGetAgent(a_xmpp, out CCAgent agent);
+			return agent;
+		}
+		internal void RemoveAgent(ATUri a_xmpp)
+		{
+			TryRemoveAgent(a_xmpp, out _);
+		}
 		internal bool TryRemoveAgent(ATGuid a_userID, out CCAgent a_agent)
 		{
 			a_agent = null;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using FreeSwitch.EventSocket;
 using FreeSwitch.EventSocket.Commands;
 using FreeSwitch.EventSocket.General.CallCenter;
@@ -52,105 +53,13 @@ namespace CALBEREL.Atlas.CallCenter
         }
 
         #endregion
-        #region QueueAddOrUpdateParams (extern)
-
-        /// <summary>
-        /// Aendert die max-missed-calls und Wrapup Konfiguration der Queue
-        /// </summary>
-        public void QueueAddOrUpdateParams(string a_queueName, Strategy strategy, int maxWaitTime, int maxWaitTimeWithNoAgent, string tierRule, int a_maxMissedCalls,
-                                                WrapupMode a_wrapup, Action<ResponseEventArgs> a_action)
-        {
-            Log.Module.TRACE(() => "Set queue config for '" + a_queueName + "'", ATLogLevel.INFO);
-
-            int maxMissedCalls = a_maxMissedCalls;
-            // A value of 0 is treated as "not parsed" and replaced by 3, so a caller cannot set 0
-            // missed calls through this method.
-            if (maxMissedCalls == 0)
-            {
-                Log.Module.WARNING(() => "Could not parse max-missed-calls '" + a_queueName + "'", ATLogLevel.WARNING);
-                maxMissedCalls = 3;
-            }
-
-            WrapupMode wrapup = a_wrapup;
-            // An undefined wrapup value is only logged. It is still passed to UpdateWrapup
-            // unchanged below.
-            if (!Enum.IsDefined(typeof(WrapupMode), wrapup))
-                Log.Module.WARNING(() => "Could not parse wrapup-mode '" + a_queueName + "'", ATLogLevel.WARNING);
-
-            // The local queue object is updated before the reload is sent, and it is not rolled
-            // back if the reload fails.
-            FireQueueParamsUpdate(a_queueName, (name, q) =>
-            {
-                q.UpdateMaxMissedCalls(maxMissedCalls);
-                q.UpdateWrapup(wrapup);
-                return q;
-            });
-
-            // Reloads the queue so the engine picks up its stored configuration. The parameters
-            // strategy, maxWaitTime, maxWaitTimeWithNoAgent and tierRule are not sent with this
-            // command.
-            AnyCommand command = new AnyCommand("callcenter_config", "queue reload " + a_queueName);
-            command.ReplyReceived += (a_commandQ, a_replyQ) =>
-            {
-                try
-                {
-                    if (a_replyQ.Success)
-                        Log.Module.INFO(() => "Requesting QueueAddOrUpdateParams config succeeded - queue:'" + a_queueName + "'", ATLogLevel.INFO);
-                    else
-                        Log.Module.ERROR(() => "Requesting QueueAddOrUpdateParams  config failed. Message: " + a_replyQ.ErrorMessage, ATLogLevel.ERROR);
-                    FireResponse(a_action, new ResponseEventArgs(a_replyQ.Success, a_replyQ.ErrorMessage));
-                }
-                catch (Exception ex) { Log.Module.ERROR(ex, loglevel: ATLogLevel.ERROR); }
-            };
-
-            m_eventManager.Send(command);
-        }
-
-        #endregion
-
-        #region QueueSetAvailabilityBase / QueueSetAnnounceDirectory (extern)
-
-        public void QueueSetAvailabilityBase(string a_queueName, int current, int sum, Action<ResponseEventArgs> a_action)
-        {
-            Log.Module.TRACE(() => "Set dialplan config for '" + a_queueName + "'", ATLogLevel.INFO);
-            int per_cent = CalculatePerCentFromCurrentValue(current, sum); // Berechnung des % wertes von Current von Sum
-            // The percentage is reduced to its tens digit with truncation. For example, a per_cent
-            // of 37 gives 3.7, which truncates to 3, so the name ends in ",3". Values from 0 to
-            // 100 map to the digits 0 to 10.
-            string predefWavName = "1_56004_0_0_005_," + (int)Math.Truncate(per_cent / 10.0);
-            // Wrapped as PF(...) and followed by '#', the same conditional-predefined form
-            // described for QueueAddOrUpdateConfig.
-            string predef = "PF(" + predefWavName + ")#";
-
-            // Sets the announce audio for the dialplan "de/default" only. Other dialplans of the
-            // queue are not touched.
-            AnyCommand command = new AnyCommand("callcenter_config", "queue set " + a_queueName + " announce-audio dialplan de/default " + predef);
-
-            command.ReplyReceived += (cmdBase, replyBase) =>
-            {
-                try
-                {
-                    if (replyBase.Success)
-                        Log.Module.TRACE(() => "Set dialplan config for '" + a_queueName + "' succeeded", ATLogLevel.TRACE);
-                    else
-                        Log.Module.ERROR(() => "Set dialplan config for '" + a_queueName + "' failed. Message: " + replyBase.ErrorMessage, ATLogLevel.ERROR);
-
-                    FireResponse(a_action, new ResponseEventArgs(replyBase.Success, replyBase.ErrorMessage));
-                }
-                catch (Exception ex) { Log.Module.ERROR(ex, loglevel: ATLogLevel.ERROR); }
-            };
-            m_eventManager.Send(command);
-        }
-
-        #endregion
-
         #region AgentSetContact (extern)
         public void AgentSetContact(string a_agentName, string a_contact, Action<ResponseEventArgs> a_action)
         {
             Log.Module.TRACE(() => "LineAddress '" + a_contact + "' for '" + a_agentName + "'", ATLogLevel.INFO);
             // The timer answers the caller if no reply comes within
-            // CC_SET_AGENT_CONTACT_TIMEOUT_MSEC. It is removed as soon as a reply arrives.
-            Guid timerID = m_requestTimerManager.AddRequestTimer(ScheduleTimeout(CC_SET_AGENT_CONTACT_TIMEOUT_MSEC, a_action));
+            // the request timeout. It is removed as soon as a reply arrives.
+            Guid timerID = AddRequestTimer(a_action, "set agent contact " + a_agentName);
 
             // The contact is always prefixed with "loopback//". An empty contact therefore sends
             // "loopback//" and no address.
@@ -200,61 +109,6 @@ namespace CALBEREL.Atlas.CallCenter
         }
 
         #endregion
-        #region AgentGetContact (extern)
-        /// <summary>
-        /// Sendet Abfrage um alle Queues zu erhalten in die der angegebene Agent aktuel eingebucht ist
-        /// </summary>
-        /// <param name="a_agentName">Name des Agent</param>
-        /// <param name="a_action">Antwort Ereignis</param>
-        public void AgentGetContact(string a_agentName, Action<ResponseEventArgs> a_action)
-        {
-            Log.Module.TRACE(() => "AgentGetContact for '" + a_agentName + "", ATLogLevel.INFO);
-            CallCenter.m_local_Queue_API_Command_Single_R("agent get contact " + a_agentName, reply =>
-            {
-                if (reply.Success)
-                {
-                    try
-                    {
-                        string contact = StringBetweenStrings(reply.Response, "<CONTACT>", "</CONTACT>");
-                        // Only logged. Success is taken from reply.Success, not from this STATUS
-                        // value.
-                        string success = StringBetweenStrings(reply.Response, "<STATUS>", "</STATUS>"); // +OK wird als "" zurückgegeben
-
-                        int i = contact.IndexOf("/"); // Strip only path in loopback or generic
-                        if (i > 0)
-                        {
-                            // Only runs when a slash sits after the first character. For an empty
-                            // or slash-less contact, IndexOf gives -1 and the contact is passed on
-                            // unchanged.
-                            contact = contact.Substring(i + 1); // "1123/internal-polish-align-ash" from "loopback/1123/internal-polish-align-ash"
-                            // If no second slash is left, IndexOf returns -1, so Substring(0)
-                            // keeps the whole remainder.
-                            contact = contact.Substring(contact.IndexOf("/") + 1); // "internal-polish-align-ash" from "1123/internal-polish-align-ash"
-                        }
-
-                        // Overwrites the raw reply text, so the caller only ever sees the stripped
-                        // contact, never the STATUS part.
-                        reply.Response = contact; // Strip result for internal
-
-                        Log.Module.INFO(() => "AgentGetContact contact:'" + contact + "' success:'" + success + "'", ATLogLevel.EXTENDED);
-                        Log.Module.INFO(() => "AgentGetContact reply.Response:'" + reply.Response + "'", ATLogLevel.EXTENDED);
-                    }
-                    catch (Exception ex) { Log.Module.ERROR(ex, loglevel: ATLogLevel.ERROR); }
-
-                    // Fired even when parsing above threw. In that case reply.Response may still
-                    // hold the unstripped text.
-                    FireResponse(a_action, new ResponseEventArgs(reply.Success, "", reply.Response));
-                }
-                else
-                {
-                    FireResponse(a_action, new ResponseEventArgs(reply.Success, reply.ErrorMessage));
-                    Log.Module.ERROR(() => "AgentGetContact contact '" + a_agentName + "' error:'" + reply.ErrorMessage + "'.", ATLogLevel.ERROR);
-                }
-            });
-        }
-
-        #endregion
-
         #region AgentRemoveFromQueues (extern)
 
         /// <summary>
@@ -282,7 +136,7 @@ namespace CALBEREL.Atlas.CallCenter
                 }
                 // Removes only the local link between agent and queue. The engine-side tier is
                 // left as it is.
-                agentQ.RemoveQueue(queueQ);
+                agentQ.RemoveQueue(a_queueName);
             }
             // Fired after the lock is released, always with success once both entries were found.
             FireResponse(a_action, new ResponseEventArgs(true, ""));
@@ -299,7 +153,7 @@ namespace CALBEREL.Atlas.CallCenter
         public void QueueAddTier(string a_agentName, string a_queueName, Action<ResponseEventArgs> a_action)
         {
             Log.Module.TRACE(() => "QueueAddTier agent:'" + a_agentName + "' to queue:'" + a_queueName + "'", ATLogLevel.INFO);
-            Guid timerID = m_requestTimerManager.AddRequestTimer(ScheduleTimeout(QUEUE_ADD_TIER_TIMEOUT_MSEC, a_action));
+            Guid timerID = AddRequestTimer(a_action, "add queue tier " + a_agentName + "--" + a_queueName);
 
             AnyCommand command = new AnyCommand("callcenter_config", "queue add " + a_queueName + " " + a_agentName);
             command.ReplyReceived += (a_command, a_reply) =>
@@ -342,6 +196,49 @@ namespace CALBEREL.Atlas.CallCenter
             m_eventManager.Send(command);
 
         }
+        #endregion
+
+        #region Queue agent tasks
+
+        // Each task ends with the response of the command that it sends; a failed response does
+        // not fault the task.
+        private static Task<ResponseEventArgs> ResponseTask(Action<Action<ResponseEventArgs>> a_send)
+        {
+            var response = new TaskCompletionSource<ResponseEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+            a_send(a_args => response.TrySetResult(a_args));
+            return response.Task;
+        }
+
+        public Task<ResponseEventArgs> AgentCreateAsync(QueueAgentDTO a_agent)
+        {
+            return ResponseTask(a_action => AgentAdd(a_agent.AgentName, a_action));
+        }
+
+        public Task<ResponseEventArgs> QueueAddAgentAsync(string a_queueName, string a_agentName, int a_position)
+        {
+            return ResponseTask(a_action => QueueAddTier(a_queueName, a_agentName, 1, a_position, a_action));
+        }
+
+        public Task<ResponseEventArgs> AgentLoginAsync(string a_agentName)
+        {
+            return ResponseTask(a_action => AgentSetStatus(a_agentName, enumCcAgentStatus.Available, a_action));
+        }
+
+        public Task<ResponseEventArgs> QueueRemoveAgentAsync(string a_queueName, string a_agentName, bool a_removeAgentComplete)
+        {
+            return ResponseTask(a_action => QueueRemoveAgent(a_queueName, a_agentName, a_removeAgentComplete, a_action));
+        }
+
+        public Task<ResponseEventArgs> AgentDestroyAsync(string a_agentName)
+        {
+            return ResponseTask(a_action => AgentRemove(a_agentName, a_action));
+        }
+
+        public Task<ResponseEventArgs> QueueChangeAgentPositionAsync(string a_queueName, string a_agentName, int a_position)
+        {
+            return ResponseTask(a_action => QueueUpdateAgent(a_queueName, a_agentName, 1, a_position, a_action));
+        }
+
         #endregion
     }
 }

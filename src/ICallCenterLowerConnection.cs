@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace CALBEREL.Atlas.CallCenter
 {
@@ -80,6 +81,19 @@ namespace CALBEREL.Atlas.CallCenter
         void AgentBreakCall(string a_agentName, string a_agentCallID, string a_memberCallID, AgentBreakCause a_cause, string a_newDestination, Action<ResponseEventArgs> a_action = null);
 
         void AgentSetParams(string a_agentName, Dictionary<string, string> a_params, Action<ResponseEventArgs> a_action = null);
+
+        // queue agents, answered as tasks
+        Task<ResponseEventArgs> AgentCreateAsync(QueueAgentDTO a_agent);
+
+        Task<ResponseEventArgs> QueueAddAgentAsync(string a_queueName, string a_agentName, int a_position);
+
+        Task<ResponseEventArgs> AgentLoginAsync(string a_agentName);
+
+        Task<ResponseEventArgs> QueueRemoveAgentAsync(string a_queueName, string a_agentName, bool a_removeAgentComplete);
+
+        Task<ResponseEventArgs> AgentDestroyAsync(string a_agentName);
+
+        Task<ResponseEventArgs> QueueChangeAgentPositionAsync(string a_queueName, string a_agentName, int a_position);
 
     }
 }

@@ -11,6 +11,8 @@ namespace CALBEREL.Atlas.CallCenter.Objects
 
         internal int Position { get; set; }
 
+        internal LogOutReason Reason { get; set; }
+
         public CCQueueAgent(int level, int position, CCQueue queue)
         {
             Level = level;
