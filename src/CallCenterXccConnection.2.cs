@@ -195,6 +195,10 @@ namespace CALBEREL.Atlas.CallCenter
                                     case enumCcAction.member_queue_end:
                                     case enumCcAction.queue_modify:
                                     case enumCcAction.DTMF:
+                                    case enumCcAction.members_count:
+                                    case enumCcAction.agent_offering:
+                                    case enumCcAction.member_queue_out_of_working_hours:
+                                    case enumCcAction.member_fallback_fwd:
                                         FireQueueEvent(Parse(evt));
                                         break;
 
@@ -212,7 +216,8 @@ namespace CALBEREL.Atlas.CallCenter
                                             }
                                             else
                                             {
-                                                ccAgent.ResetAgentCallInfo();                                            
+                                                // The call legs are kept while the call lasts, for the transfer detection.
+                                                ccAgent.AddOrUpdateAgentCallInfo(evt.AgentCalleeId, evt.CcAgentUuid, evt.CcMemberSessionUuid);
                                             }
                                         // Do not use the lock for FireQueueEvent because this could cause an deadlock!
                                         FireQueueEvent(Parse(evt));
@@ -233,9 +238,9 @@ namespace CALBEREL.Atlas.CallCenter
                                             Log.Module.TRACE(() =>
                                                 $"Agent uuid:{evt.CcAgentUuid} member sessionUuid:{evt.CcMemberSessionUuid} callee:{evt.AgentCalleeId} originalCalleeID:{agent.CalleeId}!");
 
-                                            // A successful bridge records the call legs and clears
-                                            // this queue's missed-call count for the agent.
-                                            agent.AddOrUpdateAgentCallInfo(evt.AgentCalleeId, evt.CcAgentUuid, evt.CcMemberSessionUuid);
+                                            // The ended bridge drops the call legs and clears this
+                                            // queue's missed-call count for the agent.
+                                            agent.ResetAgentCallInfo();
                                             agent.ResetQueueMissedCalls(evt.CcQueue);
                                             agent.SetQueueForCall(evt.CcQueue);
                                         }
@@ -281,7 +286,7 @@ namespace CALBEREL.Atlas.CallCenter
 
                                                         cmdSetAgent =
                                                             new SetCcAgent(ccAgentName,
-                                                                enumCcAgentStatus.Available_On_Demand);
+                                                                enumCcAgentStatus.OnBreak);
                                                     }
                                                 }
 

@@ -572,6 +572,16 @@ namespace CALBEREL.Atlas.CallCenter
                         {
                           Log.Module.TRACE(()=>$"Tier [{a_agentName}--{a_queueName}] successfully");
 
+                            // The agent gets the queue once the tier is confirmed, so the queue's
+                            // wrap-up mode and missed-call limit apply to its calls.
+                            lock (m_syncRoot)
+                            {
+                                if (m_agents.TryGetValue(a_agentName, out XCCAgent agentQ) && m_queues.TryGetValue(a_queueName, out XCCQueue queueQ))
+                                    agentQ.AddQueue(queueQ);
+                                else
+                                    Log.Module.ERROR("Agent:" + a_agentName + " or Queue:" + a_queueName + " not found!");
+                            }
+
                             DeleteRequestTimer(timerID);
                             FireResponse(a_action, new ResponseEventArgs(a_reply.Success, a_reply.ErrorMessage));
                         }

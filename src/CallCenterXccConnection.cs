@@ -403,8 +403,8 @@ namespace CALBEREL.Atlas.CallCenter
             if (m_cleanUpTimer == null)
             {
                 // This is a one-shot timer, since the period is Timeout.Infinite. It fires once
-                // after COMMAND_TIMEOUT_MILLISECONDS if no cleanup response arrived, and it only
-                // logs. The null check keeps a repeated Subscribed from starting a second timeout.
+                // after COMMAND_TIMEOUT_MILLISECONDS if no cleanup response arrived, logs and frees
+                // the field. The null check keeps a repeated Subscribed from starting a second timeout.
                 m_cleanUpTimer = new Timer(CleanUpTimerCallback, m_cleanUpTimer, COMMAND_TIMEOUT_MILLISECONDS, Timeout.Infinite);
             }
 
@@ -443,7 +443,8 @@ namespace CALBEREL.Atlas.CallCenter
 
         private void CleanUpTimerCallback(object a_state)
         {
-            (a_state as Timer)?.Dispose();
+            m_cleanUpTimer?.Dispose();
+            m_cleanUpTimer = null;
             Log.Module.ERROR(() => "Timeout CleanUpConfig!!!");
         }
 
