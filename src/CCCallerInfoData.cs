@@ -324,7 +324,7 @@ namespace CALBEREL.Atlas.CallCenter
 
         /// <summary>
         /// Closes every open agent entry and sets the call as finished regardless of what
-        /// IsFinished would decide; EndCause is overwritten with UNDEFINED.
+        /// IsFinished would decide; EndCause is overwritten with None.
         /// </summary>
         public void ForceToFinish()
         {

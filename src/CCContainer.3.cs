@@ -118,14 +118,16 @@ namespace CALBEREL.Atlas.CallCenter
 
                                                         addedAgents.Add(agent.CreateExternalDTO(CCAgent.ENTITY_TYPE.SIMPLE));
 
-                                                        // For each agent, four lower-layer calls are
+                                                        // For each agent, three lower-layer calls are
                                                         // started: create, add to queue at its position,
-                                                        // login, and channel assignment. They run
+                                                        // and login. They run
                                                         // concurrently and are collected for one wait.
                                                         addedAgentResponseTasks.Add(m_lower.AgentCreateAsync(agent.CreateLowerDTO()));
                                                         addedAgentResponseTasks.Add(m_lower.QueueAddAgentAsync(queue.LowerName, agent.LowerName, agent.Queues[queue.ID].Position));
                                                         addedAgentResponseTasks.Add(m_lower.AgentLoginAsync(agent.LowerName));
+                                                        Services.CCConfigManager.QueueChangeAddAgent(queue.ID, usr.XPhoneUserGuid.Guid, agent.Queues[queue.ID].Position);
                                                     });
+                                                    Services.CCConfigManager.QueueChangeAddAgentsBehaviour(ID, queue.ID, queue.AddAgentsAutomatically, ATCallCenterAgentStatus.Ready, agentPosition);
                                                 }
                                             }
                                         }
@@ -212,6 +214,7 @@ namespace CALBEREL.Atlas.CallCenter
 
                                             queue.AddAgent(ccAgent);
                                             addedAgents.Add(agent);
+                                            Services.CCConfigManager.QueueChangeAddAgent(queue.ID, usr.XPhoneUserGuid.Guid, agent.QueueAgentPosition);
 
                                             updateAgentResponseTasks.Add(m_lower.AgentCreateAsync(ccAgent.CreateLowerDTO()));
                                             updateAgentResponseTasks.Add(m_lower.QueueAddAgentAsync(queue.LowerName, ccAgent.LowerName, ccAgent.Queues[queue.ID].Position));
@@ -442,6 +445,7 @@ namespace CALBEREL.Atlas.CallCenter
 
                                                 Services.CCConfigManager.QueueChangeAddAgentPosition(queue.ID, agent.User.XPhoneUserGuid.Guid, position);
                                                 updateAgentResponseTasks.Add(m_lower.QueueChangeAgentPositionAsync(queue.LowerName, agent.User.XPhoneXmppAddress.Value, position));
+                                                agent.SetQueuePosition(queue.ID, position);
                                                 orderChanged = true;
                                             }
                                             else
@@ -615,6 +619,7 @@ namespace CALBEREL.Atlas.CallCenter
                                             if (responseArgs.Success)
                                             {
                                                 FireQueueEvent(evt);
+                                                CallCenterData.Instance.FireInfoEvent(infoEvt);
                                             }
                                             else
                                             {

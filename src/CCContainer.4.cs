@@ -17,7 +17,7 @@ namespace CALBEREL.Atlas.CallCenter
         {
             // Only a user URI can identify an agent, so other URI kinds are rejected before any
             // lookup is made.
-            if (a_agent == null || a_agent.Kind != ATUri.UriKind.User)
+            if (a_agent == null || a_agent.Kind != ATUri.UriKind.Absolute)
             {
                 Log.Module.ERROR(() => $"{this} Wrong argument 'a_agent'!");
                 return;
@@ -146,7 +146,7 @@ namespace CALBEREL.Atlas.CallCenter
 
         /// <summary>
         /// Only calling-number updates for this container change a queue. Removed-gateway events
-        /// are dropped before the container check because they leave the queue itself unchanged.
+        /// drop the gateway's fallback forwards from every queue before the container check.
         /// </summary>
         private void OnQueueCallingNumberChanged(object a_sender, CCQueueEvtArgs a_evt)
         {
@@ -162,8 +162,7 @@ namespace CALBEREL.Atlas.CallCenter
                     return;
                 }
 
-                // kann im Moment ignoriert werden, da wird keine Änderung an der Queue selbst durchgeführt
-                _ = gatewayRemovedEvtArgs.Gateway;
+                RemoveQueueFallbackFwdToGw(gatewayRemovedEvtArgs.Gateway);
                 return;
             }
 

@@ -41,6 +41,7 @@ namespace CALBEREL.Atlas.CallCenter
                     ATCallCenterQueueAddAgentsBehaviourChangedEventArgs addAgentsEvt = null;
                     var infoEvt = default(ATCallCenterConfigQueueChangedInfoEventArgs);
                     ATCallCenterQueueKpiThresholdChangedEventArgs kpiEvt = null;
+                    ATCallCenterQueueStrategyChangedEventArgs strategyEvt = null;
                     var isOperationModeChanged = false;
                     List<ATCallCenterAgentDTO> addedAgents = new List<ATCallCenterAgentDTO>();
                     List<ATUri> removedAgents = new List<ATUri>();
@@ -73,11 +74,12 @@ namespace CALBEREL.Atlas.CallCenter
                                     $"{this} -> '{queue.Name}': Strategy {a_queue.DistributionStrategy} is not allowed!");
                             }
 
-                            // This strategy event is built but never fired. Clients learn of the
+                            // This strategy event is fired after the lock. Info clients learn of the
                             // change only if infoEvt is fired later, and the check before
                             // FireInfoEvent skips it whenever the operation mode changed.
                             var evt = new ATCallCenterQueueStrategyChangedEventArgs(queue.ID, this.ID,
                                 queue.Strategy, null);
+                            strategyEvt = evt;
                             infoEvt = new ATCallCenterConfigQueueChangedInfoEventArgs(queue.ID, this.ID,
                                 queue.GetQueueDto());
                             if (queue.TryGetLowerConfig(out var lowCfg))
@@ -157,6 +159,14 @@ namespace CALBEREL.Atlas.CallCenter
                                                         $"{this} Agent=[{user}] could not be added to queue '{queue.Name}'!");
                                                 }
 
+                                                // The model takes the agent on as on start-up,
+                                                // so clients see it added and it can log on.
+                                                QueueAddAgentResponse(r, user, queue, agent.AgentLevel, agent.AgentPriority);
+                                                if (r.Success)
+                                                {
+                                                    addedAgents.Add(user.Agent.GetAgentDto());
+                                                }
+
                                                 // Cancelling the source marks this request as
                                                 // answered whether it succeeded or failed. A failure
                                                 // is only logged, and the agent stays in the queue
@@ -226,6 +236,7 @@ namespace CALBEREL.Atlas.CallCenter
                                                 Log.Module.TRACE(() =>
                                                     $"{this} Agent '{ContainerUserAsAgent.User.XPhoneDisplayName}' removed from queue '{queue.Name}'",
                                                     ATLogEventType.NONE, ATLogLevel.VERBOSE);
+                                                QueueDeleteAgentResponseProcessing(r, ContainerUserAsAgent.User, queue.ID, false);
                                             }
                                             else
                                             {
@@ -259,6 +270,11 @@ namespace CALBEREL.Atlas.CallCenter
                     if (nameEvt != null)
                     {
                         this.FireQueueEvent(nameEvt);
+                    }
+
+                    if (strategyEvt != null)
+                    {
+                        this.FireQueueEvent(strategyEvt);
                     }
 
                     if (addAgentsEvt != null)

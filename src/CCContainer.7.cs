@@ -141,7 +141,7 @@ namespace CALBEREL.Atlas.CallCenter
                         // The journal entries are searched linearly by caller leg UUID. An unknown
                         // UUID is ignored without logging.
                         CCCallerInfoData foundInfo =
-                            m_callInfo.Values.FirstOrDefault(ci => ci.CallID == evt.XccMemberUuid);
+                            m_callInfo.Values.FirstOrDefault(ci => ci.XccSessionID == evt.XccMemberSessionUuid);
                         
                         if (foundInfo != null)
                             foundInfo.SetFallbackFwdInfo(evt.FwdDestination);
@@ -175,7 +175,7 @@ namespace CALBEREL.Atlas.CallCenter
                                 // event.
                                 callInfo.SetEndInfo(CCHelper.QueueEndCauseToATCallCenterQueueEndCause(evt.Cause), DateTime.UtcNow,
                                     evt.NewDestination);
-                                callInfoEvent = callInfo.GetInfoEventArgs(IECCS.ATCallCenterInfoEventChangedFlags.End);
+                                callInfoEvent = callInfo.GetInfoEventArgs(IECCS.ATCallCenterInfoEventChangedFlags.EndInfo);
                             }
                             else
                             {

@@ -587,13 +587,13 @@ namespace CALBEREL.Atlas.CallCenter
                     string csvFilePath = Path.Combine(CallCenterFileTransfer.Instance.GetTmpRecordingsDir(), a_evt.FileName + ".csv");
                     var csvLines = new[]
                     {
-                        "starttime;duration;callernumber;redirectingnumber;calledagentnumber;calledagentname;calleragentname",
+                        "starttime;duration;callernumber;redirectingnumber;calledagentnumber;calledagentname",
                         a_evt.UtcStartTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") + ";" +
                         a_evt.DurationMs.ToString(@"hh\:mm\:ss\.fff") + ";" +
                         a_evt.CallerNo + ";" +
                         a_evt.CalledQueueNo + ";" +
                         a_evt.CalledAgentNumber + ";" +
-                        a_evt.CalledAgentName + ";"
+                        a_evt.CalledAgentName
                     };
 
                     // Write all CSV lines

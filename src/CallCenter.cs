@@ -34,6 +34,7 @@ namespace CALBEREL.Atlas.CallCenter
 
 		internal void Init()
 		{
+			CallCenterData.Renew();
 			InitTelephonyConfig();
 			InitStateMachine();
 			Services.UserManager.OnUserMasterdataChanged += EvtOnUserMasterDataChanged;
@@ -49,6 +50,10 @@ namespace CALBEREL.Atlas.CallCenter
 			Services.UserManager.OnUserMasterdataChanged -= EvtOnUserMasterDataChanged;
 			ATCSServices.SafeDispose(m_telephonyService, null);
 			m_telephonyService = null;
+			// The registry takes its containers down and leaves the host's managers; then the
+			// event socket is left, so a later start binds it anew.
+			CallCenterData.Instance.Dispose();
+			CallCenterXccConnection.Instance.Deinit();
 		}
 
 		private void InitStateMachine()
@@ -218,12 +223,12 @@ namespace CALBEREL.Atlas.CallCenter
 								continue;
 							}
 							string lineAddressFromPbxLine;
-							// The cache is keyed by the virtual line's Guid, and TryAdd keeps an
-							// existing entry, so a changed line address is not picked up here;
-							// SetHasAnyDevice receives false in that case.
+							// The cache is keyed by the user's Guid; a changed line replaces the
+							// cached entry and the user keeps a device.
 							if (!string.IsNullOrEmpty(lineAddressFromPbxLine = GetAgentLineAddressFromPbxLine(obj.PrimaryLine)))
 							{
-								user.SetHasAnyDevice(AgentNumbers.TryAdd(obj.Guid, new ValueTuple<string, bool>(lineAddressFromPbxLine, true)));
+								AgentNumbers[obj.ParentGuid] = new ValueTuple<string, bool>(lineAddressFromPbxLine, true);
+								user.SetHasAnyDevice(true);
 							}
 						}
 						return;
@@ -241,8 +246,8 @@ namespace CALBEREL.Atlas.CallCenter
 						}
 						ValueTuple<string, bool> valueTuple;
 						// An agent is only signed out if its line was cached; the cache key is the
-						// virtual line Guid, matching the key used when adding.
-						if (AgentNumbers.TryRemove(a_guid, out valueTuple))
+						// user's Guid, matching the key used when adding.
+						if (AgentNumbers.TryRemove(attvirtualLineObjectSerial.ParentGuid, out valueTuple))
 						{
 							CallCenterData.Instance.SetAgentState(attvirtualLineObjectSerial.ParentGuid, ATCallCenterAgentSimpleState.LoggedOut, ATCallCenterAgentChangeStateCause.__ENUM_ATCALLCENTER_AGENT_STATE_CHANGE_CAUSE_OFFICE);
 						}
@@ -626,7 +631,7 @@ namespace CALBEREL.Atlas.CallCenter
 				return false;
 			}
 			ValueTuple<string, bool> valueTuple;
-			// A lookup here uses the user Guid, while entries are added with the virtual line's
+			// A lookup here uses the user Guid, the key entries are added with, not the virtual line's
 			// Guid.
 			if (AgentNumbers.TryGetValue(a_userGuid, out valueTuple))
 			{
@@ -663,7 +668,7 @@ namespace CALBEREL.Atlas.CallCenter
 				{
 					// On a key clash TryAdd keeps the cached value, but the fresh address is still
 					// returned.
-					AgentNumbers.TryAdd(attvirtualLineObjectSerial.Guid, new ValueTuple<string, bool>(lineAddress, true));
+					AgentNumbers.TryAdd(a_userGuid, new ValueTuple<string, bool>(lineAddress, true));
 					a_number = lineAddress;
 					a_hasAnyDeviceLine = true;
 					return true;

@@ -16,10 +16,21 @@ namespace CALBEREL.Atlas.CallCenter
     bool m_disposed;
 
     /// <summary>
-    /// Single instance created at type load; its constructor subscribes to configuration and
-    /// licence events for the process lifetime until Dispose.
+    /// Instance created at type load, and anew by Renew at a start after Dispose; its constructor
+    /// subscribes to configuration and licence events until Dispose.
     /// </summary>
-    public static CallCenterData Instance { get; } = new CallCenterData();
+    public static CallCenterData Instance { get; private set; } = new CallCenterData();
+
+    /// <summary>
+    /// A module start after a stop (Dispose) builds on a new instance.
+    /// </summary>
+    internal static void Renew()
+    {
+      if (Instance.m_disposed)
+      {
+        Instance = new CallCenterData();
+      }
+    }
 
     const string AgentRejectDelayTime = "agentrejectdelaytime";
     const string AgentBusyDelayTime = "agentbusydelaytime";
@@ -1052,6 +1063,12 @@ namespace CALBEREL.Atlas.CallCenter
       {
         if (m_disposed)
           return;
+
+        // The containers go down as on removal, while their users can still be looked up.
+        foreach (CCContainer container in m_containers.Values)
+        {
+          container.Deinit();
+        }
 
         // Set before unsubscribing so methods calling Verify fail from now on.
         m_disposed = true;

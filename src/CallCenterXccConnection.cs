@@ -185,6 +185,9 @@ namespace CALBEREL.Atlas.CallCenter
         public void Deinit()
         {
             DeinitXcc();
+            // A later Init binds again, and State stays Down until that connection's clean-up.
+            m_internalInit = false;
+            m_cleanUpCompleted = false;
         }
 
         #endregion

@@ -102,7 +102,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
 
         /// <summary>
         /// Registers the managers, configures <see cref="StartContainer"/>, then inits and starts the
-        /// module, once per process (Stop then Start does not restart it: the state stays Stopped).
+        /// module, once per process; the tests share it.
         /// </summary>
         public static void Start()
         {

@@ -58,7 +58,8 @@ namespace CALBEREL.Atlas.CallCenter.Info
     /// </summary>
     public enum ATCallCenterInfoEventChangedFlags
     {
-        End = 1
+        End = 1,
+        EndInfo = 2
     }
 
     /// <summary>

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using CALBEREL.Atlas.CallCenter.API;
 using CALBEREL.Atlas.CallCenter.Info;
 using CALBEREL.Atlas.ScheduleCollection;
@@ -190,9 +189,8 @@ namespace CALBEREL.Atlas.TeamDesk
 
     /// <summary>
     /// In-memory configuration. The public change methods are the administrator's saves; each
-    /// updates the state and raises the event at once. The module's own writes (Queue*) update
-    /// the state and raise <see cref="CallCenterConfigurationUpdated"/> for the queue afterwards,
-    /// one after another, with the state current at that time.
+    /// updates the state and raises the event at once. The module's own writes (Queue*) only
+    /// update the state.
     /// </summary>
     public class CCConfigurationManager : ICCConfigurationManager
     {
@@ -206,7 +204,6 @@ namespace CALBEREL.Atlas.TeamDesk
             new CCConfigurationGlobalSetting { SettingName = "AgentNoAnswerDelayTime", SettingValue = "60" },
             new CCConfigurationGlobalSetting { SettingName = "AgentCallTimeout", SettingValue = "30" }
         };
-        private Task m_echo = Task.CompletedTask;
 
         #region Events
 
@@ -464,32 +461,10 @@ namespace CALBEREL.Atlas.TeamDesk
             }
         }
 
+        /// <summary>The module's own writes only persist what it has applied itself: no event.</summary>
         private void ChangeByModule(Guid a_containerId, Guid a_queueId, Action<CCConfigurationQueue> a_change)
         {
-            CCConfigurationQueue queue = ChangeStored(a_containerId, a_queueId, a_change);
-            if (queue == null)
-            {
-                return;
-            }
-            lock (m_syncRoot)
-            {
-                m_echo = m_echo.ContinueWith(_ =>
-                {
-                    CCConfigurationEventArgs args = new CCConfigurationEventArgs();
-                    lock (m_syncRoot)
-                    {
-                        if (!m_containers.TryGetValue(queue.ContainerID, out CCConfigurationContainer container)
-                            && (container = m_containers.Values.FirstOrDefault(x => x.Queues.Any(y => y.ID == a_queueId))) == null)
-                        {
-                            return;
-                        }
-                        args.Before = container.Copy();
-                        args.After = container.Copy();
-                        args.QueuesUpdated.AddRange(args.After.Queues.Where(x => x.ID == a_queueId));
-                    }
-                    CallCenterConfigurationUpdated?.Invoke(this, args);
-                }, TaskScheduler.Default);
-            }
+            ChangeStored(a_containerId, a_queueId, a_change);
         }
 
         #endregion

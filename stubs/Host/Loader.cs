@@ -99,6 +99,8 @@ namespace CALBEREL.Atlas.Loader
         public void Start()
         {
             StartInternal();
+            // A started module runs again after a stop (Initialized is the running state).
+            State = ATModuleState.Initialized;
         }
 
         public void Stop()
