@@ -38,9 +38,18 @@ namespace CALBEREL.Atlas.CallCenter.Tests
             m_c.Queue.Agents.Add(new CCConfigurationAgent(m_second.Guid, m_c.Queue.ID, 1, 2));
             TestHost.Config.AddContainer(m_c.Config);
             Assert.NotNull(TestHost.WaitForXccTier(m_c.XccQueue, m_secondXmpp));
+            // The tiers reach XCC before the module has taken both agents into its queue.
+            Assert.True(TestHost.WaitUntil(() => ModelAgents() == 2));
             TestHost.GetUser(m_c.Supervisor).SetLicense(true);
             m_session = TestHost.Open(m_c.Supervisor, m_callback);
             Assert.NotNull(m_callback.WaitFor<ATCallCenterInitializedEventArgs>());
+        }
+
+        private int ModelAgents()
+        {
+            var containers = (System.Collections.Concurrent.ConcurrentDictionary<Guid, CCContainer>)typeof(CallCenterData)
+                .GetField("m_containers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(CallCenterData.Instance);
+            return containers.TryGetValue(m_c.ID, out CCContainer container) ? container.Queues.Single().Agents.Count : 0;
         }
 
         [Fact]
