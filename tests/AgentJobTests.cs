@@ -3,7 +3,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using CALBEREL.Atlas.CallCenter.API;
 using CALBEREL.Atlas.CallCenter.Info;
@@ -129,8 +128,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
             WaitClientState(ATCallCenterAgentSimpleState.WrapUp);
 
             // The queue's 30 s wrap-up timer is armed; let it run out now.
-            var timers = (ConcurrentDictionary<string, Timer>)typeof(CallCenterXccConnection)
-                .GetField("m_wrapupTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(CallCenterXccConnection.Instance);
+            var timers = TestHost.Field<ConcurrentDictionary<string, Timer>>(CallCenterXccConnection.Instance, "m_wrapupTimer");
             Assert.True(timers.TryGetValue(m_c.AgentXmpp, out Timer timer));
             m_cb.Clear();
             timer.Change(0, Timeout.Infinite);

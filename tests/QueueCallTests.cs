@@ -328,12 +328,12 @@ namespace CALBEREL.Atlas.CallCenter.Tests
 
         private CCContainer Container()
         {
-            return Field<ConcurrentDictionary<Guid, CCContainer>>(CallCenterData.Instance, "m_containers")[m_c.ID];
+            return TestHost.Field<ConcurrentDictionary<Guid, CCContainer>>(CallCenterData.Instance, "m_containers")[m_c.ID];
         }
 
         private ConcurrentDictionary<string, CCCallerInfoData> Journal()
         {
-            return Field<ConcurrentDictionary<string, CCCallerInfoData>>(Container(), "m_callInfo");
+            return TestHost.Field<ConcurrentDictionary<string, CCCallerInfoData>>(Container(), "m_callInfo");
         }
 
         private CCCallerInfoData Record()
@@ -352,7 +352,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         /// <summary>Lets the container's timer run now, as its period would.</summary>
         private void Timer(string a_field)
         {
-            Field<Timer>(Container(), a_field).Change(0, System.Threading.Timeout.Infinite);
+            TestHost.Field<Timer>(Container(), a_field).Change(0, System.Threading.Timeout.Infinite);
         }
 
         private void Sweep()
@@ -360,10 +360,6 @@ namespace CALBEREL.Atlas.CallCenter.Tests
             Timer("m_callInfoTimer");
         }
 
-        private static T Field<T>(object a_owner, string a_name)
-        {
-            return (T)a_owner.GetType().GetField(a_name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(a_owner);
-        }
 
         #endregion
     }

@@ -47,8 +47,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
 
         private int ModelAgents()
         {
-            var containers = (System.Collections.Concurrent.ConcurrentDictionary<Guid, CCContainer>)typeof(CallCenterData)
-                .GetField("m_containers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(CallCenterData.Instance);
+            var containers = TestHost.Field<System.Collections.Concurrent.ConcurrentDictionary<Guid, CCContainer>>(CallCenterData.Instance, "m_containers");
             return containers.TryGetValue(m_c.ID, out CCContainer container) ? container.Queues.Single().Agents.Count : 0;
         }
 

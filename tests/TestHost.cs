@@ -180,6 +180,11 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         /// <summary>Polls until the condition holds; false after the timeout.</summary>
+        public static T Field<T>(object a_owner, string a_name)
+        {
+            return (T)a_owner.GetType().GetField(a_name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(a_owner);
+        }
+
         public static bool WaitUntil(Func<bool> a_condition, int a_timeoutMs = Timeout)
         {
             DateTime end = DateTime.UtcNow.AddMilliseconds(a_timeoutMs);

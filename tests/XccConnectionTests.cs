@@ -3,7 +3,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using FreeSwitch.EventSocket;
@@ -144,8 +143,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
             Assert.Equal(AgentState.WrapUp, TakeState(agent));
 
             // The queue's 30 s timer is armed; let it run out now.
-            var timers = (ConcurrentDictionary<string, Timer>)typeof(CallCenterXccConnection)
-                .GetField("m_wrapupTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_conn);
+            var timers = TestHost.Field<ConcurrentDictionary<string, Timer>>(m_conn, "m_wrapupTimer");
             Assert.True(timers.TryGetValue(agent, out Timer timer));
             timer.Change(0, Timeout.Infinite);
 

@@ -375,9 +375,11 @@ namespace CALBEREL.Atlas.TeamDesk
 
         #region Module's writes
 
+        // The module's own writes only persist what it has applied itself: they raise no event.
+
         public void QueueAddAgent(Guid a_containerId, Guid a_queueId, CCConfigurationAgent a_agent)
         {
-            ChangeByModule(a_containerId, a_queueId, q =>
+            ChangeStored(a_containerId, a_queueId, q =>
             {
                 q.Agents.RemoveAll(x => x.ID == a_agent.ID);
                 q.Agents.Add(new CCConfigurationAgent(a_agent.ID, q.ID, a_agent.AgentLevel, a_agent.AgentPriority));
@@ -391,7 +393,7 @@ namespace CALBEREL.Atlas.TeamDesk
 
         public void QueueRemoveAgent(Guid a_containerId, Guid a_queueId, Guid a_userId)
         {
-            ChangeByModule(a_containerId, a_queueId, q => q.Agents.RemoveAll(x => x.ID == a_userId));
+            ChangeStored(a_containerId, a_queueId, q => q.Agents.RemoveAll(x => x.ID == a_userId));
         }
 
         public void QueueRemoveAgent(Guid a_queueId, Guid a_userId)
@@ -402,7 +404,7 @@ namespace CALBEREL.Atlas.TeamDesk
         /// <summary>Adds the user as an agent (level 1) at the position, or moves it there.</summary>
         public void QueueChangeAddAgent(Guid a_queueId, Guid a_userId, int a_position)
         {
-            ChangeByModule(Guid.Empty, a_queueId, q =>
+            ChangeStored(Guid.Empty, a_queueId, q =>
             {
                 CCConfigurationAgent agent = q.Agents.FirstOrDefault(x => x.ID == a_userId);
                 if (agent == null)
@@ -418,18 +420,18 @@ namespace CALBEREL.Atlas.TeamDesk
 
         public void QueueChangeAddAgentPosition(Guid a_queueId, Guid a_userId, int a_position)
         {
-            ChangeByModule(Guid.Empty, a_queueId, q => q.Agents.Where(x => x.ID == a_userId).ToList().ForEach(x => x.AgentPriority = a_position));
+            ChangeStored(Guid.Empty, a_queueId, q => q.Agents.Where(x => x.ID == a_userId).ToList().ForEach(x => x.AgentPriority = a_position));
         }
 
         public void QueueChangeStrategy(Guid a_containerId, Guid a_queueId, ATCallCenterQueueStrategy a_strategy)
         {
-            ChangeByModule(a_containerId, a_queueId, q => q.DistributionStrategy = a_strategy);
+            ChangeStored(a_containerId, a_queueId, q => q.DistributionStrategy = a_strategy);
         }
 
         /// <summary>Stores the flag as <see cref="CCConfigurationQueue.ContainerUserAsAgent"/>; status and position are not kept.</summary>
         public void QueueChangeAddAgentsBehaviour(Guid a_containerId, Guid a_queueId, bool a_addAutomatically, ATCallCenterAgentStatus a_status = default, int a_position = 0)
         {
-            ChangeByModule(a_containerId, a_queueId, q => q.ContainerUserAsAgent = a_addAutomatically);
+            ChangeStored(a_containerId, a_queueId, q => q.ContainerUserAsAgent = a_addAutomatically);
         }
 
         #endregion
@@ -459,12 +461,6 @@ namespace CALBEREL.Atlas.TeamDesk
             {
                 a_event?.Invoke(this, new ATEventArg<CCConfigurationQueue>(a_queue));
             }
-        }
-
-        /// <summary>The module's own writes only persist what it has applied itself: no event.</summary>
-        private void ChangeByModule(Guid a_containerId, Guid a_queueId, Action<CCConfigurationQueue> a_change)
-        {
-            ChangeStored(a_containerId, a_queueId, a_change);
         }
 
         #endregion
