@@ -74,9 +74,8 @@ namespace CALBEREL.Atlas.CallCenter
                                     $"{this} -> '{queue.Name}': Strategy {a_queue.DistributionStrategy} is not allowed!");
                             }
 
-                            // This strategy event is fired after the lock. Info clients learn of the
-                            // change only if infoEvt is fired later, and the check before
-                            // FireInfoEvent skips it whenever the operation mode changed.
+                            // This strategy event is fired after the lock; info clients learn of the
+                            // change through infoEvt.
                             var evt = new ATCallCenterQueueStrategyChangedEventArgs(queue.ID, this.ID,
                                 queue.Strategy, null);
                             strategyEvt = evt;
@@ -288,9 +287,8 @@ namespace CALBEREL.Atlas.CallCenter
                     }
 
                     // When the operation mode changed, infoEvt holds the DTO built after the
-                    // strategy change. It is still withheld here, which also drops a rename's info
-                    // event in the same update.
-                    if (infoEvt != null && !isOperationModeChanged)
+                    // strategy change.
+                    if (infoEvt != null)
                     {
                         CallCenterData.Instance.FireInfoEvent(infoEvt);
                     }

@@ -601,8 +601,6 @@ namespace CALBEREL.Atlas.CallCenter
                     {
                         foreach (var line in csvLines)
                         {
-                            if (!line.Contains("Second"))
-
                             await writer.WriteLineAsync(line);
                         }
                     }

@@ -952,7 +952,7 @@ namespace CALBEREL.Atlas.CallCenter
 
 			var result = true;
 
-			if (a_sounds == null || m_sounds.Count == 0) return false;
+			if (a_sounds == null) return false;
 
 			if (this.m_sounds.Count != a_sounds.Count)
 			{

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.CallCenter.Info;
+using CALBEREL.Atlas.TPL;
 
 namespace CALBEREL.Atlas.CallCenter;
 
@@ -18,6 +19,7 @@ internal class CCUser : CCBaseUserData
     private readonly ConcurrentDictionary<string, ClientWcfSession> m_clientSessions = new ConcurrentDictionary<string, ClientWcfSession>();
     private readonly object m_syncRoot = new object();
     private readonly object m_syncAutoBreak = new object();
+    private readonly ATTaskQueueEx m_eventQueue = new ATTaskQueueEx(null);
     private HasAnyDeviceStatus m_hasAnyDevice;
 
     private IDisposable m_autoBreak;
@@ -386,8 +388,8 @@ internal class CCUser : CCBaseUserData
     }
 
     /// <summary>
-    /// Events are delivered on a background task, so the caller never waits for WCF clients.
-    /// Exceptions inside the task are not caught by the surrounding try.
+    /// Events are delivered on the user's serial queue, in the order they were fired, so the caller
+    /// never waits for WCF clients. Exceptions inside the queue are logged there.
     /// </summary>
     public void FireEvent(EventArgs a_evt, SessionEventType a_type)
     {
@@ -398,7 +400,7 @@ internal class CCUser : CCBaseUserData
 
         try
         {
-            Task.Factory.StartNew(delegate
+            m_eventQueue.EnqueueAction(delegate
             {
                 // Snapshot of the sessions at delivery time. Sessions added or removed during the
                 // loop do not change this pass.

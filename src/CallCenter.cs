@@ -58,6 +58,8 @@ namespace CALBEREL.Atlas.CallCenter
 
 		private void InitStateMachine()
 		{
+			List<CCConfigurationGlobalSetting> teamDeskGlobalSettings = Services.CCConfigManager.GetTeamDeskGlobalSettings();
+			CallCenterData.Instance.PopulateGlobalSettings(teamDeskGlobalSettings);
 			List<CCConfigurationContainer> containers2 = Services.CCConfigManager.GetContainers2();
 			if (containers2 == null || containers2.Count == 0)
 			{
@@ -68,8 +70,6 @@ namespace CALBEREL.Atlas.CallCenter
 			{
 				CallCenterData.Instance.AddContainer(nContainer, true);
 			}
-			List<CCConfigurationGlobalSetting> teamDeskGlobalSettings = Services.CCConfigManager.GetTeamDeskGlobalSettings();
-			CallCenterData.Instance.PopulateGlobalSettings(teamDeskGlobalSettings);
 		}
 
 		private void EvtOnConfigChange(ATTConfigObject a_objectType, ATGuid a_guid, ATTConfigChangeReason a_nReason, ATTConfigObjectChange a_change, ATTConfigObjectSerial a_deletedObject)

@@ -116,16 +116,21 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         {
             Setup(c => c.Queue.PostProcessingTime = PostProcessingTime.Seconds30);
             LogOn();
-            string member = Guid.NewGuid().ToString("N");
+            m_cb.Clear();
 
-            RaiseAgent(enumCcAction.agent_state, e => e.CcAgentState = enumCcAgentState.Receiving, member);
-            WaitClientState(ATCallCenterAgentSimpleState.Receiving);
-            RaiseAgent(enumCcAction.bridge_agent_start, e => { }, member);
-            RaiseAgent(enumCcAction.agent_state, e => e.CcAgentState = enumCcAgentState.In_a_queue_call, member);
-            WaitClientState(ATCallCenterAgentSimpleState.InAQueueCall);
-            RaiseAgent(enumCcAction.bridge_agent_end, e => e.CcHangupCause = "NORMAL_CLEARING", member);
-            RaiseAgent(enumCcAction.agent_state, e => e.CcAgentState = enumCcAgentState.Wrap_up, member);
-            WaitClientState(ATCallCenterAgentSimpleState.WrapUp);
+            // Three calls back to back: the client sees each state change in the order it was raised.
+            for (int i = 0; i < 3; i++)
+            {
+                string member = Guid.NewGuid().ToString("N");
+                RaiseAgent(enumCcAction.agent_state, e => e.CcAgentState = enumCcAgentState.Receiving, member);
+                RaiseAgent(enumCcAction.bridge_agent_start, e => { }, member);
+                RaiseAgent(enumCcAction.agent_state, e => e.CcAgentState = enumCcAgentState.In_a_queue_call, member);
+                RaiseAgent(enumCcAction.bridge_agent_end, e => e.CcHangupCause = "NORMAL_CLEARING", member);
+                RaiseAgent(enumCcAction.agent_state, e => e.CcAgentState = enumCcAgentState.Wrap_up, member);
+            }
+            Func<ATCallCenterAgentSimpleState[]> states = () => m_cb.OfType<ATCallCenterAgentStateChangedEventArgs>().Where(e => e.XmppAddress.Value == m_c.AgentXmpp).Select(e => e.State).ToArray();
+            Assert.True(TestHost.WaitUntil(() => states().Length >= 9));
+            Assert.Equal(Enumerable.Repeat(new[] { ATCallCenterAgentSimpleState.Receiving, ATCallCenterAgentSimpleState.InAQueueCall, ATCallCenterAgentSimpleState.WrapUp }, 3).SelectMany(x => x), states());
 
             // The queue's 30 s wrap-up timer is armed; let it run out now.
             var timers = TestHost.Field<ConcurrentDictionary<string, Timer>>(CallCenterXccConnection.Instance, "m_wrapupTimer");

@@ -115,6 +115,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
 
             Assert.True(TestHost.WaitUntil(() => TestHost.Xcc.Queues.TryGetValue(addedXcc, out string q) && q.Contains("round-robin")));
             Assert.Equal(ATCallCenterQueueStrategy.RoundRobin, session.WaitFor<ATCallCenterQueueStrategyChangedEventArgs>(e => e.ID == added.ID)?.Strategy);
+            Assert.NotNull(m_info.WaitFor<ATCallCenterConfigQueueChangedInfoEventArgs>(e => e.QueueID == added.ID && e.Queue.Strategy == ATCallCenterQueueStrategy.RoundRobin));
             Assert.NotNull(TestHost.WaitForXccTier(addedXcc, xmpp));
             Assert.True(TestHost.WaitUntil(() => !TestHost.Xcc.Tiers.Any(t => t.Queue == addedXcc && t.Agent == c.AgentXmpp)));
             ATCallCenterQueueAgentsChangedEventArgs agents = session.WaitFor<ATCallCenterQueueAgentsChangedEventArgs>(e => e.ID == added.ID && e.Removed != null);
@@ -175,7 +176,10 @@ namespace CALBEREL.Atlas.CallCenter.Tests
             byte[] wav = Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt J21");
             CCConfigurationSound sound = new CCConfigurationSound { ID = Guid.NewGuid(), SoundUsage = ATCallCenterSoundUsage.EnterQueue, Content = wav };
             string file = Path.Combine(AppContext.BaseDirectory, "XCC", "sounds", "callcenter", sound.ID + ".wav");
+            CCConfigurationSound waiting = new CCConfigurationSound { ID = Guid.NewGuid(), SoundUsage = ATCallCenterSoundUsage.Waiting, Content = wav };
 
+            TestHost.Config.AddOrUpdateSound(c.ID, c.Queue.ID, waiting);
+            Assert.True(TestHost.WaitUntil(() => TestHost.Xcc.Queues[c.XccQueue].Contains("callcenter/" + waiting.ID + ".wav")));
             TestHost.Config.AddOrUpdateSound(c.ID, c.Queue.ID, sound);
 
             Assert.True(TestHost.WaitUntil(() => File.Exists(file)));

@@ -1,10 +1,12 @@
 // Tests of the module's life cycle: stop and start, reconnect to XCC, the info service.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using CALBEREL.Atlas.CallCenter.API;
 using CALBEREL.Atlas.CallCenter.Info;
 using CALBEREL.Atlas.Connection;
+using CALBEREL.Atlas.TeamDesk;
 using FreeSwitch.EventSocket;
 using Xunit;
 
@@ -42,6 +44,36 @@ namespace CALBEREL.Atlas.CallCenter.Tests
             session.Close();
             TestContainer later = TestHost.NewContainer("AfterRestart");
             Assert.NotNull(TestHost.WaitForXccTier(later.XccQueue, later.AgentXmpp));
+        }
+
+        [Fact]
+        public void StartWithoutContainerLoadsGlobalSettingsForContainersAddedLater()
+        {
+            List<CCConfigurationContainer> containers = TestHost.Config.GetContainers2();
+            TestHost.Module.Stop();
+            containers.ForEach(a_container => TestHost.Config.RemoveContainer(a_container.ID));
+            TestHost.Config.SetGlobalSetting("AgentRejectDelayTime", "14");
+            try
+            {
+                TestHost.Module.Start();
+                TestContainer c = TestHost.NewContainer("EmptyStart");
+                Assert.NotNull(TestHost.WaitForXccTier(c.XccQueue, c.AgentXmpp));
+                TestHost.GetUser(c.Agent).SetLicense(true);
+                RecordingCallback callback = new RecordingCallback();
+                ATClientSession<ICCServiceContract> session = TestHost.Open(c.Agent, callback);
+
+                session.Service.AgentChange(new ATCallCenterAgentActionChangeState(Guid.NewGuid(), c.ID, ATCallCenterAgentSimpleState.Available, ATCallCenterAgentChangeStateCause.ByUser));
+
+                Assert.NotNull(TestHost.WaitForXccAgent(c.AgentXmpp, a_agent => a_agent.Params.GetValueOrDefault("reject_delay_time") == "14" && a_agent.Params.GetValueOrDefault("no_answer_delay_time") == "60"));
+                session.Close();
+            }
+            finally
+            {
+                TestHost.Module.Stop();
+                TestHost.Config.SetGlobalSetting("AgentRejectDelayTime", "10");
+                containers.ForEach(TestHost.Config.AddContainer);
+                TestHost.Module.Start();
+            }
         }
 
         [Fact]

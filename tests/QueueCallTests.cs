@@ -162,7 +162,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
             TestHost.Xcc.Raise(new EventRecordStop
             {
                 CallCenterQueue = m_c.XccQueue, CallCenterAgent = m_c.AgentXmpp, FilePath = "/var/lib/freeswitch/recordings/" + file,
-                DurationMs = 61500, CalleeName = "Anna Agent", Caller = new CallerProfile { CallerIdNumber = "0711555", CalleeIdNumber = "2001" },
+                DurationMs = 61500, CalleeName = "Secondo Rossi", Caller = new CallerProfile { CallerIdNumber = "0711555", CalleeIdNumber = "2001" },
                 OtherLeg = new CallerProfile { RDNIS = "100" }
             });
 
@@ -173,7 +173,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
             string[] lines = File.ReadAllLines(csv);
             Assert.Equal(2, lines.Length);
             Assert.Equal(lines[0].Split(';').Length, lines[1].Split(';').Length);
-            Assert.EndsWith(";00:01:01.500;0711555;100;2001;Anna Agent", lines[1]);
+            Assert.EndsWith(";00:01:01.500;0711555;100;2001;Secondo Rossi", lines[1]);
         }
 
         [Fact]
