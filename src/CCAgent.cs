@@ -28,11 +28,11 @@ namespace CALBEREL.Atlas.CallCenter
             m_queues = new ConcurrentDictionary<string, List<string>>();
             Call = a_call;
             // Upper bound for Capabilities: any flag UpdateCaps grants outside this mask is
-            // dropped, so ChangeAgentState never reaches clients.
+            // dropped.
             MaxCapabilities = ATCallCenterAgentCaps.CollectAfterCallwork|
                               ATCallCenterAgentCaps.AssignQueueCall |
                               ATCallCenterAgentCaps.OutboundCall |
-
+                              ATCallCenterAgentCaps.ChangeAgentState |
                               ATCallCenterAgentCaps.AcceptOutboundApprove;
 
             // Capabilities must be set at construction, otherwise it stays at the default empty
@@ -183,7 +183,7 @@ namespace CALBEREL.Atlas.CallCenter
             }
 
             // Example: Available yields AssignQueueCall, ChangeAgentState, CollectAfterCallwork
-            // and OutboundCall; masking drops ChangeAgentState.
+            // and OutboundCall; masking keeps them all.
             Capabilities = caps & MaxCapabilities;
 
         }

@@ -174,10 +174,9 @@ namespace CALBEREL.Atlas.CallCenter
                 CallCenterData.Instance.GetAgentState(a_user.XPhoneUserGuid);
                 lock (m_syncRoot)
                 {
+                    a_queue.UpdateAgent(a_user.Agent, a_agentLevel, a_agentPosition);
+                    Services.CCConfigManager.QueueUpdateAgent(ID, a_queue.ID, new CCConfigurationAgent(a_user.XPhoneUserGuid.Guid, a_queue.ID, a_agentLevel, a_agentPosition));
                 }
-
-                a_queue.UpdateAgent(a_user.Agent, a_agentLevel, a_agentPosition);
-                Services.CCConfigManager.QueueUpdateAgent(ID, a_queue.ID, new CCConfigurationAgent(a_user.XPhoneUserGuid.Guid, a_queue.ID, a_agentLevel, a_agentPosition));
             }
             catch (Exception e)
             {

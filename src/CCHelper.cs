@@ -460,11 +460,7 @@ namespace CALBEREL.Atlas.CallCenter
                                 using (System.IO.MemoryStream msOut = new System.IO.MemoryStream())
                                 {
                                     NAudio.Wave.WaveFileWriter.WriteWavFileToStream(msOut, conversionStream);
-                                    using (var wavWriter = new NAudio.Wave.WaveFileWriter(msOut, wavFormatTarget))
-                                    {
-                                        inData = new byte[msOut.Length];
-                                        inData = msOut.GetBuffer();
-                                    }
+                                    inData = msOut.ToArray();
                                 }
                             }
                         }
@@ -494,11 +490,7 @@ namespace CALBEREL.Atlas.CallCenter
                             using (System.IO.MemoryStream msOut = new System.IO.MemoryStream())
                             {
                                 NAudio.Wave.WaveFileWriter.WriteWavFileToStream(msOut, conversionStream);
-                                using (var wavWriter = new NAudio.Wave.WaveFileWriter(msOut, wavFormatTarget))
-                                {
-                                    inData = new byte[msOut.Length];
-                                    inData = msOut.GetBuffer();
-                                }
+                                inData = msOut.ToArray();
                             }
                         }
                     }

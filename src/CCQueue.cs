@@ -463,6 +463,11 @@ namespace CALBEREL.Atlas.CallCenter
 					// back a non-zero count.
 					m_maxMissedCalls = Strategy == ATCallCenterQueueStrategy.AllAtTheSameTime ? 0 : a_queue.MaxMissedCalls;
 				}
+				if (m_announcementFrequency != a_queue.AnnouncementFrequency)
+				{
+					a_configChanged = true;
+					m_announcementFrequency = a_queue.AnnouncementFrequency;
+				}
 				if (m_maxWaitTime != a_queue.MaxWaitTime)
 				{
 					a_configChanged = true;
@@ -846,7 +851,7 @@ namespace CALBEREL.Atlas.CallCenter
 					{"max-missed-calls", m_maxMissedCalls.ToString()},
 					{"tier-rule-wait-second", m_tierRuleWaitSeconds.ToString()},
 					{"discard-abandoned-after", m_discardAbandonedAfter.ToString()},
-					{"announce-frequency", "0" },
+					{"announce-frequency", m_announcementFrequency.ToString()},
 					{"wrapup-mode", WrapupSetting.ToString()},
 				};
 				if (sound == Guid.Empty)

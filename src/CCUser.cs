@@ -627,17 +627,17 @@ internal class CCUser : CCBaseUserData
                     TaskCompletionSource<bool> completionSource = new TaskCompletionSource<bool>();
                     ChangeAgent(new ATCallCenterAgentActionChangeState(Guid.NewGuid(), value.ID, a_state, a_cause), (string a_ID, ATCallCenterResultEventArgs a_args) => completionSource.TrySetResult(a_args.Success));
 
-                    // Wait until task complete or timeout; returns false if timeout
-                    changeAgentResult = completionSource.Task.Wait(Timeout);
+                    // Wait until task complete or timeout; returns false on timeout or failure
+                    changeAgentResult = completionSource.Task.Wait(Timeout) && completionSource.Task.Result;
 
-                    // Only the first container with an agent entry is used. Success or timeout
-                    // both end the search.
+                    // Only the first container with an agent entry is used. Success, failure or
+                    // timeout all end the search.
                     if (changeAgentResult)
                     {
                         break;
                     }
 
-                    Log.Module.ERROR(() => string.Format("Timeout while setting state '{0}' for user '{1}'", a_state, XPhoneXmppAddress));
+                    Log.Module.ERROR(() => string.Format("Timeout or failure while setting state '{0}' for user '{1}'", a_state, XPhoneXmppAddress));
                     break;
                 }
             }
@@ -698,11 +698,11 @@ internal class CCUser : CCBaseUserData
                 // number, not through the parameter action.
                 ChangeAgent(new ATCallCenterAgentActionChangeContact(Guid.NewGuid(), containerTemp.ID, this.AgentLineAddressNo), (string a_ID, ATCallCenterResultEventArgs a_args) => completionSource.TrySetResult(a_args.Success));
 
-                // Wait until task complete or timeout; returns false in case of timeout
-                changeAgentResult = completionSource.Task.Wait(Timeout);
+                // Wait until task complete or timeout; returns false in case of timeout or failure
+                changeAgentResult = completionSource.Task.Wait(Timeout) && completionSource.Task.Result;
                 if (!changeAgentResult)
                 {
-                    Log.Module.ERROR(() => string.Format("Timeout while setting agent call timeout '{0}' for user '{1}'", a_agentCallTimeout, XPhoneXmppAddress));
+                    Log.Module.ERROR(() => string.Format("Timeout or failure while setting agent call timeout '{0}' for user '{1}'", a_agentCallTimeout, XPhoneXmppAddress));
                     return changeAgentResult;
                 }
             }
@@ -713,11 +713,11 @@ internal class CCUser : CCBaseUserData
                 TaskCompletionSource<bool> paramsCompletionSource = new TaskCompletionSource<bool>();
                 ChangeAgent(new ATCallCenterAgentActionChangeParams(Guid.NewGuid(), containerTemp.ID, this.AgentCallTimeout, this.AgentRejectDelayTime, this.AgentBusyDelayTime, this.AgentNoAnswerDelayTime), (string a_ID, ATCallCenterResultEventArgs a_args) => paramsCompletionSource.TrySetResult(a_args.Success));
 
-                // Wait until task complete or timeout; returns false in case of timeout
-                changeAgentResult = paramsCompletionSource.Task.Wait(Timeout);
+                // Wait until task complete or timeout; returns false in case of timeout or failure
+                changeAgentResult = paramsCompletionSource.Task.Wait(Timeout) && paramsCompletionSource.Task.Result;
                 if (!changeAgentResult)
                 {
-                    Log.Module.ERROR(() => string.Format("Timeout while setting reject_delay_time '{0}', reject_busy_time '{1}', no_answer_delay_time '{2}' for user '{3}'", a_agentRejectDelayTime, a_agentBusyDelayTime, a_agentNoAnswerDelayTime, XPhoneXmppAddress));
+                    Log.Module.ERROR(() => string.Format("Timeout or failure while setting reject_delay_time '{0}', reject_busy_time '{1}', no_answer_delay_time '{2}' for user '{3}'", a_agentRejectDelayTime, a_agentBusyDelayTime, a_agentNoAnswerDelayTime, XPhoneXmppAddress));
                     return changeAgentResult;
                 }
             }

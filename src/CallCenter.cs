@@ -116,12 +116,11 @@ namespace CALBEREL.Atlas.CallCenter
 								gatewayDisabled = true;
 								break;
 							}
-							// Returning here leaves the gateway's old entries removed and fires no
-							// event, so the queues it used to serve keep their stale numbers on
-							// the listener side.
+							// The gateway's old entries stay removed, and the queues it used to
+							// serve get their remaining numbers below.
 							if (!fSGatewayByGuid.IsCallCenterPermitted || !fSGatewayByGuid.Enabled)
 							{
-								return;
+								break;
 							}
 							CnoServiceClass outCno = null;
 							// Without a number service the raw CallingNumber is stored unformatted

@@ -41,13 +41,19 @@ namespace CALBEREL.Atlas.CallCenter
                         value.SafeDispose();
                         return;
                     }
-                    var v = Interlocked.CompareExchange(ref m_activeBreak, value, m_activeBreak);
+                    var v = Interlocked.Exchange(ref m_activeBreak, value);
                     // Assigning a different handle ends the previous break, and assigning null
                     // ends the current one.
                     if (!ReferenceEquals(v, value))
                     {
                         v.SafeDispose();
                         Log.Module.TRACE(() => $"AutoBreak changed: {this}");
+                    }
+                    // A Dispose that ran meanwhile may have missed the handle just stored; it is
+                    // taken back and ended here.
+                    if (m_disposed != 0)
+                    {
+                        Interlocked.Exchange(ref m_activeBreak, null).SafeDispose();
                     }
                 }
             }

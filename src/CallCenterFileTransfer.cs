@@ -120,7 +120,7 @@ namespace CALBEREL.Atlas.CallCenter
                     ISatelliteManager satelliteManager;
                     if (IsSatelliteConnected(out satelliteManager))
                     {
-                        var sourceStream = await satelliteManager.DownloadFile(new ATGuid(m_satelliteID), "/var/lib/freeswitch/recordings/" + a_fileName);
+                        using var sourceStream = await satelliteManager.DownloadFile(new ATGuid(m_satelliteID), "/var/lib/freeswitch/recordings/" + a_fileName);
                         
                         // CreateNew throws if the destination file already exists. The catch below
                         // turns that into a false result, and the existing file is left unchanged.
@@ -243,6 +243,8 @@ namespace CALBEREL.Atlas.CallCenter
                                     new FileInfo(tmpSoundFqn).Directory?.Create();
 
                                     File.WriteAllBytes(tmpSoundFqn, a_content);
+                                    // The changed file is uploaded again on the next transfer.
+                                    SoundDictionary.TryRemove(soundFileName, out _);
 
                                     ((IATLog)Log.Module).INFO(() => "Persisted sound " + tmpSoundFqn + " to hard drive successfully");
                                     flag = true;
@@ -303,7 +305,7 @@ namespace CALBEREL.Atlas.CallCenter
         {
             // Every .wav file in the sound directory is sent, not only those in this batch.
             // SoundDictionary makes sure each file name is uploaded only once until Init clears
-            // it.
+            // it or the file is written again.
             var tmpSoundFiles = Directory.GetFiles(GetTmpSoundDir(), "*.wav");
             foreach (var soundFile in tmpSoundFiles)
             {

@@ -320,6 +320,19 @@ namespace CALBEREL.Atlas.CallCenter
             {
                 var container = e.After;
 
+                // An inactive container keeps no team, queue users or interface flags, as on add
+                // and removal; one that becomes active gets them as on add.
+                if (!container.IsActiveCallCenter)
+                {
+                    HandleConfigurationRemoved(sender, new ATEventArg<TeamDesk.CCConfigurationContainer>(container));
+                    return;
+                }
+                if (!e.Before.IsActiveCallCenter)
+                {
+                    HandleConfigurationAdded(sender, new ATEventArg<TeamDesk.CCConfigurationContainer>(container));
+                    return;
+                }
+
                 var queueUsers = new HashSet<ATGuid>();
 
                 // Every queue user is refreshed even when nothing changed, so queueUsers holds all

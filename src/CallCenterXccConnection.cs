@@ -185,6 +185,12 @@ namespace CALBEREL.Atlas.CallCenter
         public void Deinit()
         {
             DeinitXcc();
+            // A pending init retry must not bind the handlers again after this.
+            lock (m_syncRoot)
+            {
+                m_xccInitTimer?.Dispose();
+                m_xccInitTimer = null;
+            }
             // A later Init binds again, and State stays Down until that connection's clean-up.
             m_internalInit = false;
             m_cleanUpCompleted = false;

@@ -44,6 +44,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
 
             Assert.True(Change(State(ATCallCenterAgentSimpleState.Available)).Success);
             WaitClientState(ATCallCenterAgentSimpleState.Available);
+            Assert.True(m_cb.OfType<ATCallCenterAgentStateChangedEventArgs>().Last(e => e.State == ATCallCenterAgentSimpleState.Available).Capabilities.HasFlag(ATCallCenterAgentCaps.ChangeAgentState));
             XccStandInAgent agent = TestHost.WaitForXccAgent(m_c.AgentXmpp, a => a.Contact == line && a.State == enumCcAgentState.Waiting);
             Assert.NotNull(agent);
             Assert.Equal(enumCcAgentStatus.Available_On_Demand, agent.Status);
@@ -219,6 +220,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
             WaitClientState(ATCallCenterAgentSimpleState.InAQueueCall);
 
             Assert.False(Change(State(ATCallCenterAgentSimpleState.OnBreak)).Success);
+            Assert.False(CallCenterData.Instance.SetAgentState(m_c.Agent, ATCallCenterAgentSimpleState.OnBreak));
             Assert.Equal(enumCcAgentState.In_a_queue_call, TestHost.Xcc.Agents[m_c.AgentXmpp].State);
         }
 
@@ -226,6 +228,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         public void XccErrReachesClientAsFailedResult()
         {
             Setup();
+            LogOn();
             // An operator removes the agent at the switch: the next contact change is answered -ERR.
             EventManager.Instance.Send(new DeleteCcAgent(m_c.AgentXmpp));
             Assert.True(TestHost.WaitUntil(() => !TestHost.Xcc.Agents.ContainsKey(m_c.AgentXmpp)));
@@ -234,6 +237,9 @@ namespace CALBEREL.Atlas.CallCenter.Tests
 
             Assert.False(result.Success);
             Assert.StartsWith("-ERR", result.ErrorMsg);
+            // The same answer fails a change of the global call timeout or delays for this user.
+            Assert.False(TestHost.GetUser(m_c.Agent).TryChangeAgentParameters("25", "10", "10", "10", AgentParameterChangeStatus.AgentCallTimeoutChanged));
+            Assert.False(TestHost.GetUser(m_c.Agent).TryChangeAgentParameters("30", "11", "10", "10", AgentParameterChangeStatus.AgentRejectDelayTimeChanged));
         }
 
         [Fact]

@@ -108,12 +108,13 @@ namespace CALBEREL.Atlas.CallCenter.Tests
             c.Config.Users.Add(new CCConfigurationUser { ID = agent2.Guid, IsCallCenterUser = true, CanBeAssignedAgentRole = true });
             added.DistributionStrategy = ATCallCenterQueueStrategy.RoundRobin;
             added.KPIQueueCaller = 7;
+            added.AnnouncementFrequency = 30;
             added.Agents.Add(new CCConfigurationAgent(agent2.Guid, added.ID, 1, 2));
             added.Agents.RemoveAll(a => a.ID == c.Agent.Guid);
             c.Config.Queues.Remove(c.Queue);
             TestHost.Config.UpdateContainer(c.Config);
 
-            Assert.True(TestHost.WaitUntil(() => TestHost.Xcc.Queues.TryGetValue(addedXcc, out string q) && q.Contains("round-robin")));
+            Assert.True(TestHost.WaitUntil(() => TestHost.Xcc.Queues.TryGetValue(addedXcc, out string q) && q.Contains("round-robin") && q.Contains("announce-frequency\" value=\"30\"")));
             Assert.Equal(ATCallCenterQueueStrategy.RoundRobin, session.WaitFor<ATCallCenterQueueStrategyChangedEventArgs>(e => e.ID == added.ID)?.Strategy);
             Assert.NotNull(m_info.WaitFor<ATCallCenterConfigQueueChangedInfoEventArgs>(e => e.QueueID == added.ID && e.Queue.Strategy == ATCallCenterQueueStrategy.RoundRobin));
             Assert.NotNull(TestHost.WaitForXccTier(addedXcc, xmpp));
@@ -244,6 +245,14 @@ namespace CALBEREL.Atlas.CallCenter.Tests
             Assert.NotNull(session.WaitFor<ATCallCenterQueueStateChangedEventArgs>(e => e.ID == c.Queue.ID && e.State == ATCallCenterQueueState.DisabledNoAgentsLoggedIn));
             Assert.NotNull(m_info.WaitFor<ATCallCenterQueueInfoStateChangedEventArgs>(e => e.QueueID == c.Queue.ID && e.State == ATCallCenterQueueState.DisabledNoAgentsLoggedIn));
             Assert.True(TestHost.WaitUntil(() => TestHost.Xcc.Variables.TryGetValue(c.XccQueue + "_IsAvailable", out string v) && v == "true"));
+            session.Clear();
+            gw.IsCallCenterPermitted = false;
+            ATTConfigManager.ChangeGateway(gw);
+            Assert.NotNull(session.WaitFor<ATCallCenterQueueCallingDataUpdateEventArgs>(e => e.ID == c.Queue.ID && e.CallingData.Count == 0));
+            gw.IsCallCenterPermitted = true;
+            ATTConfigManager.ChangeGateway(gw);
+            Assert.NotNull(session.WaitFor<ATCallCenterQueueCallingDataUpdateEventArgs>(e => e.ID == c.Queue.ID && e.CallingData.Count == 1));
+            Assert.True(TestHost.WaitUntil(() => TestHost.Xcc.Variables[c.XccQueue + "_IsAvailable"] == "true"));
             c.Queue.ForwardingInsideBusinessActive = true;
             c.Queue.Forwardings.Add(new CCConfigurationForwarding { IsActive = true, TargetGateway = gw.Guid.Guid, TargetQueue = Guid.NewGuid(), TargetContainerID = c.ID });
             TestHost.Config.UpdateContainer(c.Config);
@@ -300,6 +309,14 @@ namespace CALBEREL.Atlas.CallCenter.Tests
             c.Config.Name = "J38 Renamed";
             TestHost.Config.UpdateContainer(c.Config);
             Assert.Equal("J38 Renamed", Team(c).Name);
+            c.Config.IsActiveCallCenter = false;
+            TestHost.Config.UpdateContainer(c.Config);
+            Assert.Null(Team(c));
+            Assert.Null(TestHost.Users.CCUserGet(queueUser));
+            Assert.Equal("False", TestHost.Users.ClientDataGet(c.Agent)["CallCenterEnabled"]);
+            c.Config.IsActiveCallCenter = true;
+            TestHost.Config.UpdateContainer(c.Config);
+            Assert.Contains(c.Agent, Team(c).ObserverGroup);
 
             TestHost.Config.RemoveContainer(c.ID);
 
