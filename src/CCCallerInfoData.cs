@@ -456,7 +456,7 @@ namespace CALBEREL.Atlas.CallCenter
                     sb.AppendLine(LogPrefix);
                     sb.AppendLine(string.Format("\tID:{0}\n\tQueueID:{1}\n\tContainerID:{2}\n\tStrategy:{3}\n\tCallerType:{4}", CallID, QueueID, ContainerID, Strategy, CallerType));
                     sb.AppendLine("\tCalledQueueNumber:" + CalledQueueNumber + "\n\tCallerNumber:" + CallerNumber + "\n\tOrigCallerNumber:" + OrigCallerNumber);
-                    sb.AppendLine(string.Format("\tStart:{0}\n\tEnd:{1}\n\tCause:{2}", Start.ToString("dd.MM.yyyy HH: mm:ss"), End.ToString("dd.MM.yyyy HH: mm:ss"), EndCause));
+                    sb.AppendLine(string.Format("\tStart:{0}\n\tEnd:{1}\n\tCause:{2}", Start.ToString("dd.MM.yyyy HH:mm:ss"), End.ToString("dd.MM.yyyy HH:mm:ss"), EndCause));
                     // AgentConnected takes m_syncRoot again; this is allowed because C# lock is
                     // re-entrant on the same thread.
                     sb.AppendLine(string.Format("\tAgentConnected:{0}", AgentConnected));

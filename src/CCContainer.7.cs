@@ -488,6 +488,8 @@ namespace CALBEREL.Atlas.CallCenter
                 }
                 catch (Exception e)
                 {
+                    // A query that could not be started gets no callback; its entry goes too.
+                    m_vDirQueryInfos.TryRemove(vDirQueryID, out _);
                     this.ERROR();
                 }
             }

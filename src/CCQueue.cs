@@ -456,7 +456,7 @@ namespace CALBEREL.Atlas.CallCenter
 					a_configChanged = true;
 					m_maxMissedCalls = 0;
 				}
-				if (m_maxMissedCalls != a_queue.MaxMissedCalls)
+				if (m_maxMissedCalls != (Strategy == ATCallCenterQueueStrategy.AllAtTheSameTime ? 0 : a_queue.MaxMissedCalls))
 				{
 					a_configChanged = true;
 					// The RingAll rule is applied again here so the configured value cannot bring

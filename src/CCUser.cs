@@ -101,10 +101,10 @@ internal class CCUser : CCBaseUserData
                             delay = (DateTime.UtcNow - m_autoBreakTime);
 
                             // Rollback faster than configured?
-                            // Delay is not reached?
+                            // Delay is not reached? Wait for the rest of it.
                             if (delay < ATConfigFile.CallCenterAutoBreakRollbackDelay)
                             {
-                                delay = ATConfigFile.CallCenterAutoBreakRollbackDelay;
+                                delay = ATConfigFile.CallCenterAutoBreakRollbackDelay - delay;
                             }
                             else
                             {

@@ -312,6 +312,7 @@ namespace CALBEREL.Atlas.CallCenter
             catch (Exception ex)
             {
                 Log.Module.ERROR(() => ex);
+                FireResponse(a_action, new ResponseEventArgs(false, ex.Message));
             }
         }
 

@@ -293,6 +293,9 @@ namespace CALBEREL.Atlas.CallCenter
                     pclCounters = new List<CounterCreation>(m_pclCounter);
                     m_pclCounter.Clear();
                 }
+                // The counted agents are forgotten with the counters, which start again at zero.
+                lock (m_agents) { m_agents.Clear(); }
+                lock (m_availableAgents) { m_availableAgents.Clear(); }
 
                 foreach (var pclCC in pclCounters)
                 {
@@ -320,6 +323,9 @@ namespace CALBEREL.Atlas.CallCenter
                 {
                     pclCC.Reset();
                 }
+                // The counted agents are forgotten with the counters, which start again at zero.
+                lock (m_agents) { m_agents.Clear(); }
+                lock (m_availableAgents) { m_availableAgents.Clear(); }
             }
             catch (Exception) { }
         }
