@@ -142,7 +142,7 @@ namespace CALBEREL.Atlas.CallCenter
                                 AddXccEventHandler();
                                 InitSocketStateObserver(out m_socketStateObserverCallback);
                                 AddSocketStateObserver();
-                                m_xccInitTimer.Dispose();
+                                m_xccInitTimer?.Dispose();
                                 m_xccInitTimer = null;
                             }
                             else
