@@ -456,12 +456,13 @@ namespace CALBEREL.Atlas.CallCenter
 					a_configChanged = true;
 					m_maxMissedCalls = 0;
 				}
-				if (m_maxMissedCalls != (Strategy == ATCallCenterQueueStrategy.AllAtTheSameTime ? 0 : a_queue.MaxMissedCalls))
+				// The RingAll rule is applied again here so the configured value cannot bring
+				// back a non-zero count.
+				int maxMissedCalls = Strategy == ATCallCenterQueueStrategy.AllAtTheSameTime ? 0 : a_queue.MaxMissedCalls;
+				if (m_maxMissedCalls != maxMissedCalls)
 				{
 					a_configChanged = true;
-					// The RingAll rule is applied again here so the configured value cannot bring
-					// back a non-zero count.
-					m_maxMissedCalls = Strategy == ATCallCenterQueueStrategy.AllAtTheSameTime ? 0 : a_queue.MaxMissedCalls;
+					m_maxMissedCalls = maxMissedCalls;
 				}
 				if (m_announcementFrequency != a_queue.AnnouncementFrequency)
 				{
