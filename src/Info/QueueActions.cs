@@ -93,10 +93,5 @@ namespace CALBEREL.Atlas.CallCenter.Info
         }
 
         public ATCallCenterQueueStrategy Strategy { get; private set; }
-
-        /// <summary>
-        /// Read only by the alternate CCContainer.9.cs.
-        /// </summary>
-        public string QueueName { get; private set; }
     }
 }
