@@ -37,7 +37,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         #region Jobs
 
         [Fact]
-        public void J6_AgentLogsOnGoesOnBreakWrapUpAndLogsOff()
+        public void AgentLogsOnGoesOnBreakWrapUpAndLogsOff()
         {
             Setup();
             string line = TestHost.GetUser(m_c.Agent).AgentLineAddressNo;
@@ -65,7 +65,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J7_AgentChangesContact()
+        public void AgentChangesContact()
         {
             Setup();
             LogOn();
@@ -77,7 +77,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J8_AgentSetsRingDelays()
+        public void AgentSetsRingDelays()
         {
             Setup();
 
@@ -91,7 +91,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J15_J16_InfoServiceSetsAndReadsAgentState()
+        public void InfoServiceSetsAndReadsAgentState()
         {
             Setup();
             LogOn();
@@ -113,7 +113,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J28_XccAgentEventsReachClientsAndTimedWrapUpEndsInWaiting()
+        public void XccAgentEventsReachClientsAndTimedWrapUpEndsInWaiting()
         {
             Setup(c => c.Queue.PostProcessingTime = PostProcessingTime.Seconds30);
             LogOn();
@@ -146,7 +146,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J30_MissedCallLimitPutsAgentOnBreak()
+        public void MissedCallLimitPutsAgentOnBreak()
         {
             Setup(c => { c.Queue.DistributionStrategy = ATCallCenterQueueStrategy.LongestAgentIdle; c.Queue.MaxMissedCalls = 2; });
             LogOn();
@@ -161,7 +161,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J34_BusyTelephonePausesAgentAndIdleReturnsIt()
+        public void BusyTelephonePausesAgentAndIdleReturnsIt()
         {
             TimeSpan delay = ATConfigFile.CallCenterAutoBreakDelay, rollback = ATConfigFile.CallCenterAutoBreakRollbackDelay;
             ATConfigFile.CallCenterAutoBreakDelay = ATConfigFile.CallCenterAutoBreakRollbackDelay = TimeSpan.FromMilliseconds(100);
@@ -189,7 +189,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J24_LicenceLossPutsAgentOnBreakAndRefusesChanges()
+        public void LicenceLossPutsAgentOnBreakAndRefusesChanges()
         {
             Setup();
             LogOn();

@@ -1,4 +1,4 @@
-// Configuration and telephony jobs (J18-J26, J38): driven through the host stand-ins' change methods.
+// Configuration and telephony jobs: driven through the host stand-ins' change methods.
 using System;
 using System.IO;
 using System.Linq;
@@ -34,12 +34,12 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J18_ContainerAdded_BuildsXccConfigAndTellsSessionsAndInfoClients()
+        public void ContainerAdded_BuildsXccConfigAndTellsSessionsAndInfoClients()
         {
             TestContainer a = Built();
             RecordingCallback session = new RecordingCallback();
             ATClientSession<ICCServiceContract> s = Open(a.Agent, session);
-            TestContainer b = TestHost.NewContainer("J18", false);
+            TestContainer b = TestHost.NewContainer("Later", false);
             b.Config.Users.Add(new CCConfigurationUser { ID = a.Agent.Guid, IsCallCenterUser = true, CanBeAssignedAgentRole = true });
             b.Queue.Agents.Add(new CCConfigurationAgent(a.Agent.Guid, b.Queue.ID, 2, 2));
 
@@ -56,21 +56,21 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J19_ContainerUpdated_RenameAndUsersReachXccSessionsAndInfoClients()
+        public void ContainerUpdated_RenameAndUsersReachXccSessionsAndInfoClients()
         {
             TestContainer c = Built();
             RecordingCallback session = new RecordingCallback();
             ATClientSession<ICCServiceContract> s = Open(c.Supervisor, session);
             string xmpp;
-            ATGuid added = TestHost.NewUser("J19 Added", out xmpp);
-            c.Config.Name = "J19 Renamed";
+            ATGuid added = TestHost.NewUser("Added", out xmpp);
+            c.Config.Name = "Sales Renamed";
             c.Config.Users.Add(new CCConfigurationUser { ID = added.Guid, IsCallCenterUser = true, CanBeAssignedAgentRole = true });
             c.Config.Users.Single(u => u.ID == c.Agent.Guid).CanBeAssignedAgentRole = false;
 
             TestHost.Config.UpdateContainer(c.Config);
 
-            Assert.Equal("J19 Renamed", session.WaitFor<ATCallCenterContainerNameChangedEventArgs>(e => e.ContainerID == c.ID)?.Name);
-            Assert.NotNull(m_info.WaitFor<ATCallCenterConfigContainerChangedInfoEventArgs>(e => e.ContainerID == c.ID && e.Container.Name == "J19 Renamed"));
+            Assert.Equal("Sales Renamed", session.WaitFor<ATCallCenterContainerNameChangedEventArgs>(e => e.ContainerID == c.ID)?.Name);
+            Assert.NotNull(m_info.WaitFor<ATCallCenterConfigContainerChangedInfoEventArgs>(e => e.ContainerID == c.ID && e.Container.Name == "Sales Renamed"));
             Assert.True(session.WaitFor<ATCallCenterUserAddedEventArgs>(e => e.XmppAddress.Value == xmpp)?.IsProspectiveAgent);
             Assert.Equal(ATCallCenterContainerUserRole.Agent, m_info.WaitFor<ATCallCenterConfigUserAddedInfoEventArgs>(e => e.UserGuid == added)?.Role);
             Assert.False(session.WaitFor<ATCallCenterUserChangedRoleEventArgs>(e => e.XmppAddress.Value == c.AgentXmpp)?.IsProspectiveAgent);
@@ -87,12 +87,12 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J19_ContainerUpdated_QueuesAddedChangedRemovedReachXccSessionsAndInfoClients()
+        public void ContainerUpdated_QueuesAddedChangedRemovedReachXccSessionsAndInfoClients()
         {
             TestContainer c = Built();
             RecordingCallback session = new RecordingCallback();
             ATClientSession<ICCServiceContract> s = Open(c.Supervisor, session);
-            CCConfigurationQueue added = new CCConfigurationQueue { ID = Guid.NewGuid(), ContainerID = c.ID, Name = "J19 Added", CnoServiceGuid = new ATGuid(TestHost.Numbers.Guid) };
+            CCConfigurationQueue added = new CCConfigurationQueue { ID = Guid.NewGuid(), ContainerID = c.ID, Name = "Added Queue", CnoServiceGuid = new ATGuid(TestHost.Numbers.Guid) };
             added.Agents.Add(new CCConfigurationAgent(c.Agent.Guid, added.ID, 1, 1));
             c.Config.Queues.Add(added);
             TestHost.Config.UpdateContainer(c.Config);
@@ -104,7 +104,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
             Assert.NotNull(m_info.WaitFor<ATCallCenterConfigQueueAddedInfoEventArgs>(e => e.QueueID == added.ID));
 
             string xmpp;
-            ATGuid agent2 = TestHost.NewUser("J19 Agent2", out xmpp);
+            ATGuid agent2 = TestHost.NewUser("Second Agent", out xmpp);
             c.Config.Users.Add(new CCConfigurationUser { ID = agent2.Guid, IsCallCenterUser = true, CanBeAssignedAgentRole = true });
             added.DistributionStrategy = ATCallCenterQueueStrategy.RoundRobin;
             added.KPIQueueCaller = 7;
@@ -130,7 +130,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J20_ContainerRemoved_DeletesXccConfigAndTellsSessionsAndInfoClients()
+        public void ContainerRemoved_DeletesXccConfigAndTellsSessionsAndInfoClients()
         {
             TestContainer c = Built();
             RecordingCallback session = new RecordingCallback();
@@ -171,10 +171,10 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J21_QueueSoundChanged_SavesFileToSoundFolderAndPushesDialplan()
+        public void QueueSoundChanged_SavesFileToSoundFolderAndPushesDialplan()
         {
             TestContainer c = Built();
-            byte[] wav = Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt J21");
+            byte[] wav = Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt new");
             CCConfigurationSound sound = new CCConfigurationSound { ID = Guid.NewGuid(), SoundUsage = ATCallCenterSoundUsage.EnterQueue, Content = wav };
             string file = Path.Combine(AppContext.BaseDirectory, "XCC", "sounds", "callcenter", sound.ID + ".wav");
             CCConfigurationSound waiting = new CCConfigurationSound { ID = Guid.NewGuid(), SoundUsage = ATCallCenterSoundUsage.Waiting, Content = wav };
@@ -193,15 +193,15 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J22_ExclusionClosesAndReopensQueue_XccVariableAndStateEvents()
+        public void ExclusionClosesAndReopensQueue_XccVariableAndStateEvents()
         {
             TestContainer c = Built();
             RecordingCallback session = new RecordingCallback();
             ATClientSession<ICCServiceContract> s = Open(c.Supervisor, session);
-            Gateway(c, "J22gw");
+            Gateway(c, "ExclusionGw");
             string available = c.XccQueue + "_IsAvailable";
             Assert.True(TestHost.WaitUntil(() => TestHost.Xcc.Variables.TryGetValue(available, out string v) && v == "true"));
-            CCConfigurationSound sound = new CCConfigurationSound { ID = Guid.NewGuid(), Content = Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt J22") };
+            CCConfigurationSound sound = new CCConfigurationSound { ID = Guid.NewGuid(), Content = Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt closed") };
 
             TestHost.Config.AddOrUpdateExclusion(c.ID, c.Queue.ID, new ATScheduledTime(Guid.NewGuid(), DateTime.Now.AddSeconds(1), DateTime.Now.AddSeconds(2)), sound);
 
@@ -214,7 +214,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J23_GlobalAgentSettingsChanged_DelaysAndCallTimeoutSentToXcc()
+        public void GlobalAgentSettingsChanged_DelaysAndCallTimeoutSentToXcc()
         {
             TestContainer c = Built();
             RecordingCallback session = new RecordingCallback();
@@ -234,12 +234,12 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J25_GatewayDialInChangedOrRemoved_QueueNumbersStateAndFallbacksFollow()
+        public void GatewayDialInChangedOrRemoved_QueueNumbersStateAndFallbacksFollow()
         {
             TestContainer c = Built();
             RecordingCallback session = new RecordingCallback();
             ATClientSession<ICCServiceContract> s = Open(c.Supervisor, session);
-            ATTConfigPBX.FreeSwitchGateway gw = Gateway(c, "J25gw");
+            ATTConfigPBX.FreeSwitchGateway gw = Gateway(c, "DialInGw");
 
             Assert.Equal("Hotline", session.WaitFor<ATCallCenterQueueCallingDataUpdateEventArgs>(e => e.ID == c.Queue.ID && e.CallingData.Count == 1)?.CallingData[0].Item2);
             Assert.NotNull(session.WaitFor<ATCallCenterQueueStateChangedEventArgs>(e => e.ID == c.Queue.ID && e.State == ATCallCenterQueueState.DisabledNoAgentsLoggedIn));
@@ -256,19 +256,19 @@ namespace CALBEREL.Atlas.CallCenter.Tests
             c.Queue.ForwardingInsideBusinessActive = true;
             c.Queue.Forwardings.Add(new CCConfigurationForwarding { IsActive = true, TargetGateway = gw.Guid.Guid, TargetQueue = Guid.NewGuid(), TargetContainerID = c.ID });
             TestHost.Config.UpdateContainer(c.Config);
-            Assert.True(TestHost.WaitUntil(() => TestHost.Xcc.Dialplans[c.XccQueue].Contains("gateway0:|J25gw")));
+            Assert.True(TestHost.WaitUntil(() => TestHost.Xcc.Dialplans[c.XccQueue].Contains("gateway0:|DialInGw")));
             session.Clear();
 
             ATTConfigManager.RemoveGateway(gw.Guid);
 
             Assert.NotNull(session.WaitFor<ATCallCenterQueueStateChangedEventArgs>(e => e.ID == c.Queue.ID && e.State == ATCallCenterQueueState.DisabledNoCalledNumberGiven));
             Assert.True(TestHost.WaitUntil(() => TestHost.Xcc.Variables[c.XccQueue + "_IsAvailable"] == "false"));
-            Assert.True(TestHost.WaitUntil(() => !TestHost.Xcc.Dialplans[c.XccQueue].Contains("J25gw")));
+            Assert.True(TestHost.WaitUntil(() => !TestHost.Xcc.Dialplans[c.XccQueue].Contains("DialInGw")));
             s.Close();
         }
 
         [Fact]
-        public void J26_VirtualLineChangedKeepsDeviceAndRemovedSignsAgentOut()
+        public void VirtualLineChangedKeepsDeviceAndRemovedSignsAgentOut()
         {
             TestContainer c = Built();
             RecordingCallback session = new RecordingCallback();
@@ -293,22 +293,22 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J38_ContainerMirroredToTeamQueueUserAndClientFlags()
+        public void ContainerMirroredToTeamQueueUserAndClientFlags()
         {
-            TestContainer c = Built("J38");
+            TestContainer c = Built("Team");
             ATGuid queueUser = new ATGuid(c.Queue.ID);
 
             Assert.Contains(queueUser, Team(c).ObserverGroup);
             Assert.Contains(c.Agent, Team(c).ObserverGroup);
-            Assert.Equal("J38 Queue", TestHost.Users.CCUserGet(queueUser).LastName);
+            Assert.Equal("Team Queue", TestHost.Users.CCUserGet(queueUser).LastName);
             Assert.Equal("True", TestHost.Users.ClientDataGet(c.Agent)["CallCenterAgent"]);
             Assert.Equal("False", TestHost.Users.ClientDataGet(c.Supervisor)["CallCenterAgent"]);
             Assert.Equal("True", TestHost.Users.ClientDataGet(c.Supervisor)["CallCenterEnabled"]);
-            Gateway(c, "J38gw");
+            Gateway(c, "TeamGw");
             Assert.True(TestHost.WaitUntil(() => TestHost.Users.CCUserGet(queueUser).Phone?.Length == 1));
-            c.Config.Name = "J38 Renamed";
+            c.Config.Name = "Team Renamed";
             TestHost.Config.UpdateContainer(c.Config);
-            Assert.Equal("J38 Renamed", Team(c).Name);
+            Assert.Equal("Team Renamed", Team(c).Name);
             c.Config.IsActiveCallCenter = false;
             TestHost.Config.UpdateContainer(c.Config);
             Assert.Null(Team(c));

@@ -58,7 +58,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         #region Jobs
 
         [Fact]
-        public void J29_CallerIdentifiedOfferedConnectedAndHangsUp()
+        public void CallerIdentifiedOfferedConnectedAndHangsUp()
         {
             RecordingCallback unlicensed = new RecordingCallback();
             ATClientSession<ICCServiceContract> supervisor = TestHost.Open(m_c.Supervisor, unlicensed);
@@ -87,7 +87,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J36_JournalFinishedOnceTheAgentHasWrappedUp()
+        public void JournalFinishedOnceTheAgentHasWrappedUp()
         {
             Available();
             Connect();
@@ -111,7 +111,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J35_WaitingCallerGivesLongestWaitAndCriticalFlag()
+        public void WaitingCallerGivesLongestWaitAndCriticalFlag()
         {
             Raise(enumCcAction.member_queue_start);
             Caller<ATCallCenterQueueMemberStartEventArgs>();
@@ -124,7 +124,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J31_TransferReleasesAgentAndLoopbackLegBlocksStateChange()
+        public void TransferReleasesAgentAndLoopbackLegBlocksStateChange()
         {
             Available();
             Connect(a_evt => { a_evt.AgentCalleeId = "2001"; a_evt.CcAgentUuid = "leg-" + m_member; });
@@ -152,7 +152,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J32_RecordingAndItsCsvHandedToQueueTarget()
+        public void RecordingAndItsCsvHandedToQueueTarget()
         {
             string recordings = CallCenterFileTransfer.Instance.GetTmpRecordingsDir();
             Directory.CreateDirectory(recordings);
@@ -177,7 +177,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J17_InfoServiceForcesAgentOutOfCall()
+        public void InfoServiceForcesAgentOutOfCall()
         {
             Connect();
 

@@ -10,7 +10,7 @@ using Xunit;
 namespace CALBEREL.Atlas.CallCenter.Tests
 {
     /// <summary>
-    /// Supervisor queue jobs (J9-J13) through a supervisor's client session.
+    /// Supervisor queue jobs through a supervisor's client session.
     /// </summary>
     public class QueueJobTests
     {
@@ -52,7 +52,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J9_AddAgentsAutomatically_OnAddsReadyUsersAndStoresIt_OffStoresIt()
+        public void AddAgentsAutomatically_OnAddsReadyUsersAndStoresIt_OffStoresIt()
         {
             ATCallCenterResultEventArgs result = Change(new ATCallCenterQueueActionAddAgentsBehaviour(Guid.NewGuid(), m_c.ID, m_c.Queue.ID, true));
 
@@ -71,7 +71,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J10_AddAgents_CreatesAgentAndTierStoresPositionAndTellsClients()
+        public void AddAgents_CreatesAgentAndTierStoresPositionAndTellsClients()
         {
             ATCallCenterResultEventArgs result = Change(new ATCallCenterQueueActionAddAgents(Guid.NewGuid(), m_c.ID, m_c.Queue.ID, new List<ATCallCenterAgentDTO> { Dto(m_extra, m_extraXmpp, 3) }));
 
@@ -84,7 +84,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J11_UpdateAgents_RemovesAddsMovesAndOrdersInOneRequest()
+        public void UpdateAgents_RemovesAddsMovesAndOrdersInOneRequest()
         {
             ATCallCenterResultEventArgs result = Change(new ATCallCenterQueueActionUpdateAgents(Guid.NewGuid(), m_c.ID, m_c.Queue.ID,
                 new List<ATUri> { Uri(m_c.AgentXmpp) },
@@ -101,7 +101,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J12_RemoveAgents_DeletesAgentFromXccAndConfiguration()
+        public void RemoveAgents_DeletesAgentFromXccAndConfiguration()
         {
             ATCallCenterResultEventArgs result = Change(new ATCallCenterQueueActionRemoveAgents(Guid.NewGuid(), m_c.ID, m_c.Queue.ID, new List<ATUri> { Uri(m_c.AgentXmpp) }));
 
@@ -115,7 +115,7 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         }
 
         [Fact]
-        public void J13_ChangeStrategy_PushesQueueToXccStoresItAndTellsClients_SameStrategyIsNothingToDo()
+        public void ChangeStrategy_PushesQueueToXccStoresItAndTellsClients_SameStrategyIsNothingToDo()
         {
             RecordingCallback info = new RecordingCallback();
             ATClientSession<ICCInfoContract> infoClient = ATConnectionHost.AddInfoClient(new ATConnectionClientControl(ATGuid.NewGuid(), "Info"), info);
