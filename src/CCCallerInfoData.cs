@@ -146,15 +146,15 @@ namespace CALBEREL.Atlas.CallCenter
         }
 
 
-        private bool m_isFinisched;
+        private bool m_isFinished;
 
         public bool IsFinished
         {
             get
             {
-                Log.Module.TRACE(() => $"[{QueueName}] {nameof(IsFinished)}:{m_isFinisched} {LogPrefix}");
+                Log.Module.TRACE(() => $"[{QueueName}] {nameof(IsFinished)}:{m_isFinished} {LogPrefix}");
                 // Once true, the flag is never reset, so later calls skip the lock and the checks.
-                if (m_isFinisched) return m_isFinisched;
+                if (m_isFinished) return m_isFinished;
                 
                 lock (m_syncRoot)
                 {
@@ -202,7 +202,7 @@ namespace CALBEREL.Atlas.CallCenter
                             }
 
                             //ALL END
-                            m_isFinisched = true;
+                            m_isFinished = true;
                         }
                         else
                         {
@@ -212,16 +212,16 @@ namespace CALBEREL.Atlas.CallCenter
                                 goto end;
                             }
 
-                            m_isFinisched = true;
+                            m_isFinished = true;
                         }
                     }
 
                 // Every early exit jumps here so the result is logged and returned from one place;
-                // m_isFinisched keeps its earlier value.
+                // m_isFinished keeps its earlier value.
                 end:
 
-                    Log.Module.TRACE(() => $"[{QueueName}] End-{nameof(IsFinished)}:{m_isFinisched} {LogPrefix}");
-                    return m_isFinisched;
+                    Log.Module.TRACE(() => $"[{QueueName}] End-{nameof(IsFinished)}:{m_isFinished} {LogPrefix}");
+                    return m_isFinished;
                 }
             }
         }
@@ -328,10 +328,10 @@ namespace CALBEREL.Atlas.CallCenter
         /// </summary>
         public void ForceToFinish()
         {
-            Log.Module.TRACE(()=> $"{LogPrefix} {nameof(ForceToFinish)} {nameof(m_isFinisched)}:{m_isFinisched}");
+            Log.Module.TRACE(()=> $"{LogPrefix} {nameof(ForceToFinish)} {nameof(m_isFinished)}:{m_isFinished}");
             // Read without the lock; a second call that races past this check just re-ends entries
             // that are already set.
-            if (m_isFinisched)
+            if (m_isFinished)
             {
                 return;
             }
@@ -361,9 +361,9 @@ namespace CALBEREL.Atlas.CallCenter
                 }
 
                 EndCause = ATCallCenterQueueEndCause.None;
-                m_isFinisched = true;
+                m_isFinished = true;
             }
-            Log.Module.TRACE(()=> $"{LogPrefix} {nameof(ForceToFinish)} End-{nameof(m_isFinisched)}:{m_isFinisched}");
+            Log.Module.TRACE(()=> $"{LogPrefix} {nameof(ForceToFinish)} End-{nameof(m_isFinished)}:{m_isFinished}");
         }
 
         //for history

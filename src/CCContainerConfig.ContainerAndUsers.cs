@@ -556,12 +556,12 @@ namespace CALBEREL.Atlas.CallCenter
 		/// or cannot be resolved. Unlike ConfigAddQueueAgent, it reads m_user without taking the
 		/// lock.
 		/// </summary>
-		private bool TryGetAgentUser(Guid agentId, out CCContainerUser agentUser)
+		private bool TryGetAgentUser(Guid a_agentId, out CCContainerUser a_agentUser)
 		{
-			agentUser = null;
+			a_agentUser = null;
 			try
 			{
-				var uri = new ATUri(Services.UserManager.UserGetXmppAddress(new ATGuid(agentId), ATUserIncludeFlag.Contact | ATUserIncludeFlag.Grants | ATUserIncludeFlag.Settings, true), ATUri.UriKind.User);
+				var uri = new ATUri(Services.UserManager.UserGetXmppAddress(new ATGuid(a_agentId), ATUserIncludeFlag.Contact | ATUserIncludeFlag.Grants | ATUserIncludeFlag.Settings, true), ATUri.UriKind.User);
 				if (!m_user.TryGetValue(uri, out CCContainerUser u))
 				{
 					Log.Module.ERROR(() => $"{this} User '{uri}' does not exist!");
@@ -573,7 +573,7 @@ namespace CALBEREL.Atlas.CallCenter
 					return false;
 				}
 
-				agentUser = u;
+				a_agentUser = u;
 				return true;
 			}
 			catch (Exception e)

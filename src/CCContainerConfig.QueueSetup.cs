@@ -89,7 +89,7 @@ namespace CALBEREL.Atlas.CallCenter
                         queue.LowerName,
                         a_user.XPhoneXmppAddress.Value,
                         false,
-                        new Action<ResponseEventArgs>(a_args =>
+                        a_args =>
                         {
                             if (a_args.Success)
                             {
@@ -106,7 +106,7 @@ namespace CALBEREL.Atlas.CallCenter
                                     () => $"{this} Agent '{a_user.XPhoneDisplayName}' removed from queue '{queue.Name}' Error:{a_args.Message}"
                                 );
                             }
-                        })
+                        }
                     );
                 }
             }
@@ -215,25 +215,25 @@ namespace CALBEREL.Atlas.CallCenter
                                 // stored position.
                                 agentPosition = i;
                                 m_lower.QueueAddAgent(a_queue.LowerName, user.XPhoneXmppAddress.Value, agentLevel,
-                                    agentPosition, a_argsII =>
+                                    agentPosition, a_agentArgs =>
                                     {
-                                        QueueAddAgentResponse(a_argsII, user, a_queue, agentLevel,
+                                        QueueAddAgentResponse(a_agentArgs, user, a_queue, agentLevel,
                                             agentPosition, true, addAgentToDB);
 
                                         // Only agents the lower layer accepted are reported as
                                         // added. A null response counts as a failure.
-                                        if (a_argsII?.Success ?? false)
+                                        if (a_agentArgs?.Success ?? false)
                                             addedAgents.Add(user.Agent.GetAgentDto());
 
                                         cts.Cancel(false);
                                     });
                             }
 
-                            var cb = a_queue.Strategy;
+                            var queueStrategy = a_queue.Strategy;
                             // Only the two skills strategies change the add-agents behaviour. The
                             // change is stored and announced only when TryChangeAddAgentsBehaviour
                             // reports it.
-                            if ((cb == ATCallCenterQueueStrategy.enumSkillsRandom || cb == ATCallCenterQueueStrategy.enumSkillsOrdered) && a_queue.TryChangeAddAgentsBehaviour(false))
+                            if ((queueStrategy == ATCallCenterQueueStrategy.enumSkillsRandom || queueStrategy == ATCallCenterQueueStrategy.enumSkillsOrdered) && a_queue.TryChangeAddAgentsBehaviour(false))
                             {
                                 Services.CCConfigManager.QueueChangeAddAgentsBehaviour(this.ID, a_queue.ID, a_queue.AddAgentsAutomatically);
                                 var evtAddArgs = new ATCallCenterQueueAddAgentsBehaviourChangedEventArgs(a_queue.ID, this.ID, a_queue.AddAgentsAutomatically);
@@ -252,7 +252,7 @@ namespace CALBEREL.Atlas.CallCenter
                             orderList.Sort((x, y) => x.Queues[a_queue.ID].Position.CompareTo(y.Queues[a_queue.ID].Position));
                             orderList.ForEach(x => orderedAgents.Add(x.User.XPhoneXmppAddress));
                             var evtArgs = new ATCallCenterQueueAgentsChangedEventArgs(a_queue.ID, ID,
-                                    addedAgents?.ToArray(),
+                                    addedAgents.ToArray(),
                                     null,
                                     null,
                                     orderedAgents.ToArray());

@@ -59,7 +59,7 @@ namespace CALBEREL.Atlas.CallCenter
 		/// </summary>
 		private TimeSpan m_waitingTime = TimeSpan.MinValue;
 		private bool m_isCriticalWaitingTime;
-		private string m_id = string.Empty;
+		private string m_longestWaitingCallID = string.Empty;
 		private Dictionary<string, string> m_extensions;
 		private readonly SortedList<int, CCQueuePostAction> m_postActionsInBusiness = new SortedList<int, CCQueuePostAction>();
 		private readonly SortedList<int, CCQueuePostAction> m_postActionsOutOfBusiness = new SortedList<int, CCQueuePostAction>();
@@ -101,40 +101,40 @@ namespace CALBEREL.Atlas.CallCenter
 			// reach this queue.
 			AddOrUpdateScheduledWeek(a_queue.ScheduledWeek, new Dictionary<Guid, Guid>(a_queue.ScheduledExclusionsSoundMap));
 			MaxCapabilities = ATCallCenterQueueCaps.ListCalls | ATCallCenterQueueCaps.AddRemoveAgents | ATCallCenterQueueCaps.ListAgents | ATCallCenterQueueCaps.ChangeStrategy | ATCallCenterQueueCaps.ReportKPIsPosition | ATCallCenterQueueCaps.ReportKPIsWaitingTime | ATCallCenterQueueCaps.ReportKPIsValue;
-			foreach (var cCConfQAgent in a_queue.Agents)
+			foreach (var configuredAgent in a_queue.Agents)
 			{
-				var xmpp = new ATUri(Services.UserManager.UserGetXmppAddress(new ATGuid(cCConfQAgent.ID)), ATUri.UriKind.DISPLAY_NAME);
-				if (!Container.User.TryGetValue(xmpp, out var ccConfABase))
+				var xmpp = new ATUri(Services.UserManager.UserGetXmppAddress(new ATGuid(configuredAgent.ID)), ATUri.UriKind.DISPLAY_NAME);
+				if (!Container.User.TryGetValue(xmpp, out var queueUser))
 				{
 					Log.Module.ERROR(() => $"{this} Could not find CCContainerUser for the XMPP address '{xmpp.Value}'");
 					continue;
 				}
 				// Only users carrying the ProspectiveAgent role can be agents of this queue;
 				// anyone else is logged and skipped.
-				if ((ccConfABase.Role & UserRole.ProspectiveAgent) == 0)
+				if ((queueUser.Role & UserRole.ProspectiveAgent) == 0)
 				{
 					Log.Module.ERROR(() => $"{this} ProspectiveAgents and SuperVisor only could be an Agent - '{xmpp.Value}'");
 					continue;
 				}
-				CCAgent account;
+				CCAgent memberAgent;
 				// A user with no Agent role yet gets a new logged-out CCAgent holding this queue.
 				// An existing agent instead gets this queue added to its own queue map, so the
 				// agent object is shared across queues.
-				if ((ccConfABase.Role & UserRole.Agent) == 0)
+				if ((queueUser.Role & UserRole.Agent) == 0)
 				{
 					var dictionary = new ConcurrentDictionary<Guid, CCQueueAgent>();
-					dictionary.TryAdd(ID, new CCQueueAgent(cCConfQAgent.AgentLevel, cCConfQAgent.AgentPriority, this));
-					account = new CCAgent(ccConfABase, dictionary, AgentState.LoggedOut, null);
-					ccConfABase.SetAgent(account);
+					dictionary.TryAdd(ID, new CCQueueAgent(configuredAgent.AgentLevel, configuredAgent.AgentPriority, this));
+					memberAgent = new CCAgent(queueUser, dictionary, AgentState.LoggedOut, null);
+					queueUser.SetAgent(memberAgent);
 				}
 				else
 				{
-					account = ccConfABase.Agent;
-					ccConfABase.Agent.Queues.TryAdd(ID, new CCQueueAgent(cCConfQAgent.AgentLevel, cCConfQAgent.AgentPriority, this));
+					memberAgent = queueUser.Agent;
+					queueUser.Agent.Queues.TryAdd(ID, new CCQueueAgent(configuredAgent.AgentLevel, configuredAgent.AgentPriority, this));
 				}
 				// The key is the user's XPhone XMPP address. A second entry for the same address
 				// keeps the first.
-				this.m_agents.TryAdd(ccConfABase.XPhoneXmppAddress, account);
+				this.m_agents.TryAdd(queueUser.XPhoneXmppAddress, memberAgent);
 			}
 			foreach (var s in a_queue.Sounds)
 			{
@@ -168,8 +168,8 @@ namespace CALBEREL.Atlas.CallCenter
 			{
 				m_extensions = new Dictionary<string, string>();
 			}
-			bool local = false;
-			ParseExtensions(m_extensions, ref local);
+			bool ignoredChange = false;
+			ParseExtensions(m_extensions, ref ignoredChange);
 			// RingAll always has max-missed-calls forced to 0, overriding the configured value.
 			if (Strategy == ATCallCenterQueueStrategy.AllAtTheSameTime)
 			{
@@ -502,36 +502,36 @@ namespace CALBEREL.Atlas.CallCenter
 			// type is switched off disappear.
 			m_postActionsInBusiness.Clear();
 			m_postActionsOutOfBusiness.Clear();
-			foreach (var CCConfQ_FWD in a_queue.Forwardings)
+			foreach (var configForwarding in a_queue.Forwardings)
 			{
-				if (!CCConfQ_FWD.IsActive)
+				if (!configForwarding.IsActive)
 					continue;
 
-				if (CCConfQ_FWD.TimeType == ATCallCenterForwardingTimeType.InsideBusiness && !a_queue.ForwardingInsideBusinessActive)
+				if (configForwarding.TimeType == ATCallCenterForwardingTimeType.InsideBusiness && !a_queue.ForwardingInsideBusinessActive)
 					continue;
 
-				if (CCConfQ_FWD.TimeType == ATCallCenterForwardingTimeType.OutsideBusiness && !a_queue.ForwardingOutsideBusinessActive)
+				if (configForwarding.TimeType == ATCallCenterForwardingTimeType.OutsideBusiness && !a_queue.ForwardingOutsideBusinessActive)
 					continue;
 
 				try
 				{
 
 					CCQueuePostAction postAction = null;
-					var type = CCHelper.ATCallCenterForwardingTimeTypeToPostActionType(CCConfQ_FWD.TimeType);
+					var type = CCHelper.ATCallCenterForwardingTimeTypeToPostActionType(configForwarding.TimeType);
 					// A forwarding whose gateway data cannot be resolved is skipped. This applies
 					// to queue targets as well, because they also use sipGw.
-					if (!CallCenter.Instance.TryGetSipGwData(CCConfQ_FWD.TargetGateway, CCConfQ_FWD.TargetNumber, out string sipGw, out string sipDial))
+					if (!CallCenter.Instance.TryGetSipGwData(configForwarding.TargetGateway, configForwarding.TargetNumber, out string sipGw, out string sipDial))
 					{
-						Log.Module.ERROR(() => $"{this} Gateway data are not completable -> Guid:'{CCConfQ_FWD.TargetGateway}'!");
+						Log.Module.ERROR(() => $"{this} Gateway data are not completable -> Guid:'{configForwarding.TargetGateway}'!");
 						continue;
 					}
-					if (CCConfQ_FWD.TargetType == ATCallCenterForwardingTargetType.Queue)
+					if (configForwarding.TargetType == ATCallCenterForwardingTargetType.Queue)
 					{
-						postAction = new CCQueuePostAction(CCConfQ_FWD.TargetQueue, CCConfQ_FWD.TargetContainerID, sipGw, CCConfQ_FWD.TargetGateway);
+						postAction = new CCQueuePostAction(configForwarding.TargetQueue, configForwarding.TargetContainerID, sipGw, configForwarding.TargetGateway);
 					}
 					else
 					{
-						postAction = new CCQueuePostAction(sipDial, sipGw, CCConfQ_FWD.TargetGateway, CCConfQ_FWD.Duration);
+						postAction = new CCQueuePostAction(sipDial, sipGw, configForwarding.TargetGateway, configForwarding.Duration);
 					}
 					switch (type)
 					{
@@ -539,10 +539,10 @@ namespace CALBEREL.Atlas.CallCenter
 							// Order is the SortedList key, so forwardings run in ascending Order.
 							// A duplicate Order makes Add throw; the catch below logs it and skips
 							// only that forwarding.
-							m_postActionsInBusiness.Add(CCConfQ_FWD.Order, postAction);
+							m_postActionsInBusiness.Add(configForwarding.Order, postAction);
 							break;
 						case PostActionType.OutsideBusiness:
-							m_postActionsOutOfBusiness.Add(CCConfQ_FWD.Order, postAction);
+							m_postActionsOutOfBusiness.Add(configForwarding.Order, postAction);
 							break;
 						default:
 							Log.Module.ERROR(() => $"{this} Invalid post action Type '{type}'!");
@@ -677,10 +677,10 @@ namespace CALBEREL.Atlas.CallCenter
 			// new values are then cached. The first call with no waiting caller still reports no
 			// change, because the cached time starts at the same MinValue sentinel and the id
 			// starts empty.
-			var result = m_isCriticalWaitingTime != a_isCriticalWaitingTime || m_waitingTime != a_waitingTime || m_id != a_id;
+			var result = m_isCriticalWaitingTime != a_isCriticalWaitingTime || m_waitingTime != a_waitingTime || m_longestWaitingCallID != a_id;
 			m_isCriticalWaitingTime = a_isCriticalWaitingTime;
 			m_waitingTime = a_waitingTime;
-			m_id = a_id;
+			m_longestWaitingCallID = a_id;
 			return result;
 		}
 		private void ParseExtensions(Dictionary<string, string> a_extensions, ref bool a_configChanged)
@@ -708,9 +708,9 @@ namespace CALBEREL.Atlas.CallCenter
 						}
 						break;
 					case "AudioRecordingEnabled":
-						if (bool.TryParse(entry.Value, out var AudioRecEnabled))
+						if (bool.TryParse(entry.Value, out var audioRecEnabled))
 						{
-							AudioRecordingEnabled = AudioRecEnabled;
+							AudioRecordingEnabled = audioRecEnabled;
 						}
 						break;
 					case "AudioRecordingTargetPath":
@@ -729,8 +729,8 @@ namespace CALBEREL.Atlas.CallCenter
 				// Reading the state also updates CurrentExclusionSoundID as a side effect. The
 				// sound is set only when the active exclusion has a non-empty ID present in
 				// m_exclusionSoundMap, and is cleared otherwise.
-				var (item1, item2) = ScheduledWeek.CreateWorker(null, Name).GetIsItNowWithinBusinessHours();
-				if (null != item2 && !item2.ID.Equals(Guid.Empty) && this.m_exclusionSoundMap.TryGetValue(item2.ID, out var soundId))
+				var (isWithinBusinessHours, activeExclusion) = ScheduledWeek.CreateWorker(null, Name).GetIsItNowWithinBusinessHours();
+				if (null != activeExclusion && !activeExclusion.ID.Equals(Guid.Empty) && this.m_exclusionSoundMap.TryGetValue(activeExclusion.ID, out var soundId))
 				{
 					CurrentExclusionSoundID = soundId;
 				}
@@ -746,7 +746,7 @@ namespace CALBEREL.Atlas.CallCenter
 				{
 					cState = ATCallCenterQueueState.DisabledNoCalledNumberGiven;
 				}
-				else if (!item1)
+				else if (!isWithinBusinessHours)
 				{
 					cState = ATCallCenterQueueState.Disabled;
 				}
@@ -784,11 +784,11 @@ namespace CALBEREL.Atlas.CallCenter
 		internal ATCallCenterQueueDTO GetQueueDto()
 		{
 			var ccAgents = new List<ATCallCenterAgentDTO>();
-			var orderedDict = this.m_agents.Values.ToList();
+			var agentsByPosition = this.m_agents.Values.ToList();
 			// The sort indexes Queues[ID] for every agent, so each agent in m_agents must carry an
 			// entry for this queue. Without one the indexer throws and no DTO is built.
-			orderedDict.Sort((a, b) => a.Queues[ID].Position.CompareTo(b.Queues[ID].Position));
-			foreach (var cCAgent in orderedDict)
+			agentsByPosition.Sort((a, b) => a.Queues[ID].Position.CompareTo(b.Queues[ID].Position));
+			foreach (var cCAgent in agentsByPosition)
 				ccAgents.Add(cCAgent.GetAgentDto());
 
 			var caller = new List<ATCallCenterCallDTO>();
@@ -822,24 +822,24 @@ namespace CALBEREL.Atlas.CallCenter
 			var result = false;
 			try
 			{
-				Guid sound = Guid.Empty;
-				Guid music = Guid.Empty;
+				Guid announceSoundID = Guid.Empty;
+				Guid holdMusicID = Guid.Empty;
 				foreach (CCQueueSound cSound in m_sounds.Values)
 				{
 					switch (cSound.Usage)
 					{
 						case ATCallCenterSoundUsage.Waiting:
-							music = cSound.ID;
+							holdMusicID = cSound.ID;
 							break;
 						case ATCallCenterSoundUsage.Music:
-							sound = cSound.ID;
+							announceSoundID = cSound.ID;
 							break;
 						default:
 							break;
 					}
 					// The loop stops early once both IDs are found. If several sounds share a
 					// usage, the last one seen before that point wins.
-					if (sound != Guid.Empty && music != Guid.Empty)
+					if (announceSoundID != Guid.Empty && holdMusicID != Guid.Empty)
 						break;
 				}
 
@@ -855,7 +855,7 @@ namespace CALBEREL.Atlas.CallCenter
 					{"announce-frequency", m_announcementFrequency.ToString()},
 					{"wrapup-mode", WrapupSetting.ToString()},
 				};
-				if (sound == Guid.Empty)
+				if (announceSoundID == Guid.Empty)
 				{
 					cConfig.Add("announce-sound", "");
 				}
@@ -863,16 +863,16 @@ namespace CALBEREL.Atlas.CallCenter
 				{
 					// The doubled dollar and braces produce the literal "$${sounds_dir}" for the
 					// switch to expand, giving "$${sounds_dir}/callcenter/<guid>.wav".
-					cConfig.Add("announce-sound", $"$${{sounds_dir}}/callcenter/{sound}.wav");
+					cConfig.Add("announce-sound", $"$${{sounds_dir}}/callcenter/{announceSoundID}.wav");
 				}
-				if (music == Guid.Empty)
+				if (holdMusicID == Guid.Empty)
 				{
 					// Without a configured sound, the switch's local stream is used as hold music.
 					cConfig.Add("moh-sound", "local_stream://moh");
 				}
 				else
 				{
-					cConfig.Add("moh-sound", $"$${{sounds_dir}}/callcenter/{music}.wav");
+					cConfig.Add("moh-sound", $"$${{sounds_dir}}/callcenter/{holdMusicID}.wav");
 				}
 
 				cConfig.Add("time-base-score", m_timeBaseScore);

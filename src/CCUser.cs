@@ -375,16 +375,16 @@ internal class CCUser : CCBaseUserData
     /// </summary>
     internal int GetUserAsAgentCount()
     {
-        int num = 0;
-        foreach (CCContainer value in m_containers.Values)
+        int agentQueueCount = 0;
+        foreach (CCContainer ccContainer in m_containers.Values)
         {
-            if (value.User.TryGetValue(XPhoneXmppAddress, out var value2)&& value2.IsQueueAgent)
+            if (ccContainer.User.TryGetValue(XPhoneXmppAddress, out var ccContainerUser)&& ccContainerUser.IsQueueAgent)
             {
-                num += value2.Agent.Queues.Count;
+                agentQueueCount += ccContainerUser.Agent.Queues.Count;
             }
         }
 
-        return num;
+        return agentQueueCount;
     }
 
     /// <summary>
@@ -404,8 +404,8 @@ internal class CCUser : CCBaseUserData
             {
                 // Snapshot of the sessions at delivery time. Sessions added or removed during the
                 // loop do not change this pass.
-                ClientWcfSession[] array = m_clientSessions.Values.ToArray();
-                for (int i = 0; i < array.Length; i++)
+                ClientWcfSession[] sessionSnapshot = m_clientSessions.Values.ToArray();
+                for (int i = 0; i < sessionSnapshot.Length; i++)
                 {
                     switch (a_type)
                     {
@@ -432,7 +432,7 @@ internal class CCUser : CCBaseUserData
                                     }
                                 }
 
-                                array[i].FireOnContainerChange("CCUser.FireEvent", a_evt as ATCallCenterContainerChangedEventArgs);
+                                sessionSnapshot[i].FireOnContainerChange("CCUser.FireEvent", a_evt as ATCallCenterContainerChangedEventArgs);
                                 break;
                             }
                         case SessionEventType.Queue:
@@ -466,7 +466,7 @@ internal class CCUser : CCBaseUserData
                                     }
                                 }
 
-                                array[i].FireOnQueueChange("CCUser.FireEvent", a_evt as ATCallCenterQueueChangedEventArgs);
+                                sessionSnapshot[i].FireOnQueueChange("CCUser.FireEvent", a_evt as ATCallCenterQueueChangedEventArgs);
                                 break;
                             }
                         case SessionEventType.Agent:
@@ -497,34 +497,34 @@ internal class CCUser : CCBaseUserData
                                 if (m_hasAnyDevice == HasAnyDeviceStatus.No &&
                                     aTCallCenterAgentChangedEventArgs.Type == ATCallCenterAgentEventType.StateChanged)
                                 {
-                                    ATCallCenterAgentStateChangedEventArgs aTCallCenterAgentStateChangedEventArgs = aTCallCenterAgentChangedEventArgs as ATCallCenterAgentStateChangedEventArgs;
-                                    if (aTCallCenterAgentStateChangedEventArgs.State == ATCallCenterAgentSimpleState.OnBreak)
+                                    ATCallCenterAgentStateChangedEventArgs stateChangedEvt = aTCallCenterAgentChangedEventArgs as ATCallCenterAgentStateChangedEventArgs;
+                                    if (stateChangedEvt.State == ATCallCenterAgentSimpleState.OnBreak)
                                     {
-                                        aTCallCenterAgentStateChangedEventArgs.UpdateCause(ATCallCenterAgentChangeStateCause.NoAnyDeviceLine);
+                                        stateChangedEvt.UpdateCause(ATCallCenterAgentChangeStateCause.NoAnyDeviceLine);
                                     }
                                 }
 
-                                array[i].FireOnAgentChange("CCUser.FireEvent", aTCallCenterAgentChangedEventArgs);
+                                sessionSnapshot[i].FireOnAgentChange("CCUser.FireEvent", aTCallCenterAgentChangedEventArgs);
                                 break;
                             }
                         case SessionEventType.User:
                             {
-                                ATCallCenterUserEventArgs aTCallCenterUserEventArgs = a_evt as ATCallCenterUserEventArgs;
+                                ATCallCenterUserEventArgs userEvt = a_evt as ATCallCenterUserEventArgs;
                                 //User added to Container (on subscribe to Container)
-                                if (aTCallCenterUserEventArgs.Type == ATCallCenterUserEventType.Added && aTCallCenterUserEventArgs.XmppAddress == XPhoneXmppAddress)
+                                if (userEvt.Type == ATCallCenterUserEventType.Added && userEvt.XmppAddress == XPhoneXmppAddress)
                                 {
                                     // If the container is not registered for this user, the event
                                     // is dropped for that session.
-                                    if (m_containers.TryGetValue((aTCallCenterUserEventArgs as ATCallCenterUserAddedEventArgs).ContainerID, out var value))
+                                    if (m_containers.TryGetValue((userEvt as ATCallCenterUserAddedEventArgs).ContainerID, out var ccContainer))
                                     {
-                                        ATCallCenterContainerDTO aTCallCenterContainerDTO = value.GetInterfaceObject();
-                                        ATCallCenterContainerAddedEventArgs evt = new ATCallCenterContainerAddedEventArgs(aTCallCenterContainerDTO.ID, XPhoneXmppAddress, aTCallCenterContainerDTO);
-                                        array[i].FireOnContainerChange("CCUser.FireEvent", evt);
+                                        ATCallCenterContainerDTO containerDTO = ccContainer.GetInterfaceObject();
+                                        ATCallCenterContainerAddedEventArgs evt = new ATCallCenterContainerAddedEventArgs(containerDTO.ID, XPhoneXmppAddress, containerDTO);
+                                        sessionSnapshot[i].FireOnContainerChange("CCUser.FireEvent", evt);
                                     }
                                 }
                                 else
                                 {
-                                    array[i].FireOnUserChange("CCUser.FireEvent", a_evt as ATCallCenterUserEventArgs);
+                                    sessionSnapshot[i].FireOnUserChange("CCUser.FireEvent", userEvt);
                                 }
 
                                 break;
@@ -587,9 +587,9 @@ internal class CCUser : CCBaseUserData
 
             // An unknown container ID is only logged. a_resultAction is then never called, and
             // waiting callers run into their timeout.
-            if (m_containers.TryGetValue(a_detail.ContainerID, out var value))
+            if (m_containers.TryGetValue(a_detail.ContainerID, out var ccContainer))
             {
-                value.DoAgentChange(base.XPhoneXmppAddress, a_detail, AgentLineAddressNo, a_resultAction);
+                ccContainer.DoAgentChange(base.XPhoneXmppAddress, a_detail, AgentLineAddressNo, a_resultAction);
             }
             else
             {
@@ -620,12 +620,12 @@ internal class CCUser : CCBaseUserData
             }
 
             // We search for a valid container user (there is actually only one for each user) - Maybe in line callcenter not started yet?
-            foreach (CCContainer value in m_containers.Values.ToList())
+            foreach (CCContainer ccContainer in m_containers.Values.ToList())
             {
-                if (value.User.TryGetValue(XPhoneXmppAddress, out CCContainerUser tempContainerUser) && (null != tempContainerUser.Agent))
+                if (ccContainer.User.TryGetValue(XPhoneXmppAddress, out CCContainerUser tempContainerUser) && (null != tempContainerUser.Agent))
                 {
                     TaskCompletionSource<bool> completionSource = new TaskCompletionSource<bool>();
-                    ChangeAgent(new ATCallCenterAgentActionChangeState(Guid.NewGuid(), value.ID, a_state, a_cause), (string a_ID, ATCallCenterResultEventArgs a_args) => completionSource.TrySetResult(a_args.Success));
+                    ChangeAgent(new ATCallCenterAgentActionChangeState(Guid.NewGuid(), ccContainer.ID, a_state, a_cause), (string a_ID, ATCallCenterResultEventArgs a_args) => completionSource.TrySetResult(a_args.Success));
 
                     // Wait until task complete or timeout; returns false on timeout or failure
                     changeAgentResult = completionSource.Task.Wait(Timeout) && completionSource.Task.Result;
@@ -666,12 +666,12 @@ internal class CCUser : CCBaseUserData
         CCContainerUser containerUserTemp = null;
         CCContainer containerTemp = null;
 
-        foreach (CCContainer value in m_containers.Values.ToList())
+        foreach (CCContainer ccContainer in m_containers.Values.ToList())
         {
-            if (value.User.TryGetValue(XPhoneXmppAddress, out CCContainerUser tempContainerUser) && (null != tempContainerUser.Agent))
+            if (ccContainer.User.TryGetValue(XPhoneXmppAddress, out CCContainerUser tempContainerUser) && (null != tempContainerUser.Agent))
             {
                 containerUserTemp = tempContainerUser;
-                containerTemp = value;
+                containerTemp = ccContainer;
                 break;
             }
         }
@@ -736,11 +736,11 @@ internal class CCUser : CCBaseUserData
 
         try
         {
-            foreach (CCContainer value in m_containers.Values)
+            foreach (CCContainer ccContainer in m_containers.Values)
             {
-                if (value.User.TryGetValue(XPhoneXmppAddress, out var value2) && value2.IsAgent)
+                if (ccContainer.User.TryGetValue(XPhoneXmppAddress, out var ccContainerUser) && ccContainerUser.IsAgent)
                 {
-                    state = CCHelper.AgentStateToATCallCenterAgentSimpleState(value2.Agent.State);
+                    state = CCHelper.AgentStateToATCallCenterAgentSimpleState(ccContainerUser.Agent.State);
                 }
             }
         }
@@ -767,9 +767,9 @@ internal class CCUser : CCBaseUserData
         try
         {
             // An unknown container ID is ignored silently, and a_resultAction is not called.
-            if (m_containers.TryGetValue(a_detail.ContainerID, out var value))
+            if (m_containers.TryGetValue(a_detail.ContainerID, out var ccContainer))
             {
-                value.DoQueueChange(base.XPhoneXmppAddress, a_detail, a_resultAction);
+                ccContainer.DoQueueChange(base.XPhoneXmppAddress, a_detail, a_resultAction);
             }
         }
         catch (Exception ex)
@@ -790,9 +790,9 @@ internal class CCUser : CCBaseUserData
             lock (m_syncRoot)
             {
                 List<ATCallCenterContainerDTO> list = new List<ATCallCenterContainerDTO>();
-                foreach (CCContainer value in m_containers.Values)
+                foreach (CCContainer ccContainer in m_containers.Values)
                 {
-                    ATCallCenterContainerDTO interfaceObject = value.GetInterfaceObject();
+                    ATCallCenterContainerDTO interfaceObject = ccContainer.GetInterfaceObject();
                     if (!HasLicense)
                     {
                         ContainerLicenseAdaption(interfaceObject);

@@ -138,7 +138,7 @@ namespace CALBEREL.Atlas.CallCenter
                             ATUserIncludeFlag.S_USER_INCLUDE_DEFAULT, true), m_userService.Register(
                             new USMSubscription(g, RegisteredDataTypes, g, false)));
                         var needsBreak = NeedsBreak(udAdd);
-                        if (NeedsBreak(udAdd))
+                        if (needsBreak)
                             udAdd.ActiveBreak = SetAutoBreak(g);
 
                         Log.Module.TRACE(() => $"[{udAdd.Description}][AutoBreak] Registered Agent, Break active: {needsBreak}");

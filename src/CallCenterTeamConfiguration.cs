@@ -349,10 +349,10 @@ namespace CALBEREL.Atlas.CallCenter
 
                 // The team is rebuilt only when membership, queues or the name changed; the first
                 // existing team for this container is reused, otherwise a new one is created.
-                var createTeam = (addedUsers.Count + removedUsers.Count + e.QueuesAdded.Count + e.QueuesRemoved.Count) > 0;
+                var rebuildTeam = (addedUsers.Count + removedUsers.Count + e.QueuesAdded.Count + e.QueuesRemoved.Count) > 0;
                 var renameTeam = e.Before.Name != e.After.Name;
 
-                if (createTeam || renameTeam)
+                if (rebuildTeam || renameTeam)
                 {
                     try
                     {
@@ -437,8 +437,8 @@ namespace CALBEREL.Atlas.CallCenter
                 // queue users or interface changes.
                 if (!container.IsActiveCallCenter) return;
 
-                var states = container.Users.Where(x => x.IsCallCenterUser).Select(x => Tuple.Create<ATGuid, TeamDesk.CCConfigurationUser>(new ATGuid(x.ID), x)).ToList();
-                if (states.Count == 0) return;
+                var callCenterUsers = container.Users.Where(x => x.IsCallCenterUser).Select(x => Tuple.Create<ATGuid, TeamDesk.CCConfigurationUser>(new ATGuid(x.ID), x)).ToList();
+                if (callCenterUsers.Count == 0) return;
 
                 container.Queues.ForEach(q => AddOrUpdateQueueUser(container, q, queueUsers));
 
@@ -456,7 +456,7 @@ namespace CALBEREL.Atlas.CallCenter
                     team.Name = container.Name;
 
                     team.ObserverGroup = queueUsers.ToList();
-                    team.ObserverGroup.AddRange(states.Select(x => x.Item1));
+                    team.ObserverGroup.AddRange(callCenterUsers.Select(x => x.Item1));
 
                     Services.TeamManager.SaveOrUpdate(team);
                     Log.Module.TRACE(() => string.Format("CallCenterTeam {0}, {1} created", team.Name, team.ObjectGuid), nameof(HandleConfigurationAdded));
@@ -467,7 +467,7 @@ namespace CALBEREL.Atlas.CallCenter
                 }
 
                 List<TeamDesk.CCConfigurationContainerBase> containers = null;
-                states.ForEach(x => SetCallCenterInterface(x.Item1, true, VerifyAgent(ref containers, container.ID, x.Item2.ID, x.Item2.CanBeAssignedAgentRole)));
+                callCenterUsers.ForEach(x => SetCallCenterInterface(x.Item1, true, VerifyAgent(ref containers, container.ID, x.Item2.ID, x.Item2.CanBeAssignedAgentRole)));
             }
             catch (Exception ex)
             {

@@ -88,13 +88,13 @@ namespace CALBEREL.Atlas.CallCenter.Lower.XCC
         public override string ToString()
         {
             var sb = new StringBuilder();
-            foreach (var iacsc in _cause)
+            foreach (var stateCause in _cause)
             {
-                sb.Append($"{iacsc}; ");
+                sb.Append($"{stateCause}; ");
             }
-            var list = sb.ToString();
+            var causeList = sb.ToString();
 
-            return $"Cause:[{list.Trim()}] PreRequestCause:{_preRequestCause}";
+            return $"Cause:[{causeList.Trim()}] PreRequestCause:{_preRequestCause}";
         }
     }
 }
