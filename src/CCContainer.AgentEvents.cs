@@ -10,10 +10,8 @@ namespace CALBEREL.Atlas.CallCenter
 {
 	internal partial class CCContainer
 	{
-		private void HandleAgentEvent(EventArgs a_evt, object sender)
+		private void HandleAgentEvent(CCAgentEventArgs eventArg, CCContainerUser user)
 		{
-			CCAgentEventArgs eventArg = a_evt as CCAgentEventArgs;
-			CCContainerUser  user     = sender as CCContainerUser;
 
 			ATCallCenterAgentChangedEventArgs agent_args      = null;
 			ATCallCenterAgentInfoStateChangedEventArgs  info_args       = null;
@@ -89,7 +87,7 @@ namespace CALBEREL.Atlas.CallCenter
 											&& info.AgentData.Count > 0
 											&& info.AgentData.FirstOrDefault(x => x.Agent == agent.User.XPhoneUserGuid && x.IsConnected && !x.IsEndWrapUp) != null)
 										{
-											Log.Module.TRACE(() => string.Format("{0}[{1}] Set end of wrapup: noWrapUp?{2}", this, agent.Name, noWrapUp), default(ATLogEventType));
+											Log.Module.TRACE(() => string.Format("{0}[{1}] Set end of wrapup: noWrapUp?{2}", this, agent.Name, noWrapUp), ATLogEventType.None);
 
 											info.UpdateAgentEndWrapup(agent.User.XPhoneUserGuid, noWrapUp ? DateTime.MinValue : DateTime.UtcNow);
 											break;
@@ -195,7 +193,7 @@ namespace CALBEREL.Atlas.CallCenter
 			catch(Exception e)
 			{
 				// Only the message is logged here, without the stack trace.
-				Log.Module.ERROR(() => string.Format("{0} {1} {2}", this, a_evt, e.Message));
+				Log.Module.ERROR(() => string.Format("{0} {1} {2}", this, eventArg, e.Message));
 			}
 		}
 	}

@@ -192,13 +192,13 @@ namespace CALBEREL.Atlas.CallCenter
                         CCQueueCallingNumberUpdateEvtArgs castedArgs = a_evt as CCQueueCallingNumberUpdateEvtArgs;
                         // Availability is recorded before the change. The queue config is pushed
                         // to the lower layer only when the calling data switches availability.
-                        bool canceledAvailable = queue.IsAvailable;
+                        bool wasAvailable = queue.IsAvailable;
                         queue.ChangeCallingData(castedArgs.CallingDataList);
                         // A failed config push is logged but does not abort the update. The
                         // calling-data event is still built and raised.
                         try
                         {
-                            if (canceledAvailable != queue.IsAvailable)
+                            if (wasAvailable != queue.IsAvailable)
                             {
                                 AddOrUpdateQueueConfigToLower(queue, false, false, true);
                             }

@@ -19,15 +19,15 @@ namespace CALBEREL.Atlas.CallCenter
     {
         /// <summary>
         /// Resolves the number service used to format a waiting caller's number and returns it with
-        /// the formatted caller name. Either element may be null: both are null when no service is
-        /// found, and the name is null when the number is empty or formatting throws.
+        /// the formatted caller number. Either element may be null: both are null when no service is
+        /// found, and the number is null when the given number is empty or formatting throws.
         /// </summary>
-        private (CnoServiceClass cnoService, string callerName) GetCallerInfo(ATGuid a_queueCnoID, string a_sipGwCnoID, string a_callerNumber)
+        private (CnoServiceClass cnoService, string formattedNumber) GetCallerInfo(ATGuid a_queueCnoID, string a_sipGwCnoID, string a_callerNumber)
         {
             // Kept outside the try so an exception still returns whatever service was already
             // found.
             CnoServiceClass callerCNO = null;
-            string callerName = null;
+            string formattedNumber = null;
             try
             {
                 // preconditions ---------------------------
@@ -35,7 +35,7 @@ namespace CALBEREL.Atlas.CallCenter
                 if (a_queueCnoID == ATGuid.Empty && string.IsNullOrEmpty(a_sipGwCnoID))
                 {
                     Log.Module.ERROR(() => string.Format("{0} Wrong parameters!", this));
-                    return (callerCNO, callerName);
+                    return (callerCNO, formattedNumber);
                 }
                 //
                 // -----------------------------------------
@@ -53,7 +53,7 @@ namespace CALBEREL.Atlas.CallCenter
                 else
                 {
                     Log.Module.ERROR(() => string.Format("{0} No CNO service found!", this));
-                    return (callerCNO, callerName);
+                    return (callerCNO, formattedNumber);
                 }
 
                 // convert callerNumber
@@ -61,18 +61,16 @@ namespace CALBEREL.Atlas.CallCenter
                 if (string.IsNullOrEmpty(a_callerNumber))
                 {
                     Log.Module.ERROR(() => string.Format("{0} 'a_callerNumber' is null or empty!", this));
-                    return (callerCNO, callerName);
+                    return (callerCNO, formattedNumber);
                 }
-                // Despite the variable name, this holds the caller number reformatted as E.164
-                // with a leading plus, not a directory name.
-                callerName = callerCNO.DisplayToDisplayFmt(a_callerNumber, enumCallNumberFormat.E164_WithPlus);
+                formattedNumber = callerCNO.DisplayToDisplayFmt(a_callerNumber, enumCallNumberFormat.E164_WithPlus);
             }
             catch (Exception x)
             {
                 Log.Module.ERROR(() => string.Format("{0} {1}", this, x.Message));
             }
 
-            return (callerCNO, callerName);
+            return (callerCNO, formattedNumber);
         }
 
         /// <summary>
@@ -262,10 +260,6 @@ namespace CALBEREL.Atlas.CallCenter
                             throw new ApplicationException("'a_detail' is wrong object type!");
                         Log.Module.TRACE(() => string.Format("{0} Event 'ATCallCenterAgentActionChangeState'", this));
                         ATCallCenterAgentSimpleState agentSimpleState = ev.State;
-                        // Available is handled the same as Waiting, both for the state that gets
-                        // sent and for the logon check below.
-                        if (ev.State == ATCallCenterAgentSimpleState.Available)
-                            agentSimpleState = ATCallCenterAgentSimpleState.Available;
                         var newState = agentSimpleState.ATCallCenterAgentSimpleStateToAgentState();
                         Log.Module.TRACE(() => string.Format("{0} Agent simple state: {1} - AutoLogon state: {2}", this, agentSimpleState, newState));
 

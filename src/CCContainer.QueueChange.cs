@@ -280,7 +280,7 @@ namespace CALBEREL.Atlas.CallCenter
                                     throw new ApplicationException($"For the queue '{queue.Name}' is the feature 'AddAgentsAutomatically' enabled!");
                                 }
 
-                                if (a_detail is ATCallCenterQueueActionUpdateAgents agents)
+                                if (a_detail is ATCallCenterQueueActionUpdateAgents updateAgents)
                                 {
                                     //# Changes #########
                                     List<ATCallCenterAgentDTO> addedAgents = null;
@@ -293,12 +293,12 @@ namespace CALBEREL.Atlas.CallCenter
                                     bool orderChanged = false;
                                     //# Changes #########
 
-                                    if (agents.AgentsRemove != null)
+                                    if (updateAgents.AgentsRemove != null)
                                     {
                                         List<CCContainerUser> paRemovedList = new List<CCContainerUser>();
                                         // Unknown user names are skipped. Known users who are not
                                         // in the queue add an error text and are skipped.
-                                        agents.AgentsRemove.ForEach((agentName) =>
+                                        updateAgents.AgentsRemove.ForEach((agentName) =>
                                         {
                                             if (m_user.TryGetValue(agentName, out CCContainerUser usr))
                                             {
@@ -330,7 +330,7 @@ namespace CALBEREL.Atlas.CallCenter
                                         // For example, 1, 3 and 4 become 1, 2 and 3. This happens
                                         // only in configuration; in-memory positions are left as
                                         // they are.
-                                        if (agents.AgentsOrder == null)
+                                        if (updateAgents.AgentsOrder == null)
                                         {
                                             List<CCAgent> currentAgents = new List<CCAgent>(queue.Agents);
 
@@ -353,12 +353,12 @@ namespace CALBEREL.Atlas.CallCenter
                                         }
                                     }
 
-                                    if (agents.AgentsAddOrUpdate != null)
+                                    if (updateAgents.AgentsAddOrUpdate != null)
                                     {
                                         List<(ATUri agent, int position)> addList = new List<(ATUri agent, int position)>();
                                         addedAgents = new List<ATCallCenterAgentDTO>();
 
-                                        agents.AgentsAddOrUpdate.ForEach((agent) =>
+                                        updateAgents.AgentsAddOrUpdate.ForEach((agent) =>
                                         {
                                             if (m_user.TryGetValue(agent.XmppAddress, out CCContainerUser usr))
                                             {
@@ -421,10 +421,10 @@ namespace CALBEREL.Atlas.CallCenter
                                     // 1, so the first entry gets position 1. Queue agents missing
                                     // from the list get -1 both in storage and on the lower layer,
                                     // and an error text.
-                                    if (agents.AgentsOrder != null)
+                                    if (updateAgents.AgentsOrder != null)
                                     {
                                         List<string> orderList = new List<string>();
-                                        foreach (ATUri agent in agents.AgentsOrder)
+                                        foreach (ATUri agent in updateAgents.AgentsOrder)
                                         {
                                             orderList.Add(agent.Value);
                                         }

@@ -46,7 +46,7 @@ namespace CALBEREL.Atlas.CallCenter
                     List<ATCallCenterAgentDTO> addedAgents = new List<ATCallCenterAgentDTO>();
                     List<ATUri> removedAgents = new List<ATUri>();
                     List<ATUri> orderedAgents = new List<ATUri>();
-                    var updateAvailabilityTaskList = new List<Task>();
+                    var agentResponseTasks = new List<Task>();
 
                     lock (m_syncRoot)
                     {
@@ -76,9 +76,8 @@ namespace CALBEREL.Atlas.CallCenter
 
                             // This strategy event is fired after the lock; info clients learn of the
                             // change through infoEvt.
-                            var evt = new ATCallCenterQueueStrategyChangedEventArgs(queue.ID, this.ID,
+                            strategyEvt = new ATCallCenterQueueStrategyChangedEventArgs(queue.ID, this.ID,
                                 queue.Strategy, null);
-                            strategyEvt = evt;
                             infoEvt = new ATCallCenterConfigQueueChangedInfoEventArgs(queue.ID, this.ID,
                                 queue.GetQueueDto());
                             if (queue.TryGetLowerConfig(out var lowCfg))
@@ -141,7 +140,7 @@ namespace CALBEREL.Atlas.CallCenter
                                         // DelayWithCancellationAsync.
                                         CancellationTokenSource timeoutCancellationSource =
                                             new CancellationTokenSource();
-                                        updateAvailabilityTaskList.Add(DelayWithCancellationAsync(
+                                        agentResponseTasks.Add(DelayWithCancellationAsync(
                                             timeoutCancellationSource.Token));
                                         m_lower.QueueAddAgent(queue.LowerName,
                                             user.XPhoneXmppAddress.Value, agent.AgentLevel, agent.AgentPriority, r =>
@@ -188,7 +187,7 @@ namespace CALBEREL.Atlas.CallCenter
                                     {
                                         CancellationTokenSource timeoutCancellationSource =
                                             new CancellationTokenSource();
-                                        updateAvailabilityTaskList.Add(DelayWithCancellationAsync(
+                                        agentResponseTasks.Add(DelayWithCancellationAsync(
                                             timeoutCancellationSource.Token));
                                         m_lower.QueueUpdateAgent(queue.LowerName,
                                             user.XPhoneXmppAddress.Value, agent.AgentLevel, agent.AgentPriority, r =>
@@ -215,32 +214,32 @@ namespace CALBEREL.Atlas.CallCenter
 
                             #region REMOVE
 
-                            foreach (var ContainerUserAsAgent in agentsToRemove)
+                            foreach (var agentToRemove in agentsToRemove)
                             {
                                 lock (m_syncRoot)
                                 {
                                     // The removal is listed for the clients before the lower layer
                                     // confirms it, so a failed removal is still reported as
                                     // removed.
-                                    removedAgents.Add(ContainerUserAsAgent.User.XPhoneXmppAddress);
+                                    removedAgents.Add(agentToRemove.User.XPhoneXmppAddress);
 
                                     CancellationTokenSource timeoutCancellationSource = new CancellationTokenSource();
-                                    updateAvailabilityTaskList.Add(
+                                    agentResponseTasks.Add(
                                         DelayWithCancellationAsync(timeoutCancellationSource.Token));
                                     m_lower.QueueRemoveAgent(queue.LowerName,
-                                        ContainerUserAsAgent.User.XPhoneXmppAddress.Value, false, r =>
+                                        agentToRemove.User.XPhoneXmppAddress.Value, false, r =>
                                         {
                                             if (r.Success)
                                             {
                                                 Log.Module.TRACE(() =>
-                                                    $"{this} Agent '{ContainerUserAsAgent.User.XPhoneDisplayName}' removed from queue '{queue.Name}'",
+                                                    $"{this} Agent '{agentToRemove.User.XPhoneDisplayName}' removed from queue '{queue.Name}'",
                                                     ATLogEventType.NONE, ATLogLevel.VERBOSE);
-                                                QueueDeleteAgentResponseProcessing(r, ContainerUserAsAgent.User, queue.ID, false);
+                                                QueueDeleteAgentResponseProcessing(r, agentToRemove.User, queue.ID, false);
                                             }
                                             else
                                             {
                                                 Log.Module.ERROR(() =>
-                                                    $"{this} Failed to remove agent '{ContainerUserAsAgent.User.XPhoneDisplayName}' from lower queue layer! ");
+                                                    $"{this} Failed to remove agent '{agentToRemove.User.XPhoneDisplayName}' from lower queue layer! ");
                                             }
 
                                             timeoutCancellationSource?.Cancel();
@@ -296,7 +295,7 @@ namespace CALBEREL.Atlas.CallCenter
                     // ConfigureAwait(true) resumes on the captured context, if one exists. The
                     // agent list is read only after every lower-layer agent request has answered
                     // or timed out.
-                    await Task.WhenAll(updateAvailabilityTaskList).ConfigureAwait(true);
+                    await Task.WhenAll(agentResponseTasks).ConfigureAwait(true);
                     var orderedQueueAgents = queue.Agents.ToList();
                     // Agents are sorted ordinally by XMPP address so that clients receive a stable
                     // order. For example, "a@x" comes before "b@x".

@@ -60,15 +60,15 @@ namespace CALBEREL.Atlas.CallCenter
                             var callerInfo = GetCallerInfo(queue.CnoServiceGuid, evt.CnoID,
                                 evt.MemberNumber);
                             var cnoService = callerInfo.cnoService;
-                            var CallerName = callerInfo.callerName;
+                            var displayNumber = callerInfo.formattedNumber;
 
-                            // When no caller name was resolved, the number is shown as the name,
-                            // the call type stays Error, and no directory query is started. A
-                            // query is started only when GetCallerInfo produced a name. That path
+                            // When no number was formatted, the raw number is shown, the call
+                            // type stays Error, and no directory query is started. A query is
+                            // started only when GetCallerInfo formatted the number. That path
                             // also relies on cnoService being non-null, because IsExternal is
                             // called on it.
-                            if (CallerName == null)
-                                CallerName = evt.MemberNumber;
+                            if (displayNumber == null)
+                                displayNumber = evt.MemberNumber;
                             else
                             {
                                 callType = cnoService.IsExternal(evt.MemberNumber) ? ATCallCenterCallType.ExternalCall : ATCallCenterCallType.InternalCall;
@@ -80,15 +80,15 @@ namespace CALBEREL.Atlas.CallCenter
                                 // call.
                                 m_vDirQueryInfos.TryAdd(vDirQueryID, 
                                     new System.ValueTuple<Guid, CCQueueCall>(queue.ID, 
-                                        new CCQueueCall(evt.XccMemberUuid, evt.XccMemberSessionUuid, evt.MemberName, CallerName, evt.JoinedTime)));
+                                        new CCQueueCall(evt.XccMemberUuid, evt.XccMemberSessionUuid, evt.MemberName, displayNumber, evt.JoinedTime)));
                             }
                             // A caller without a resolved number service is journaled with
                             // ATGuid.Empty as its service.
                             if (cnoService != null)
                                 callerCnoServiceGuid = new ATGuid(cnoService.Guid);
                             memberEvent = new ATCallCenterQueueMemberStartEventArgs(queueID, containerID, evt.MemberName, 
-                                CallerName, evt.XccMemberUuid, evt.JoinedTime);
-                            queue.AddCall(new CCQueueCall(evt.XccMemberUuid, evt.XccMemberSessionUuid, evt.MemberName, CallerName, evt.JoinedTime));
+                                displayNumber, evt.XccMemberUuid, evt.JoinedTime);
+                            queue.AddCall(new CCQueueCall(evt.XccMemberUuid, evt.XccMemberSessionUuid, evt.MemberName, displayNumber, evt.JoinedTime));
                             var callInfo = new CCCallerInfoData(
                                 evt.XccMemberUuid, evt.XccMemberSessionUuid, this.ID, queue.ID, queue.Name,
                                 evt.CalledQueueNumber, callerCnoServiceGuid, queue.Strategy,
@@ -111,10 +111,10 @@ namespace CALBEREL.Atlas.CallCenter
                         var callerInfo = GetCallerInfo(queue.CnoServiceGuid, evt.CnoID,
                             evt.MemberNumber);
                         var cnoService = callerInfo.cnoService;
-                        var CallerName = callerInfo.callerName;
+                        var displayNumber = callerInfo.formattedNumber;
 
-                        if (CallerName == null)
-                            CallerName = evt.MemberNumber;
+                        if (displayNumber == null)
+                            displayNumber = evt.MemberNumber;
                         else
                             callType = cnoService.IsExternal(evt.MemberNumber) ? ATCallCenterCallType.ExternalCall 
                                 : ATCallCenterCallType.InternalCall;
@@ -223,9 +223,9 @@ namespace CALBEREL.Atlas.CallCenter
                             var callerInfo = GetCallerInfo(queue.CnoServiceGuid, evt.CnoID,
                                 evt.NewCallerNo);
                             var cnoService = callerInfo.cnoService;
-                            var CallerName = callerInfo.callerName;
-                            if (CallerName == null)
-                                CallerName = evt.NewCallerNo;
+                            var displayNumber = callerInfo.formattedNumber;
+                            if (displayNumber == null)
+                                displayNumber = evt.NewCallerNo;
                             else
                             {
                                 IECCS.ATCallCenterCallType callType = cnoService.IsExternal(evt.NewCallerNo)
@@ -238,11 +238,11 @@ namespace CALBEREL.Atlas.CallCenter
                                 // caller name is relevant for an update.
                                 m_vDirQueryInfos.TryAdd(vDirQueryID,
                                     new System.ValueTuple<Guid, CCQueueCall>(queue.ID,
-                                        new CCQueueCall(call.ID, call.SessionID, "", CallerName, DateTime.MinValue)));
+                                        new CCQueueCall(call.ID, call.SessionID, "", displayNumber, DateTime.MinValue)));
                             }
                             // The queue entry's name is cleared and the number slot is set to the
-                            // resolved caller name, or to the new number when no name was found.
-                            queue.UpdateCallerNo(call.ID, "", CallerName);
+                            // formatted number, or to the raw new number when none was formatted.
+                            queue.UpdateCallerNo(call.ID, "", displayNumber);
 
                             memberEvent = new ATCallCenterQueueMemberUpdateEventArgs(queue.ID, this.ID, call.Name, call.Number, call.ID);
                             break;
@@ -481,8 +481,7 @@ namespace CALBEREL.Atlas.CallCenter
                     {
                         // If the query cannot be started, its pending entry is removed so that
                         // m_vDirQueryInfos does not keep an entry no callback will ever consume.
-                        System.ValueTuple<Guid, CCQueueCall> queryInfo;
-                        m_vDirQueryInfos.TryRemove(vDirQueryID, out queryInfo);
+                        m_vDirQueryInfos.TryRemove(vDirQueryID, out _);
                         this.WARNING();
                     }
                 }

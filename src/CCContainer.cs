@@ -34,7 +34,7 @@ namespace CALBEREL.Atlas.CallCenter
                 {
                     // Users are keyed by XMPP address, so a second configuration entry with the
                     // same address is not added. The result is ignored here.
-                    TryAddUser(user, out CCContainerUser tmpContUser);
+                    TryAddUser(user, out _);
                 }
             }
 
@@ -45,11 +45,11 @@ namespace CALBEREL.Atlas.CallCenter
 
                 // Calling numbers are loaded once at construction. Later changes come through
                 // OnQueueCallingNumberChanged once Init has subscribed.
-                var init = CallCenter.Instance.GetQueueCallingNumber(q.ID);
-                if (init != null)
+                var queueCallingNumbers = CallCenter.Instance.GetQueueCallingNumber(q.ID);
+                if (queueCallingNumbers != null)
                 {
                     List<(string, string)> items = new List<(string, string)>();
-                    foreach (var item in init)
+                    foreach (var item in queueCallingNumbers)
                         items.Add((item.CallingNumber, item.Comment));
 
                     newQueue.ChangeCallingData(items);
@@ -206,30 +206,30 @@ namespace CALBEREL.Atlas.CallCenter
                                 // TryRemove keeps a call from being handled twice if it was
                                 // already removed elsewhere. The End event is only collected here
                                 // and is fired after the lock is released.
-                                if (call.IsFinished && m_callInfo.TryRemove(call.CallID, out CCCallerInfoData value))
+                                if (call.IsFinished && m_callInfo.TryRemove(call.CallID, out CCCallerInfoData finishedCall))
                                 {
-                                    Log.Module.TRACE(() => $"{this} CallInfo(count:{m_callInfo.Count}) finished {value.CallerNumber} Start:{value.Start.ToString("dd.MM.yyyy HH:mm:ss")} stopped:{value.End.ToString("dd.MM.yyyy HH:mm:ss")}", ATLogEventType.None);
-                                    evts.Add(value.GetInfoEventArgs(Info.ATCallCenterInfoEventChangedFlags.End));
+                                    Log.Module.TRACE(() => $"{this} CallInfo(count:{m_callInfo.Count}) finished {finishedCall.CallerNumber} Start:{finishedCall.Start.ToString("dd.MM.yyyy HH:mm:ss")} stopped:{finishedCall.End.ToString("dd.MM.yyyy HH:mm:ss")}", ATLogEventType.None);
+                                    evts.Add(finishedCall.GetInfoEventArgs(Info.ATCallCenterInfoEventChangedFlags.End));
                                 }
-                                else if (call.End != DateTime.MinValue && DateTime.UtcNow - call.End > TimeSpan.FromHours(4) && m_callInfo.TryRemove(call.CallID, out CCCallerInfoData call2))
+                                else if (call.End != DateTime.MinValue && DateTime.UtcNow - call.End > TimeSpan.FromHours(4) && m_callInfo.TryRemove(call.CallID, out CCCallerInfoData wrapUpTimedOutCall))
                                 {
                                     call.ForceToFinish();
-                                    Log.Module.ERROR(() => $"{this} CallInfo finished because end-wrapup-timeout {call2.CallerNumber} started:{call2.Start.ToString("dd.MM.yyyy HH:mm:ss")} stopped:{call2.End.ToString("dd.MM.yyyy HH:mm:ss")}");
+                                    Log.Module.ERROR(() => $"{this} CallInfo finished because end-wrapup-timeout {wrapUpTimedOutCall.CallerNumber} started:{wrapUpTimedOutCall.Start.ToString("dd.MM.yyyy HH:mm:ss")} stopped:{wrapUpTimedOutCall.End.ToString("dd.MM.yyyy HH:mm:ss")}");
 
                                 }
-                                else if (DateTime.UtcNow - call.Start > TimeSpan.FromHours(6) && m_callInfo.TryRemove(call.CallID, out CCCallerInfoData call1))
+                                else if (DateTime.UtcNow - call.Start > TimeSpan.FromHours(6) && m_callInfo.TryRemove(call.CallID, out CCCallerInfoData startTimedOutCall))
                                 {
                                     call.ForceToFinish();
-                                    Log.Module.ERROR(() => $"{this} CallInfo finished because start-timeout {call1.CallerNumber} started:{call1.Start.ToString("dd.MM.yyyy HH:mm:ss")}");
+                                    Log.Module.ERROR(() => $"{this} CallInfo finished because start-timeout {startTimedOutCall.CallerNumber} started:{startTimedOutCall.Start.ToString("dd.MM.yyyy HH:mm:ss")}");
                                 }
                             }
                         }
 
                         // Info events are fired outside m_syncRoot, so a handler that calls back
                         // into this container cannot block under the lock.
-                        foreach (var callInfo in evts)
+                        foreach (var infoEvent in evts)
                         {
-                            CallCenterData.Instance.FireInfoEvent(callInfo);
+                            CallCenterData.Instance.FireInfoEvent(infoEvent);
                         }
                     }
                     catch (Exception ex)
@@ -622,7 +622,7 @@ namespace CALBEREL.Atlas.CallCenter
 
         #region Members
         private readonly object m_syncRoot = new object();
-        private readonly ConcurrentDictionary<ATGuid, (Guid containerId, CCQueueCall call)> m_vDirQueryInfos = new ConcurrentDictionary<ATGuid, (Guid, CCQueueCall)>();
+        private readonly ConcurrentDictionary<ATGuid, (Guid queueId, CCQueueCall call)> m_vDirQueryInfos = new ConcurrentDictionary<ATGuid, (Guid, CCQueueCall)>();
 
         private readonly ATTaskQueueEx m_lowerEventQueue = new ATTaskQueueEx(null);
 
