@@ -378,14 +378,14 @@ namespace CALBEREL.Atlas.CallCenter
             // is not found also yields "".
             if (string.IsNullOrWhiteSpace(a_key)) return "";
             if (string.IsNullOrWhiteSpace(a_extensions)) return "";
-            System.Collections.Concurrent.ConcurrentDictionary<string, string> displayValues;
+            System.Collections.Concurrent.ConcurrentDictionary<string, string> extensionValues;
             string errorMessage;
-            bool success = CALBEREL.Atlas.CallCenter.CCHelper.TryGetDictionaryFromString(a_extensions, out displayValues, out errorMessage);
+            bool success = CALBEREL.Atlas.CallCenter.CCHelper.TryGetDictionaryFromString(a_extensions, out extensionValues, out errorMessage);
             // A malformed extensions string throws instead of returning "", so bad stored data is
             // not mistaken for a missing key.
             if (success == false) throw new InvalidOperationException(errorMessage);
             string s;
-            displayValues.TryGetValue(a_key, out s);
+            extensionValues.TryGetValue(a_key, out s);
             if (s == null) return "";
             // Reverses the escaping done in AddDBExtension, so a stored value gets back its ';'
             // and '=' characters. A value that already held one of the marker strings before it
@@ -411,22 +411,22 @@ namespace CALBEREL.Atlas.CallCenter
             // contain ';' or '='.
             a_value = a_value.Replace(";", "XXXU+0003BXXX");
             a_value = a_value.Replace("=", "XXXU+003DXXX");
-            System.Collections.Concurrent.ConcurrentDictionary<string, string> displayValues;
+            System.Collections.Concurrent.ConcurrentDictionary<string, string> extensionValues;
             string errorMessage = "";
             if (string.IsNullOrWhiteSpace(a_extensions))
-                displayValues = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
+                extensionValues = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
             else {
-                bool success = CALBEREL.Atlas.CallCenter.CCHelper.TryGetDictionaryFromString(a_extensions, out displayValues, out errorMessage);
+                bool success = CALBEREL.Atlas.CallCenter.CCHelper.TryGetDictionaryFromString(a_extensions, out extensionValues, out errorMessage);
                 // Existing malformed content throws rather than being silently replaced.
                 if (success == false) throw new InvalidOperationException(errorMessage);
             }
             // Both the add and the update factory return a_value, so an existing key is
             // overwritten rather than rejected.
-            string s = displayValues.AddOrUpdate(a_key, (key) => a_value, (key, value) => a_value);
+            string s = extensionValues.AddOrUpdate(a_key, (key) => a_value, (key, value) => a_value);
             if (s.Equals(a_value) == false) throw new InvalidOperationException();
             errorMessage = "";
             string all;
-            bool success2 = CALBEREL.Atlas.CallCenter.CCHelper.TryGetStringFromDictionary(displayValues, out all, out errorMessage);
+            bool success2 = CALBEREL.Atlas.CallCenter.CCHelper.TryGetStringFromDictionary(extensionValues, out all, out errorMessage);
             if (success2 == false) throw new InvalidOperationException(errorMessage);
             if (all == null) return "";
             return all;

@@ -54,7 +54,7 @@ namespace CALBEREL.Atlas.CallCenter
                 throw new ArgumentNullException(nameof(a_soundInfo));
             }
             var transferSucceeded = false;
-            // The argument checks in PersistSoundsLocally run outside its try, so an empty id or
+            // The argument checks in PersistSoundLocally run outside its try, so an empty id or
             // empty content is thrown to the caller from here, and no handler is called for any
             // item in the batch.
             var soundInfos = PersistAndGetSoundInfos(a_soundInfo);
@@ -150,15 +150,15 @@ namespace CALBEREL.Atlas.CallCenter
 
                 if (result)
                 {
-                    var a_csvName = Path.ChangeExtension(a_fileName, ".csv");
-                    var a_tmpSoundFile = Path.Combine(GetTmpRecordingsDir(), a_csvName) ;
-                    var a_csvDest = Path.Combine(a_targetPath, a_csvName);
+                    var csvName = Path.ChangeExtension(a_fileName, ".csv");
+                    var tmpCsvFile = Path.Combine(GetTmpRecordingsDir(), csvName) ;
+                    var csvDest = Path.Combine(a_targetPath, csvName);
                     // The CSV metadata is always read from the local recordings folder, in both
                     // modes. It is optional: if it is missing, the result is still true.
-                    if (File.Exists(a_tmpSoundFile))
+                    if (File.Exists(tmpCsvFile))
                     {
-                        File.Copy(a_tmpSoundFile, a_csvDest);
-                        File.Delete(a_tmpSoundFile);
+                        File.Copy(tmpCsvFile, csvDest);
+                        File.Delete(tmpCsvFile);
                     }
                 }
                 
@@ -185,7 +185,7 @@ namespace CALBEREL.Atlas.CallCenter
             var soundInfos = a_soundInfo.Select(x => new SoundInfo(x)).ToList();
             foreach (var info in soundInfos)
             {
-                var (succeeded, message) = PersistSoundsLocally(info.Id, info.Content);
+                var (succeeded, message) = PersistSoundLocally(info.Id, info.Content);
                 info.Success = succeeded;
                 info.Message = message;
             }
@@ -193,7 +193,7 @@ namespace CALBEREL.Atlas.CallCenter
             return soundInfos;
         }
         
-        private (bool Succeeded, string Message) PersistSoundsLocally(Guid a_id, byte[] a_content)
+        private (bool Succeeded, string Message) PersistSoundLocally(Guid a_id, byte[] a_content)
         {
             if (a_id == Guid.Empty)
             {
@@ -209,7 +209,7 @@ namespace CALBEREL.Atlas.CallCenter
             }
             try
             {
-                var flag = false;
+                var persistSucceeded = false;
                 var message = "";
 
                 // Saving is serialized so that the content comparison, the file write and the
@@ -234,7 +234,7 @@ namespace CALBEREL.Atlas.CallCenter
                             if (m_soundsOnXcc.TryGetValue(a_id, out var item) && a_content.SequenceEqual(item))
                             {
                                 ((IATLog)Log.Module).INFO(() => $"{this} Ignore sound {a_id} because file already exists");
-                                flag = true;
+                                persistSucceeded = true;
                             }
                             else
                             {
@@ -247,7 +247,7 @@ namespace CALBEREL.Atlas.CallCenter
                                     SoundDictionary.TryRemove(soundFileName, out _);
 
                                     ((IATLog)Log.Module).INFO(() => "Persisted sound " + tmpSoundFqn + " to hard drive successfully");
-                                    flag = true;
+                                    persistSucceeded = true;
                                     m_soundsOnXcc.AddOrUpdate(a_id, a_content, (key, val) => val.SequenceEqual(a_content) ? val : a_content);
                                 }
                                 catch (Exception ex)
@@ -265,7 +265,7 @@ namespace CALBEREL.Atlas.CallCenter
                     }
                 }
 
-                return (flag, message);
+                return (persistSucceeded, message);
             }
             catch (Exception ex)
             {
