@@ -2,9 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Mail;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -384,7 +382,7 @@ namespace CALBEREL.Atlas.CallCenter
                         // called queue number. For example, "+4912345@host" gives "+4912345". Only
                         // the part before the first '@' is kept.
                         var redirectingNumber    = ((EventBase)a_evt).AllParameters["variable_calberel_redirecting_id"];
-                        var redirectingSipToHost = a_evt.CalledQueueNumber;
+                        var calledQueueNumber = a_evt.CalledQueueNumber;
                         if (string.IsNullOrEmpty(redirectingNumber) == false)
                         {
                             if (redirectingNumber.Contains('@') == false)
@@ -396,10 +394,10 @@ namespace CALBEREL.Atlas.CallCenter
                             if (Regex.IsMatch(redirectingPhoneNumber, @"^\+?\d+$") == false)
                                 throw new Exception($"Parsing failed '{redirectingNumber}'. variable_calberel_redirecting_id needs to contain a telephone number that maybe starts with a +");
 
-                            redirectingSipToHost = redirectingPhoneNumber;
+                            calledQueueNumber = redirectingPhoneNumber;
                         }
                         args = new CCQueueMemberStartEventArgs(queue, container,                                              
-                                                               redirectingSipToHost, a_evt.SipProfileName, a_evt.CnoID,
+                                                               calledQueueNumber, a_evt.SipProfileName, a_evt.CnoID,
                                                                a_evt.CcMemberUuid, a_evt.CcMemberSessionUuid,
                                                                a_evt.CcMemberCidName, a_evt.CcMemberCidNumber);
                         break;

@@ -84,7 +84,7 @@ namespace CALBEREL.Atlas.CallCenter
                                                 break;
                                             }
 
-                                            AgentState a_ccAgentLastState;
+                                            AgentState agentLastState;
                                             lock (m_syncRoot)
                                             {
                                                 if (!m_agents.TryGetValue(agentName, out var ccAgent))
@@ -99,11 +99,11 @@ namespace CALBEREL.Atlas.CallCenter
                                                 // reports that this status change matters. The event
                                                 // is fired after the lock is released.
                                                 fireAgent = ccAgent.UpdateStatusAndFireToUpper(
-                                                    evt.CcAgentStatus, out a_ccAgentLastState);
+                                                    evt.CcAgentStatus, out agentLastState);
                                             }
 
                                             if (fireAgent)
-                                                FireAgentEvent(new CCAgentStateChangedEventArgs(agentName, a_ccAgentLastState));
+                                                FireAgentEvent(new CCAgentStateChangedEventArgs(agentName, agentLastState));
 
                                             break;
                                         }
@@ -249,14 +249,14 @@ namespace CALBEREL.Atlas.CallCenter
 
                                     case enumCcAction.bridge_agent_fail:
                                         {
-                                            CCQueueEventArgs cCQueueEventArgs = Parse(evt);
+                                            CCQueueEventArgs queueEventArgs = Parse(evt);
                                             FireQueueEvent(Parse(evt));
 
                                             // Losing the race to another agent and a cancel by the
                                             // caller are not counted as missed calls.
-                                            if (cCQueueEventArgs is CCQueueMemberAgentBridgeFailEventArgs a_args &&
-                                                a_args.Cause != AgentEndCause.LoseRace &&
-                                                a_args.Cause != AgentEndCause.OriginatorCancel)
+                                            if (queueEventArgs is CCQueueMemberAgentBridgeFailEventArgs bridgeFailArgs &&
+                                                bridgeFailArgs.Cause != AgentEndCause.LoseRace &&
+                                                bridgeFailArgs.Cause != AgentEndCause.OriginatorCancel)
                                             {
                                                 SetCcAgent cmdSetAgent = null;
                                                 string ccAgentName = "";
@@ -275,14 +275,14 @@ namespace CALBEREL.Atlas.CallCenter
 
                                                     // The count is kept per queue, keyed by the queue
                                                     // name from the parsed event.
-                                                    ccAgent.IncrementMissedCalls(a_args.XCCQueueName,
+                                                    ccAgent.IncrementMissedCalls(bridgeFailArgs.XCCQueueName,
                                                         out bool maxMissedCallsReached);
 
                                                     if (maxMissedCallsReached)
                                                     {
                                                         // The counter restarts from zero once the limit is
                                                         // hit, so the next limit is counted afresh.
-                                                        ccAgent.ResetQueueMissedCalls(a_args.XCCQueueName);
+                                                        ccAgent.ResetQueueMissedCalls(bridgeFailArgs.XCCQueueName);
 
                                                         cmdSetAgent =
                                                             new SetCcAgent(ccAgentName,

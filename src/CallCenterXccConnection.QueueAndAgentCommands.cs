@@ -3,9 +3,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Security.AccessControl;
 using System.Text;
-using System.Timers;
 
 using CALBEREL.Atlas;
 
@@ -15,7 +13,6 @@ using FreeSwitch.EventSocket.Commands.CallCenter;
 using FreeSwitch.EventSocket.General;
 using FreeSwitch.EventSocket.General.CallCenter;
 
-using NAudio.Wave;
 
 using CALBEREL;
 using static CALBEREL.Atlas.CallCenter.XCCHelper;
@@ -71,10 +68,10 @@ namespace CALBEREL.Atlas.CallCenter
                     argument.Append($"|{a_exclusionSound}");
                 }
 
-                string receiveString = argument.ToString();
+                string availabilityValue = argument.ToString();
 
                 var cmdDP = new AnyCommand("global_setvar",
-                                                $"{a_queueName}_IsAvailable={receiveString}");
+                                                $"{a_queueName}_IsAvailable={availabilityValue}");
 
                 Log.Module.TRACE(() => "Try to set '" + cmdDP.Command + "'");
 
@@ -191,10 +188,10 @@ namespace CALBEREL.Atlas.CallCenter
         }
 
         /// <summary>
-        /// With a_removeAgent set, the whole agent is deleted instead of just the tier for this
+        /// With a_removeAgentComplete set, the whole agent is deleted instead of just the tier for this
         /// queue. a_queueName must still be non-empty.
         /// </summary>
-        public void QueueRemoveAgent(string a_queueName, string a_agentName, bool a_removeAgent = false, Action<ResponseEventArgs> a_action = null)
+        public void QueueRemoveAgent(string a_queueName, string a_agentName, bool a_removeAgentComplete = false, Action<ResponseEventArgs> a_action = null)
         {
             if (string.IsNullOrEmpty(a_queueName) ||
                 string.IsNullOrEmpty(a_agentName))
@@ -202,7 +199,7 @@ namespace CALBEREL.Atlas.CallCenter
                 throw new ArgumentException("Invalid arguments a_agentName:" + a_agentName + " a_queueName:" + a_queueName);
             }
 
-            if (a_removeAgent == true)
+            if (a_removeAgentComplete == true)
             {
                 AgentRemove(a_agentName, a_args =>
                 {
@@ -243,8 +240,8 @@ namespace CALBEREL.Atlas.CallCenter
                 enumCcAgentState newState;
                 enumCcAgentStatus newStatus;
                 bool notifyOnly = false;
-                bool ignoreCommand = false;
-                bool resume = false;
+                bool sendStateOnly = false;
+                bool notifySuccess = false;
 
                 InternalAgentChangeStateCause internalAgentChangeStateCause = AgentChangeStateCauseToInternalAgentChangeStateCause(a_stateCause);
 
@@ -255,27 +252,27 @@ namespace CALBEREL.Atlas.CallCenter
                 lock (this.m_syncRoot)
                 {
                     // Get the agent
-                    if (this.m_agents.TryGetValue(a_agentName, out XCCAgent l_agentDP) == false ||
-                        l_agentDP == null)
+                    if (this.m_agents.TryGetValue(a_agentName, out XCCAgent xccAgent) == false ||
+                        xccAgent == null)
                     {
                         throw new ApplicationException("[" + a_agentName + "] Agent not found!");
                     }
 
                     // Check if we should change/ignore according to the actual state and cause
-                    if (l_agentDP.TryVerifyChangeState(a_state, internalAgentChangeStateCause, out newStatus, out newState,
-                                                       out notifyOnly, out ignoreCommand, out resume) == false)
+                    if (xccAgent.TryVerifyChangeState(a_state, internalAgentChangeStateCause, out newStatus, out newState,
+                                                       out notifyOnly, out sendStateOnly, out notifySuccess) == false)
                     {
-                        Log.Module.ERROR(() => l_agentDP.Name + " Ignore AgentSetState: An error is occurred");
+                        Log.Module.ERROR(() => xccAgent.Name + " Ignore AgentSetState: An error is occurred");
                     }
                     else
                     {
                         // Leaving WrapUp for any other state stops the wrap-up timer first.
                         // Otherwise the timer could later change the state again.
-                        if (l_agentDP.AgentState == AgentState.WrapUp && a_state != AgentState.WrapUp)
+                        if (xccAgent.AgentState == AgentState.WrapUp && a_state != AgentState.WrapUp)
                         {
                             // WrapUp is active and we set some other state than WrapUp
                             // => stop wrapup timer and execute the desired state
-                            StopWrapupTimer(l_agentDP.Name);
+                            StopWrapupTimer(xccAgent.Name);
                         }
                     }
                 }
@@ -284,14 +281,14 @@ namespace CALBEREL.Atlas.CallCenter
                 if (notifyOnly)
                 {
                     Log.Module.TRACE(() => a_agentName + " Ignore AgentSetState: AgentState is the same as the requested one");
-                    // No command is sent in this case. The reported success is the "resume" flag
-                    // from TryVerifyChangeState, not a fixed true.
-                    FireResponse(a_action, new ResponseEventArgs(resume, a_agentName + " ignoreCommand"));
+                    // No command is sent in this case. The reported success is the notifySuccess
+                    // flag from TryVerifyChangeState, not a fixed true.
+                    FireResponse(a_action, new ResponseEventArgs(notifySuccess, a_agentName + " ignoreCommand"));
                     return;
                 }
 
                 // Call AgentSetState a second time with the achieved state
-                if (ignoreCommand)
+                if (sendStateOnly)
                 {
                     // Re-issued with the state chosen by TryVerifyChangeState, so the request goes
                     // through that overload instead of sending newStatus directly.
@@ -512,8 +509,8 @@ namespace CALBEREL.Atlas.CallCenter
                     // check if the agent is existing
                     lock (this.m_syncRoot)
                     {
-                        if (this.m_agents.TryGetValue(a_agentName, out XCCAgent l_agentDP) == false ||
-                            l_agentDP == null)
+                        if (this.m_agents.TryGetValue(a_agentName, out XCCAgent xccAgent) == false ||
+                            xccAgent == null)
                         {
                             Log.Module.ERROR(a_agentName + " Error: Agent don't exist!");
                             DeleteRequestTimer(timerID);

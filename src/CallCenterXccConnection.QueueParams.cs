@@ -161,9 +161,9 @@ namespace CALBEREL.Atlas.CallCenter
                 // Only the part before "@" names the extension, while the context and the
                 // availability variable use the full "queue@container" name.
                 string name = queueBits[0];
-                Guid queueMusicOn = Guid.Empty;
-                Guid queueMusicOff = Guid.Empty;
-                Guid agentIsAvailable = Guid.Empty;
+                Guid waitingSound = Guid.Empty;
+                Guid enterQueueSound = Guid.Empty;
+                Guid maintenanceMessageSound = Guid.Empty;
                 Guid queueMaintenanceMessage = Guid.Empty;
                 Guid queueMaintenanceFallbackMessage = Guid.Empty;
                 Guid queueRecordingInfo = Guid.Empty;
@@ -171,19 +171,17 @@ namespace CALBEREL.Atlas.CallCenter
                 foreach (var s in a_sounds)
                 {
                     // Usages not listed here are ignored. If a usage appears more than once, the
-                    // last sound in the list wins. The names differ from the usages: EnterQueue
-                    // feeds queueMusicOff, Waiting feeds queueMusicOn, and MaintenanceMessage
-                    // feeds agentIsAvailable.
+                    // last sound in the list wins.
                     switch (s.Usage)
                     {
                         case ATCallCenterSoundUsage.EnterQueue:
-                            queueMusicOff = s.ID;
+                            enterQueueSound = s.ID;
                             break;
                         case ATCallCenterSoundUsage.Waiting:
-                            queueMusicOn = s.ID;
+                            waitingSound = s.ID;
                             break;
                         case ATCallCenterSoundUsage.MaintenanceMessage:
-                            agentIsAvailable = s.ID;
+                            maintenanceMessageSound = s.ID;
                             break;
                         case ATCallCenterSoundUsage.QueueMaintenance:
                             queueMaintenanceMessage = s.ID;
@@ -218,12 +216,12 @@ namespace CALBEREL.Atlas.CallCenter
                 {
                     application = "answer"
                 });
-                if (queueMusicOff != Guid.Empty)
+                if (enterQueueSound != Guid.Empty)
                 {
                     enterActions.Add(new dialplanContextExtensionConditionAction()
                     {
                         application = "playback",
-                        data = $"$${{sounds_dir}}/callcenter/{queueMusicOff}.wav"
+                        data = $"$${{sounds_dir}}/callcenter/{enterQueueSound}.wav"
                     });
                 }
                 // With this set, the call ends when the bridged party hangs up, so the dialplan
@@ -333,7 +331,7 @@ namespace CALBEREL.Atlas.CallCenter
                 // This path is built even when no MaintenanceMessage sound is configured, in which
                 // case it names the empty Guid. It is then only passed as "sound" to the in-hours
                 // fallback forwarding.
-                var maintenanceMessage = $"$${{sounds_dir}}/callcenter/{agentIsAvailable}.wav";
+                var maintenanceMessage = $"$${{sounds_dir}}/callcenter/{maintenanceMessageSound}.wav";
 
                 if (a_fallbackInBusiness != null && a_fallbackInBusiness.Count > 0)
                 {
@@ -380,7 +378,7 @@ namespace CALBEREL.Atlas.CallCenter
                         data = $"CALBEREL_CallCenterFallbackForwarding"
                     });
                 }
-                else if (agentIsAvailable != Guid.Empty)
+                else if (maintenanceMessageSound != Guid.Empty)
                 {
                     availableActions.Add(new dialplanContextExtensionConditionAction()
                     {
@@ -500,12 +498,12 @@ namespace CALBEREL.Atlas.CallCenter
                     data = evt
                 });
 
-                if (queueMusicOn != Guid.Empty)
+                if (waitingSound != Guid.Empty)
                 {
                     closedActions.Add(new dialplanContextExtensionConditionAction()
                     {
                         application = "playback",
-                        data = $"$${{sounds_dir}}/callcenter/{queueMusicOn}.wav"
+                        data = $"$${{sounds_dir}}/callcenter/{waitingSound}.wav"
                     });
                 }
 

@@ -76,7 +76,6 @@ namespace CALBEREL.Atlas.CallCenter
 						// break command still needs the old agent and member session UUIDs.
 						var agentUuid = agent.AgentUuid;
 						var memberSessionUuid = agent.MemberSessionUuid;
-						var agentName = agent.Name;
 
 						// Break agent call
 						agent.ResetAgentCallInfo();
@@ -120,17 +119,17 @@ namespace CALBEREL.Atlas.CallCenter
 			return false;
 		}
 
-		private bool TryGetQueueAndContainerID(string a_Ids, out string a_queueId, out string a_containerId)
+		private bool TryGetQueueAndContainerID(string a_queueAndContainerIds, out string a_queueId, out string a_containerId)
 		{
 			a_queueId = null;
 			a_containerId = null;
 
-			if (string.IsNullOrEmpty(a_Ids)) {
+			if (string.IsNullOrEmpty(a_queueAndContainerIds)) {
 				return false;
 			}
 
 			//split queue name: queueID@containerID
-			var split = a_Ids.Split(new char[] { '@' }, StringSplitOptions.RemoveEmptyEntries);
+			var split = a_queueAndContainerIds.Split(new char[] { '@' }, StringSplitOptions.RemoveEmptyEntries);
 			if (split.Length != 2)
 			{
 				Log.Module.ERROR(() => { return "queue and container name are indeterminate!"; });

@@ -132,7 +132,7 @@ namespace CALBEREL.Atlas.CallCenter
                     {
                         Log.Module.WARNING(() => "XCC is not Initialized!");
 
-                        {m_xccInitTimer = new Timer((a_state) =>
+                        m_xccInitTimer = new Timer((a_state) =>
                         {
                             // Once the event manager is ready, handlers and the state observer are
                             // bound from the timer thread. The timer then disposes itself so the
@@ -160,7 +160,7 @@ namespace CALBEREL.Atlas.CallCenter
                                     m_initMessageCounter++;
                                 }
                             }
-                        }, null, 1000, 1000); }
+                        }, null, 1000, 1000);
                     }
                     else
                     {
@@ -287,7 +287,7 @@ namespace CALBEREL.Atlas.CallCenter
         /// <summary>
         /// Callback-Funktion, zur Kenntnissnahme, wenn die EventSocket-Verbindung getrennt, wird.
         /// </summary>
-        private void Socket_Disconnected(FreeSwitch.EventSocket.EventSocket client)
+        private void Socket_Disconnected(FreeSwitch.EventSocket.EventSocket a_client)
         {
             // The flag is reset here so State drops to Down at once and stays Down until the next
             // cleanup response after a new subscription.

@@ -71,7 +71,7 @@ namespace CALBEREL.Atlas.CallCenter
         /// Takes the public AgentChangeStateCause. Internal causes have different numbers and must
         /// be mapped by name.
         /// </summary>
-        void AgentSetState(string a_agentName, AgentState a_state, AgentChangeStateCause aStateCause, Action<ResponseEventArgs> a_action = null);
+        void AgentSetState(string a_agentName, AgentState a_state, AgentChangeStateCause a_stateCause, Action<ResponseEventArgs> a_action = null);
 
         /// <summary>
         /// The call timeout is passed as a string, not a number.
