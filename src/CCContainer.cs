@@ -589,7 +589,7 @@ namespace CALBEREL.Atlas.CallCenter
                     {
                         "starttime;duration;callernumber;redirectingnumber;calledagentnumber;calledagentname",
                         a_evt.UtcStartTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") + ";" +
-                        a_evt.DurationMs.ToString(@"hh\:mm\:ss\.fff") + ";" +
+                        a_evt.RecordingDuration.ToString(@"hh\:mm\:ss\.fff") + ";" +
                         a_evt.CallerNo + ";" +
                         a_evt.CalledQueueNo + ";" +
                         a_evt.CalledAgentNumber + ";" +

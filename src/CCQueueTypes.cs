@@ -85,12 +85,11 @@ namespace CALBEREL.Atlas.CallCenter {
         public string FullPath { get { return System.IO.Path.GetFullPath(m_filePath); } }
         /// <summary>
         /// Computed on each read, never stored: the start is the stop time minus the duration.
-        /// Example: a stop at 10:00:30 with a 30 s duration gives a start of 10:00:00. Despite its
-        /// name, DurationMs is a TimeSpan, so no millisecond conversion is needed.
+        /// Example: a stop at 10:00:30 with a 30 s duration gives a start of 10:00:00.
         /// </summary>
-        public DateTime UtcStartTime { get { return UtcStopTime - DurationMs; } }
+        public DateTime UtcStartTime { get { return UtcStopTime - RecordingDuration; } }
         public DateTime UtcStopTime { get; private set; }
-        public TimeSpan DurationMs { get; private set; }
+        public TimeSpan RecordingDuration { get; private set; }
 
         public string CalledAgentNumber { get; private set; }
         public string CalledAgentId { get; private set; }
@@ -105,13 +104,13 @@ namespace CALBEREL.Atlas.CallCenter {
         string m_filePath = string.Empty;
 
         public CCQueueRecordStopEventArgs(string a_name, string a_containerName, string a_filePath,
-            DateTime a_utcStopTime, TimeSpan a_durationMs, string a_calledAgendNumber, string a_calledAgentID,
+            DateTime a_utcStopTime, TimeSpan a_duration, string a_calledAgentNumber, string a_calledAgentID,
             string a_calledAgentName, string a_calledQueueNo, string a_callerNo)
             : base(a_name, a_containerName, QueueEventType.RecordStop) {
             m_filePath = a_filePath;
             UtcStopTime = a_utcStopTime;
-            DurationMs = a_durationMs;
-            CalledAgentNumber = a_calledAgendNumber;
+            RecordingDuration = a_duration;
+            CalledAgentNumber = a_calledAgentNumber;
             CalledAgentId = a_calledAgentID;
             CalledAgentName = a_calledAgentName;
             CalledQueueNo = a_calledQueueNo;
@@ -338,13 +337,13 @@ namespace CALBEREL.Atlas.CallCenter {
         /// <summary>
         /// A new call always starts as not connected and with no agent connection id.
         /// </summary>
-        public CCQueueCall(string a_id, string a_sessionID, string a_name, string a_number, DateTime a_joindedTime) {
+        public CCQueueCall(string a_id, string a_sessionID, string a_name, string a_number, DateTime a_joinedTime) {
             ID = a_id;
             SessionID = a_sessionID;
             Name = a_name;
             Number = a_number;
 
-            JoinedTime = a_joindedTime;
+            JoinedTime = a_joinedTime;
             Connected = false;
         }
 

@@ -60,13 +60,13 @@ namespace CALBEREL.Atlas.CallCenter
 		{
 			List<CCConfigurationGlobalSetting> teamDeskGlobalSettings = Services.CCConfigManager.GetTeamDeskGlobalSettings();
 			CallCenterData.Instance.PopulateGlobalSettings(teamDeskGlobalSettings);
-			List<CCConfigurationContainer> containers2 = Services.CCConfigManager.GetContainers2();
-			if (containers2 == null || containers2.Count == 0)
+			List<CCConfigurationContainer> containers = Services.CCConfigManager.GetContainers2();
+			if (containers == null || containers.Count == 0)
 			{
 				Log.Module.INFO(() => "No Call Center Container available!", ATLogLevel.INFO, "InitStateMachine", "E:\\SRC\\CALBEREL UC\\Publish\\XPhone 9\\V9.MR8\\Applications\\XPhone Server\\CallCenterModule\\Server\\CallCenter\\CallCenter.cs", 72);
 				return;
 			}
-			foreach (CCConfigurationContainer nContainer in containers2)
+			foreach (CCConfigurationContainer nContainer in containers)
 			{
 				CallCenterData.Instance.AddContainer(nContainer, true);
 			}
@@ -89,8 +89,8 @@ namespace CALBEREL.Atlas.CallCenter
 						case ATTConfigChangeReason.__ATTL_CHANGE_REASON_MODIFY_:
 						case ATTConfigChangeReason.__ATTL_CHANGE_REASON_MODIFY_UNKNOWN_:
 						{
-							ATTConfigPBX.FreeSwitchGateway fSGatewayByGuid = GetFSGatewayByGuid(a_guid);
-							if (fSGatewayByGuid == null)
+							ATTConfigPBX.FreeSwitchGateway fsGateway = GetFSGatewayByGuid(a_guid);
+							if (fsGateway == null)
 							{
 								return;
 							}
@@ -101,7 +101,7 @@ namespace CALBEREL.Atlas.CallCenter
 								// its listeners get an update even if the new entries drop it.
 								foreach (QueueCallingData oldEntry in oldCallingData)
 								{
-									if (!changedQueues.Contains(new ValueTuple<Guid, Guid>(oldEntry.QueueID, oldEntry.ContainerID)) && !(oldEntry.QueueID == Guid.Empty))
+									if (!changedQueues.Contains(new ValueTuple<Guid, Guid>(oldEntry.QueueID, oldEntry.ContainerID)) && oldEntry.QueueID != Guid.Empty)
 									{
 										changedQueues.Add(new ValueTuple<Guid, Guid>(oldEntry.QueueID, oldEntry.ContainerID));
 									}
@@ -110,7 +110,7 @@ namespace CALBEREL.Atlas.CallCenter
 							// A gateway disabled by an unknown modification only raises a
 							// gateway-removed event; its old queues get no calling-number update
 							// because gatewayDisabled suppresses that loop.
-							if (a_nReason == ATTConfigChangeReason.__ATTL_CHANGE_REASON_MODIFY_UNKNOWN_ && !fSGatewayByGuid.Enabled)
+							if (a_nReason == ATTConfigChangeReason.__ATTL_CHANGE_REASON_MODIFY_UNKNOWN_ && !fsGateway.Enabled)
 							{
 								removedGatewayGuid = a_guid.Guid;
 								gatewayDisabled = true;
@@ -118,37 +118,37 @@ namespace CALBEREL.Atlas.CallCenter
 							}
 							// The gateway's old entries stay removed, and the queues it used to
 							// serve get their remaining numbers below.
-							if (!fSGatewayByGuid.IsCallCenterPermitted || !fSGatewayByGuid.Enabled)
+							if (!fsGateway.IsCallCenterPermitted || !fsGateway.Enabled)
 							{
 								break;
 							}
-							CnoServiceClass outCno = null;
+							CnoServiceClass gatewayCnoService = null;
 							// Without a number service the raw CallingNumber is stored unformatted
 							// instead of as E.164.
-							if (!TryGetCnoServiceClass(fSGatewayByGuid.DialParamGuid, out outCno))
+							if (!TryGetCnoServiceClass(fsGateway.DialParamGuid, out gatewayCnoService))
 							{
-								outCno = null;
+								gatewayCnoService = null;
 							}
 							List<QueueCallingData> newCallingData = new List<QueueCallingData>();
-							foreach (ATTConfigPBX.FreeSwitchGateway.CallCenterDialInEntry callCenterDialInEntry in fSGatewayByGuid.CallCenterDialInEntries)
+							foreach (ATTConfigPBX.FreeSwitchGateway.CallCenterDialInEntry callCenterDialInEntry in fsGateway.CallCenterDialInEntries)
 							{
-								if (!(callCenterDialInEntry.QueueID == Guid.Empty))
+								if (callCenterDialInEntry.QueueID != Guid.Empty)
 								{
-									string src = callCenterDialInEntry.CallingNumber;
-									if (outCno != null)
+									string callingNumber = callCenterDialInEntry.CallingNumber;
+									if (gatewayCnoService != null)
 									{
-										src = outCno.DisplayToDisplayFmt(callCenterDialInEntry.CallingNumber, enumCallNumberFormat.E164);
+										callingNumber = gatewayCnoService.DisplayToDisplayFmt(callCenterDialInEntry.CallingNumber, enumCallNumberFormat.E164);
 									}
 									if (!changedQueues.Contains(new ValueTuple<Guid, Guid>(callCenterDialInEntry.QueueID, callCenterDialInEntry.ContainerID)))
 									{
 										changedQueues.Add(new ValueTuple<Guid, Guid>(callCenterDialInEntry.QueueID, callCenterDialInEntry.ContainerID));
 									}
-									newCallingData.Add(new QueueCallingData(callCenterDialInEntry.QueueID, callCenterDialInEntry.ContainerID, fSGatewayByGuid.Guid, src, callCenterDialInEntry.Comment));
+									newCallingData.Add(new QueueCallingData(callCenterDialInEntry.QueueID, callCenterDialInEntry.ContainerID, fsGateway.Guid, callingNumber, callCenterDialInEntry.Comment));
 								}
 							}
 							// TryAdd cannot fail here because the key was removed above while
 							// holding m_syncRoot.
-							m_queueCallingNumbers.TryAdd(fSGatewayByGuid.Guid, newCallingData);
+							m_queueCallingNumbers.TryAdd(fsGateway.Guid, newCallingData);
 							break;
 						}
 						case ATTConfigChangeReason.__ATTL_CHANGE_REASON_REMOVE_:
@@ -157,7 +157,7 @@ namespace CALBEREL.Atlas.CallCenter
 							List<QueueCallingData> removedCallingData;
 							// A removed gateway always produces a gateway-removed event, even when
 							// it had no cached entries.
-							if (!(!m_queueCallingNumbers.TryRemove(a_guid, out removedCallingData) || removedCallingData.Count <= 0))
+							if (m_queueCallingNumbers.TryRemove(a_guid, out removedCallingData) && removedCallingData.Count > 0)
 							{
 								foreach (QueueCallingData removedEntry in removedCallingData)
 								{
@@ -211,22 +211,22 @@ namespace CALBEREL.Atlas.CallCenter
 						}
 						foreach (object virtualLine in virtualLines)
 						{
-							ATTVirtualLineObjectSerial obj = virtualLine as ATTVirtualLineObjectSerial;
-							if (obj == null || obj.VirtualLineType != enumVirtualLineType.__ENUM_TYPE_VIRTUALLINE_INBOUND_DESTINATION_)
+							ATTVirtualLineObjectSerial virtualLineSerial = virtualLine as ATTVirtualLineObjectSerial;
+							if (virtualLineSerial == null || virtualLineSerial.VirtualLineType != enumVirtualLineType.__ENUM_TYPE_VIRTUALLINE_INBOUND_DESTINATION_)
 							{
 								continue;
 							}
 							CCUser user;
-							if ((user = CallCenterData.Instance.GetUser(obj.ParentGuid)) == null)
+							if ((user = CallCenterData.Instance.GetUser(virtualLineSerial.ParentGuid)) == null)
 							{
 								continue;
 							}
 							string lineAddressFromPbxLine;
 							// The cache is keyed by the user's Guid; a changed line replaces the
 							// cached entry and the user keeps a device.
-							if (!string.IsNullOrEmpty(lineAddressFromPbxLine = GetAgentLineAddressFromPbxLine(obj.PrimaryLine)))
+							if (!string.IsNullOrEmpty(lineAddressFromPbxLine = GetAgentLineAddressFromPbxLine(virtualLineSerial.PrimaryLine)))
 							{
-								AgentNumbers[obj.ParentGuid] = new ValueTuple<string, bool>(lineAddressFromPbxLine, true);
+								m_agentLineCache[virtualLineSerial.ParentGuid] = new ValueTuple<string, bool>(lineAddressFromPbxLine, true);
 								user.SetHasAnyDevice(true);
 							}
 						}
@@ -234,21 +234,21 @@ namespace CALBEREL.Atlas.CallCenter
 					}
 					if (a_nReason == ATTConfigChangeReason.__ATTL_CHANGE_REASON_REMOVE_ && a_deletedObject != null)
 					{
-						ATTVirtualLineObjectSerial attvirtualLineObjectSerial;
-						if ((attvirtualLineObjectSerial = (a_deletedObject as ATTVirtualLineObjectSerial)) == null)
+						ATTVirtualLineObjectSerial deletedLine;
+						if ((deletedLine = (a_deletedObject as ATTVirtualLineObjectSerial)) == null)
 						{
 							return;
 						}
-						if (attvirtualLineObjectSerial.VirtualLineType != enumVirtualLineType.__ENUM_TYPE_VIRTUALLINE_INBOUND_DESTINATION_)
+						if (deletedLine.VirtualLineType != enumVirtualLineType.__ENUM_TYPE_VIRTUALLINE_INBOUND_DESTINATION_)
 						{
 							return;
 						}
-						ValueTuple<string, bool> valueTuple;
+						ValueTuple<string, bool> cachedNumber;
 						// An agent is only signed out if its line was cached; the cache key is the
 						// user's Guid, matching the key used when adding.
-						if (AgentNumbers.TryRemove(attvirtualLineObjectSerial.ParentGuid, out valueTuple))
+						if (m_agentLineCache.TryRemove(deletedLine.ParentGuid, out cachedNumber))
 						{
-							CallCenterData.Instance.SetAgentState(attvirtualLineObjectSerial.ParentGuid, ATCallCenterAgentSimpleState.LoggedOut, ATCallCenterAgentChangeStateCause.__ENUM_ATCALLCENTER_AGENT_STATE_CHANGE_CAUSE_OFFICE);
+							CallCenterData.Instance.SetAgentState(deletedLine.ParentGuid, ATCallCenterAgentSimpleState.LoggedOut, ATCallCenterAgentChangeStateCause.__ENUM_ATCALLCENTER_AGENT_STATE_CHANGE_CAUSE_OFFICE);
 						}
 					}
 				}
@@ -305,31 +305,31 @@ namespace CALBEREL.Atlas.CallCenter
 			{
 				return;
 			}
-			foreach (ATTConfigPBX.FreeSwitchGateway outGW in sipGateways)
+			foreach (ATTConfigPBX.FreeSwitchGateway fsGateway in sipGateways)
 			{
-				if (outGW.Enabled && outGW.IsCallCenterPermitted)
+				if (fsGateway.Enabled && fsGateway.IsCallCenterPermitted)
 				{
-					CnoServiceClass outCno = null;
-					if (!TryGetCnoServiceClass(outGW.DialParamGuid, out outCno))
+					CnoServiceClass gatewayCnoService = null;
+					if (!TryGetCnoServiceClass(fsGateway.DialParamGuid, out gatewayCnoService))
 					{
-						outCno = null;
+						gatewayCnoService = null;
 					}
 					List<QueueCallingData> callingData = new List<QueueCallingData>();
-					foreach (ATTConfigPBX.FreeSwitchGateway.CallCenterDialInEntry callCenterDialInEntry in outGW.CallCenterDialInEntries)
+					foreach (ATTConfigPBX.FreeSwitchGateway.CallCenterDialInEntry callCenterDialInEntry in fsGateway.CallCenterDialInEntries)
 					{
 						// Dial-in entries without a queue are skipped; they are numbers that were
 						// unassigned, for example by RemoveQueuesFromSipGateways.
-						if (!(callCenterDialInEntry.QueueID == Guid.Empty))
+						if (callCenterDialInEntry.QueueID != Guid.Empty)
 						{
-							string src = callCenterDialInEntry.CallingNumber;
-							if (outCno != null)
+							string callingNumber = callCenterDialInEntry.CallingNumber;
+							if (gatewayCnoService != null)
 							{
-								src = outCno.DisplayToDisplayFmt(callCenterDialInEntry.CallingNumber, enumCallNumberFormat.E164);
+								callingNumber = gatewayCnoService.DisplayToDisplayFmt(callCenterDialInEntry.CallingNumber, enumCallNumberFormat.E164);
 							}
-							callingData.Add(new QueueCallingData(callCenterDialInEntry.QueueID, callCenterDialInEntry.ContainerID, outGW.Guid, src, callCenterDialInEntry.Comment));
+							callingData.Add(new QueueCallingData(callCenterDialInEntry.QueueID, callCenterDialInEntry.ContainerID, fsGateway.Guid, callingNumber, callCenterDialInEntry.Comment));
 						}
 					}
-					m_queueCallingNumbers.TryAdd(outGW.Guid, callingData);
+					m_queueCallingNumbers.TryAdd(fsGateway.Guid, callingData);
 				}
 			}
 		}
@@ -341,19 +341,18 @@ namespace CALBEREL.Atlas.CallCenter
 		private List<ATTConfigPBX.FreeSwitchGateway> GetSipGateways(bool a_resetCache = false)
 		{
 			List<ATTConfigPBX.FreeSwitchGateway> result = null;
-			IATTPBXManager pbxmanager = m_telephonyConfig.PBXManager;
-			if (pbxmanager != null)
+			IATTPBXManager pbxManager = m_telephonyConfig.PBXManager;
+			if (pbxManager != null)
 			{
 				// The query runs under the system token, and the finally block pops it on every
 				// path so the token stack stays balanced.
 				ATAuthenticationServices.PushSystemToken();
 				try
 				{
-					ArrayList arrayList = pbxmanager.Query(ATTPBXQueryParam.__ATTL_PBX_QUERY_PARAM_PBX_TYPE_, ATTPBXType.__ATTL_PBX_TYPE_FREESWITCH_GATEWAY_.ToString());
-					if (arrayList != null && arrayList.Count > 0)
+					ArrayList pbxObjects = pbxManager.Query(ATTPBXQueryParam.__ATTL_PBX_QUERY_PARAM_PBX_TYPE_, ATTPBXType.__ATTL_PBX_TYPE_FREESWITCH_GATEWAY_.ToString());
+					if (pbxObjects != null && pbxObjects.Count > 0)
 					{
-						result = (from x in (from x in arrayList.Cast<ATTPBXObjectSerial>()
-						select x).ToList<ATTPBXObjectSerial>()
+						result = (from x in pbxObjects.Cast<ATTPBXObjectSerial>()
 						select new ATTConfigPBX.FreeSwitchGateway(x)).ToList<ATTConfigPBX.FreeSwitchGateway>();
 					}
 				}
@@ -379,14 +378,14 @@ namespace CALBEREL.Atlas.CallCenter
 			{
 				return null;
 			}
-			IATTPBXManager iattpbxmanager = m_telephonyConfig.PBXManager;
-			if (iattpbxmanager != null)
+			IATTPBXManager pbxManager = m_telephonyConfig.PBXManager;
+			if (pbxManager != null)
 			{
-				ArrayList arrayList = null;
+				ArrayList pbxObjects = null;
 				ATAuthenticationServices.PushSystemToken();
 				try
 				{
-					arrayList = iattpbxmanager.Query(ATTPBXQueryParam.__ATTL_PBX_QUERY_PARAM_ID_, a_guid.ToString());
+					pbxObjects = pbxManager.Query(ATTPBXQueryParam.__ATTL_PBX_QUERY_PARAM_ID_, a_guid.ToString());
 				}
 				catch (Exception a_e)
 				{
@@ -396,12 +395,12 @@ namespace CALBEREL.Atlas.CallCenter
 				{
 					ATAuthenticationServices.PopAuthenticationToken();
 				}
-				if (arrayList != null && arrayList.Count > 0)
+				if (pbxObjects != null && pbxObjects.Count > 0)
 				{
-					ATTPBXObjectSerial attpbxobjectSerial;
-					if ((attpbxobjectSerial = (arrayList[0] as ATTPBXObjectSerial)) != null && attpbxobjectSerial.PBXType == ATTPBXType.__ATTL_PBX_TYPE_FREESWITCH_GATEWAY_)
+					ATTPBXObjectSerial pbxObject;
+					if ((pbxObject = (pbxObjects[0] as ATTPBXObjectSerial)) != null && pbxObject.PBXType == ATTPBXType.__ATTL_PBX_TYPE_FREESWITCH_GATEWAY_)
 					{
-						return new ATTConfigPBX.FreeSwitchGateway(attpbxobjectSerial);
+						return new ATTConfigPBX.FreeSwitchGateway(pbxObject);
 					}
 				}
 			}
@@ -414,8 +413,8 @@ namespace CALBEREL.Atlas.CallCenter
 			{
 				return;
 			}
-			IATTPBXManager iattpbxmanager = m_telephonyConfig.PBXManager;
-			if (iattpbxmanager == null)
+			IATTPBXManager pbxManager = m_telephonyConfig.PBXManager;
+			if (pbxManager == null)
 			{
 				return;
 			}
@@ -423,7 +422,7 @@ namespace CALBEREL.Atlas.CallCenter
 			try
 			{
 				ATTPBXObjectSerial serial = a_sipGw.Detach();
-				iattpbxmanager.Modify(ref serial);
+				pbxManager.Modify(ref serial);
 			}
 			catch (Exception a_e)
 			{
@@ -542,22 +541,22 @@ namespace CALBEREL.Atlas.CallCenter
 			}
 			try
 			{
-				ATTConfigPBX.FreeSwitchGateway fsgatewayByGuid = GetFSGatewayByGuid(new ATGuid(a_id));
-				if (fsgatewayByGuid == null)
+				ATTConfigPBX.FreeSwitchGateway fsGateway = GetFSGatewayByGuid(new ATGuid(a_id));
+				if (fsGateway == null)
 				{
 					return false;
 				}
 				CnoServiceClass cnoService = null;
 				if (!string.IsNullOrEmpty(a_dest))
 				{
-					if (!TryGetCnoServiceClass(fsgatewayByGuid.DialParamGuid, out cnoService))
+					if (!TryGetCnoServiceClass(fsGateway.DialParamGuid, out cnoService))
 					{
 						return false;
 					}
 					ATTCallNumber attCallNumber = new ATTCallNumber(a_dest, cnoService);
 					a_formattedDest = attCallNumber.GetDialableNumber();
 				}
-				a_gwName = fsgatewayByGuid.GatewayName;
+				a_gwName = fsGateway.GatewayName;
 				return true;
 			}
 			catch (Exception ex)
@@ -629,13 +628,13 @@ namespace CALBEREL.Atlas.CallCenter
 				a_errorMessage = "a_userGuid may not be empty!";
 				return false;
 			}
-			ValueTuple<string, bool> valueTuple;
+			ValueTuple<string, bool> cachedNumber;
 			// A lookup here uses the user Guid, the key entries are added with, not the virtual line's
 			// Guid.
-			if (AgentNumbers.TryGetValue(a_userGuid, out valueTuple))
+			if (m_agentLineCache.TryGetValue(a_userGuid, out cachedNumber))
 			{
-				a_hasAnyDeviceLine = valueTuple.Item2;
-				a_number = valueTuple.Item1;
+				a_hasAnyDeviceLine = cachedNumber.Item2;
+				a_number = cachedNumber.Item1;
 				return true;
 			}
 			IATTVirtualLineManager virtualLineManager = m_telephonyConfig.VirtualLineManager;
@@ -646,28 +645,28 @@ namespace CALBEREL.Atlas.CallCenter
 			}
 			try
 			{
-				ATTVirtualLineObjectSerial attvirtualLineObjectSerial = null;
+				ATTVirtualLineObjectSerial inboundLine = null;
 				foreach (object configObjectSerial in virtualLineManager.Query(ATTVirtualLineQueryParam.__ATTL_VIRTUAL_LINE_QUERY_PARAM_PARENT_ID_, a_userGuid.ToString()))
 				{
-					attvirtualLineObjectSerial = (configObjectSerial as ATTVirtualLineObjectSerial);
+					inboundLine = (configObjectSerial as ATTVirtualLineObjectSerial);
 					// Takes the first inbound-destination line. A non-matching entry is reset to
 					// null so that a list without a match ends as null.
-					if (attvirtualLineObjectSerial.VirtualLineType == enumVirtualLineType.__ENUM_TYPE_VIRTUALLINE_INBOUND_DESTINATION_)
+					if (inboundLine.VirtualLineType == enumVirtualLineType.__ENUM_TYPE_VIRTUALLINE_INBOUND_DESTINATION_)
 					{
 						break;
 					}
-					attvirtualLineObjectSerial = null;
+					inboundLine = null;
 				}
-				if (attvirtualLineObjectSerial == null)
+				if (inboundLine == null)
 				{
 					return true;
 				}
 				string lineAddress;
-				if (!string.IsNullOrEmpty(lineAddress = GetAgentLineAddressFromPbxLine(attvirtualLineObjectSerial.PrimaryLine)))
+				if (!string.IsNullOrEmpty(lineAddress = GetAgentLineAddressFromPbxLine(inboundLine.PrimaryLine)))
 				{
 					// On a key clash TryAdd keeps the cached value, but the fresh address is still
 					// returned.
-					AgentNumbers.TryAdd(a_userGuid, new ValueTuple<string, bool>(lineAddress, true));
+					m_agentLineCache.TryAdd(a_userGuid, new ValueTuple<string, bool>(lineAddress, true));
 					a_number = lineAddress;
 					a_hasAnyDeviceLine = true;
 					return true;
@@ -686,31 +685,31 @@ namespace CALBEREL.Atlas.CallCenter
 
 		private string GetAgentLineAddressFromPbxLine(ATGuid a_pbxLineGuid)
 		{
-			IATTPBXLineManager pbxlineManager = m_telephonyConfig.PBXLineManager;
-			if (pbxlineManager == null)
+			IATTPBXLineManager pbxLineManager = m_telephonyConfig.PBXLineManager;
+			if (pbxLineManager == null)
 			{
 				Log.Module.ERROR(() => "PBXLineManager may not be null!", ATLogLevel.ERROR, "GetAgentLineAddressFromPbxLine", "E:\\SRC\\CALBEREL UC\\Publish\\XPhone 9\\V9.MR8\\Applications\\XPhone Server\\CallCenterModule\\Server\\CallCenter\\CallCenter.cs", 676);
 				return null;
 			}
-			string text = null;
+			string pbxLineAddress = null;
 			ATAuthenticationServices.PushSystemToken();
 			try
 			{
-				ArrayList pbxLines = pbxlineManager.Query(ATTPBXLineQueryParam.__ATTL_PBX_LINE_QUERY_PARAM_ID_, a_pbxLineGuid.ToString());
+				ArrayList pbxLines = pbxLineManager.Query(ATTPBXLineQueryParam.__ATTL_PBX_LINE_QUERY_PARAM_ID_, a_pbxLineGuid.ToString());
 				// Exactly one line must match the ID. The thrown exception is logged below, and
 				// the method returns null.
 				if (pbxLines.Count != 1)
 				{
 					throw new ApplicationException("Invalid PBX line count!");
 				}
-				ATTPBXLineObjectSerial attpbxlineObjectSerial;
-				if ((attpbxlineObjectSerial = (pbxLines[0] as ATTPBXLineObjectSerial)) == null)
+				ATTPBXLineObjectSerial pbxLine;
+				if ((pbxLine = (pbxLines[0] as ATTPBXLineObjectSerial)) == null)
 				{
 					throw new ApplicationException("PBX line type error!");
 				}
 				// Strips parentheses and hyphens from the address, so "(0711) 123-45" becomes
 				// "0711 12345"; spaces are kept.
-				text = attpbxlineObjectSerial.LineAddress.Replace("(", "").Replace(")", "").Replace("-", "");
+				pbxLineAddress = pbxLine.LineAddress.Replace("(", "").Replace(")", "").Replace("-", "");
 			}
 			catch (Exception ex)
 			{
@@ -720,7 +719,7 @@ namespace CALBEREL.Atlas.CallCenter
 			{
 				ATAuthenticationServices.PopAuthenticationToken();
 			}
-			return text;
+			return pbxLineAddress;
 		}
 
 		private ATTService m_telephonyService;
@@ -731,7 +730,7 @@ namespace CALBEREL.Atlas.CallCenter
 		/// </summary>
 		private readonly ATTConfigManager m_telephonyConfig = new ATTConfigManager(false);
 
-		private readonly ConcurrentDictionary<ATGuid, ValueTuple<string, bool>> AgentNumbers = new ConcurrentDictionary<ATGuid, ValueTuple<string, bool>>();
+		private readonly ConcurrentDictionary<ATGuid, ValueTuple<string, bool>> m_agentLineCache = new ConcurrentDictionary<ATGuid, ValueTuple<string, bool>>();
 
 		/// <summary>
 		/// Serialises the gateway branch of EvtOnConfigChange. The remove-then-add on

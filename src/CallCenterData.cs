@@ -82,7 +82,7 @@ namespace CALBEREL.Atlas.CallCenter
         });
     }
 
-    internal void FireInfoStapshot()
+    internal void FireInfoSnapshot()
     {
       m_infoEventQueue.EnqueueAction(
         () =>
@@ -334,8 +334,8 @@ namespace CALBEREL.Atlas.CallCenter
           Verify();
           // The values are copied to an array first so the loop does not run over the live
           // dictionary.
-          var iterator = m_atGuidMap.Values.ToArray();
-          foreach (var user in iterator)
+          var usersSnapshot = m_atGuidMap.Values.ToArray();
+          foreach (var user in usersSnapshot)
           {
             if (!user.TryChangeAgentParameters(
               a_callTimeout,
@@ -487,7 +487,7 @@ namespace CALBEREL.Atlas.CallCenter
       CCUser ccUser = GetUser(a_userGuid);
       if (ccUser != null)
       {
-        // The state is always changed with cause Unspecified; a_cause only decides whether the
+        // The state is always changed with cause Unknown; a_cause only decides whether the
         // device flag is cleared afterwards.
         bool success = ccUser.TryChangeAgentState(a_state, ATCallCenterAgentChangeStateCause.Unknown);
         // A logout by supervisor marks the user as having no device, whether or not the state
@@ -501,7 +501,7 @@ namespace CALBEREL.Atlas.CallCenter
       }
       else
       {
-        // Unlike GetAgentState, an unknown user is an error here rather than Undefined.
+        // Unlike GetAgentState, an unknown user is an error here rather than the state Unknown.
         throw new ArgumentOutOfRangeException(nameof(a_userGuid));
       }
     }
@@ -602,7 +602,7 @@ namespace CALBEREL.Atlas.CallCenter
           container = new CCContainer(a_container);
 
           // On module start agents are not touched; otherwise every agent already known in another
-          // state than Undefined or LoggedOut is pushed into the new container with its mapped
+          // state than Unknown or LoggedOut is pushed into the new container with its mapped
           // state.
           if (!a_moduleStart)
           {

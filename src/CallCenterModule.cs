@@ -140,7 +140,7 @@ namespace CALBEREL.Atlas.CallCenter
 
             try
             {
-                CallCenterData.Instance.FireInfoStapshot();
+                CallCenterData.Instance.FireInfoSnapshot();
             }
             catch( Exception e )
             {
@@ -213,28 +213,28 @@ namespace CALBEREL.Atlas.CallCenter
             }
             try
             {
-                ATCallCenterAgentInfoEventArgs args1 = a_evt as ATCallCenterAgentInfoEventArgs;
-                if( args1 != null )
+                ATCallCenterAgentInfoEventArgs agentInfo = a_evt as ATCallCenterAgentInfoEventArgs;
+                if( agentInfo != null )
                 {
-                    list.ForEach( cb => FireInfoEvent( cb, i => i.OnAgentInfo( args1 ), a_evt ) );
+                    list.ForEach( cb => FireInfoEvent( cb, i => i.OnAgentInfo( agentInfo ), a_evt ) );
                     return;
                 }
-                ATCallCenterQueueInfoEventArgs args2 = a_evt as ATCallCenterQueueInfoEventArgs;
-                if( args2 != null )
+                ATCallCenterQueueInfoEventArgs queueInfo = a_evt as ATCallCenterQueueInfoEventArgs;
+                if( queueInfo != null )
                 {
-                    list.ForEach( cb => FireInfoEvent( cb, i => i.OnQueueInfo( args2 ), a_evt ) );
+                    list.ForEach( cb => FireInfoEvent( cb, i => i.OnQueueInfo( queueInfo ), a_evt ) );
                     return;
                 }
-                ATCallCenterQueueCallInfoEventArgs args3 = a_evt as ATCallCenterQueueCallInfoEventArgs;
-                if( args3 != null )
+                ATCallCenterQueueCallInfoEventArgs queueCallInfo = a_evt as ATCallCenterQueueCallInfoEventArgs;
+                if( queueCallInfo != null )
                 {
-                    list.ForEach( cb => FireInfoEvent( cb, i => i.OnQueueCallInfo( args3 ), a_evt ) );
+                    list.ForEach( cb => FireInfoEvent( cb, i => i.OnQueueCallInfo( queueCallInfo ), a_evt ) );
                     return;
                 }
-                ATCallCenterConfigChangedInfoEventArgs args4 = a_evt as ATCallCenterConfigChangedInfoEventArgs;
-                if( args4 != null )
+                ATCallCenterConfigChangedInfoEventArgs configChangedInfo = a_evt as ATCallCenterConfigChangedInfoEventArgs;
+                if( configChangedInfo != null )
                 {
-                    list.ForEach( cb => FireInfoEvent( cb, i => i.OnConfigChangedInfo( args4 ), a_evt ) );
+                    list.ForEach( cb => FireInfoEvent( cb, i => i.OnConfigChangedInfo( configChangedInfo ), a_evt ) );
                     return;
                 }
                 Log.Module.ERROR( () => string.Format( "Unknown event: {0}", a_evt ) );

@@ -184,8 +184,8 @@ namespace CALBEREL.Atlas.CallCenter
                 {
                     foreach (var agent in addAgents.Agents)
                     {
-                        var fieldInfo = agent.GetType().GetProperty("QueueAgentPosition");
-                        fieldInfo?.GetSetMethod(true).Invoke(agent, new object[]{0});
+                        var propertyInfo = agent.GetType().GetProperty("QueueAgentPosition");
+                        propertyInfo?.GetSetMethod(true).Invoke(agent, new object[]{0});
                     }
                 }
             }
