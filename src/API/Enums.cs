@@ -198,18 +198,4 @@ namespace CALBEREL.Atlas.CallCenter.API
         InsideBusiness,
         OutsideBusiness
     }
-
-    public enum ATCallCenterCallTalkingState
-    {
-        DestinationBusy
-    }
-
-    /// <summary>
-    /// Event kinds sent to clients as their int value in ATCallCenterDataListDTO.EventList.
-    /// </summary>
-    public enum ATCallCenterServiceEventNotifyType
-    {
-        AgentAdd = 1,
-        AgentRemove = 2
-    }
 }

@@ -29,22 +29,10 @@ namespace CALBEREL.Atlas.CallCenter.API
             ErrorDetailCode = a_errorDetailCode;
         }
 
-        /// <summary>
-        /// Result carrying compressed agent data and compressed order data.
-        /// </summary>
-        public ATCallCenterResultEventArgs(Guid a_jobId, bool a_success, string a_data, string a_orderData, string a_errorMsg)
-            : this(a_jobId, a_success, a_errorMsg, 0)
-        {
-            Data = a_data;
-            OrderData = a_orderData;
-        }
-
         public Guid JobId { get; private set; }
         public bool Success { get; private set; }
         public string ErrorMsg { get; private set; }
         public int ErrorDetailCode { get; private set; }
-        public string Data { get; private set; }
-        public string OrderData { get; private set; }
     }
 
     public class ATCallCenterInitializedEventArgs : EventArgs
@@ -263,7 +251,7 @@ namespace CALBEREL.Atlas.CallCenter.API
     #region Queue events
 
     /// <summary>
-    /// Base of the queue events; also raised itself for a changed agent list.
+    /// Base of the queue events.
     /// </summary>
     public class ATCallCenterQueueChangedEventArgs : EventArgs
     {
@@ -274,15 +262,6 @@ namespace CALBEREL.Atlas.CallCenter.API
             ContainerID = a_containerID;
         }
 
-        internal ATCallCenterQueueChangedEventArgs(Guid a_queueID, Guid a_containerID, bool a_orderChanged, List<ATCallCenterAgentDTO> a_addedAgents, List<CCContainerUser> a_removedAgents, Guid a_jobId)
-            : this(ATCallCenterQueueEventType.None, a_queueID, a_containerID)
-        {
-            OrderChanged = a_orderChanged;
-            AddedAgents = a_addedAgents;
-            RemovedAgents = a_removedAgents;
-            JobId = a_jobId;
-        }
-
         public ATCallCenterQueueEventType Type { get; private set; }
 
         /// <summary>
@@ -290,10 +269,6 @@ namespace CALBEREL.Atlas.CallCenter.API
         /// </summary>
         public Guid ID { get; private set; }
         public Guid ContainerID { get; private set; }
-        public bool OrderChanged { get; private set; }
-        public List<ATCallCenterAgentDTO> AddedAgents { get; private set; }
-        internal List<CCContainerUser> RemovedAgents { get; private set; }
-        public Guid JobId { get; private set; }
     }
 
     public class ATCallCenterQueueStateChangedEventArgs : ATCallCenterQueueChangedEventArgs
@@ -433,17 +408,6 @@ namespace CALBEREL.Atlas.CallCenter.API
         public ATCallCenterAgentDTO[] Changed { get; private set; }
         public ATUri[] Removed { get; private set; }
         public ATUri[] Ordered { get; private set; }
-    }
-
-    public class ATCallCenterQueueOrderChangedEventArgs : ATCallCenterQueueChangedEventArgs
-    {
-        public ATCallCenterQueueOrderChangedEventArgs(Guid a_queueID, object a_orderedAgents)
-            : base(ATCallCenterQueueEventType.None, a_queueID, Guid.Empty)
-        {
-            OrderedAgents = a_orderedAgents;
-        }
-
-        public object OrderedAgents { get; private set; }
     }
 
     /// <summary>
