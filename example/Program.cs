@@ -1,6 +1,5 @@
 // The start: does the host's part (managers, one container, module load, client sessions) and prints what comes back.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;

@@ -36,7 +36,7 @@ namespace CALBEREL.Atlas.CallCenter
                 #region Update Queue obj
                 if (m_queues.TryGetValue(a_queue.ID, out var queue))
                 {
-                    Log.Module.TRACE(() => $"Queue Update: {a_queue}", ATLogEventType.NONE, ATLogLevel.VERBOSE);
+                    Log.Module.TRACE(() => $"Queue Update: {a_queue}", ATLogEventType.None, ATLogLevel.VERBOSE);
                     ATCallCenterQueueNameChangedEventArgs nameEvt = null;
                     ATCallCenterQueueAddAgentsBehaviourChangedEventArgs addAgentsEvt = null;
                     var infoEvt = default(ATCallCenterConfigQueueChangedInfoEventArgs);
@@ -149,7 +149,7 @@ namespace CALBEREL.Atlas.CallCenter
                                                 {
                                                     Log.Module.TRACE(() =>
                                                         $"{this} Agent=[{user}, Level={agent.AgentLevel}, Priority={agent.AgentPriority}] added to queue '{queue.Name}'",
-                                                        ATLogEventType.NONE, ATLogLevel.VERBOSE);
+                                                        ATLogEventType.None, ATLogLevel.VERBOSE);
                                                 }
                                                 else
                                                 {
@@ -196,7 +196,7 @@ namespace CALBEREL.Atlas.CallCenter
                                                 {
                                                     Log.Module.TRACE(() =>
                                                         $"{this} Agent=[{user}, Level={agent.AgentLevel}, Priority={agent.AgentPriority}] updated in queue '{queue.Name}'",
-                                                        ATLogEventType.NONE, ATLogLevel.VERBOSE);
+                                                        ATLogEventType.None, ATLogLevel.VERBOSE);
                                                 }
                                                 else
                                                 {
@@ -233,7 +233,7 @@ namespace CALBEREL.Atlas.CallCenter
                                             {
                                                 Log.Module.TRACE(() =>
                                                     $"{this} Agent '{agentToRemove.User.XPhoneDisplayName}' removed from queue '{queue.Name}'",
-                                                    ATLogEventType.NONE, ATLogLevel.VERBOSE);
+                                                    ATLogEventType.None, ATLogLevel.VERBOSE);
                                                 QueueDeleteAgentResponseProcessing(r, agentToRemove.User, queue.ID, false);
                                             }
                                             else
@@ -311,7 +311,7 @@ namespace CALBEREL.Atlas.CallCenter
                 #region Add Queue obj
                 else
                 {
-                    Log.Module.TRACE(() => $"Queue Added: {a_queue}", ATLogEventType.NONE, ATLogLevel.VERBOSE);
+                    Log.Module.TRACE(() => $"Queue Added: {a_queue}", ATLogEventType.None, ATLogLevel.VERBOSE);
                     ATCallCenterContainerQueueAddedEventArgs evt = null;
                     var infoEvt = default(ATCallCenterConfigQueueAddedInfoEventArgs);
                     List<ATCallCenterAgentDTO> addedAgents = new List<ATCallCenterAgentDTO>();

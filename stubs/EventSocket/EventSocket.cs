@@ -99,14 +99,14 @@ namespace FreeSwitch.EventSocket
         /// </summary>
         private void Post(CmdBase a_cmd, string a_jobUuid, TaskCompletionSource<CommandReply> a_job)
         {
-            bool connected = Socket.SocketState == SocketState.Subscribed;
-            Post(() => Run(a_cmd, a_jobUuid, a_job, connected));
+            bool subscribed = Socket.SocketState == SocketState.Subscribed;
+            Post(() => Run(a_cmd, a_jobUuid, a_job, subscribed));
         }
 
-        private void Run(CmdBase a_cmd, string a_jobUuid, TaskCompletionSource<CommandReply> a_job, bool a_connected)
+        private void Run(CmdBase a_cmd, string a_jobUuid, TaskCompletionSource<CommandReply> a_job, bool a_subscribed)
         {
             List<EventBase> events = new List<EventBase>();
-            CommandReply reply = a_connected
+            CommandReply reply = a_subscribed
                 ? XccStandIn.Instance.Execute(a_cmd, a_jobUuid, events)
                 : new CommandReply(false, "-ERR Socket is not connected!", a_jobUuid);
             try

@@ -1,7 +1,6 @@
 // Stand-in for the event types of the FreeSWITCH event-socket client library: not the library's code.
 // Events are plain typed objects; a test or the example builds them with object initializers.
 using System.Collections.Generic;
-using FreeSwitch.EventSocket.General.CallCenter;
 
 namespace FreeSwitch.EventSocket
 {

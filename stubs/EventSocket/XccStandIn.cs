@@ -43,7 +43,7 @@ namespace FreeSwitch.EventSocket
     {
         private const string INVALID_AGENT = "-ERR Invalid Agent!";
         private const string INVALID_TIER = "-ERR Invalid Tier!";
-        private static readonly Regex s_names = new Regex("name=\"([^\"]+)\"");
+        private static readonly Regex m_nameAttribute = new Regex("name=\"([^\"]+)\"");
 
         private readonly object m_lock = new object();
         private readonly Dictionary<string, XccStandInAgent> m_agents = new Dictionary<string, XccStandInAgent>();
@@ -213,7 +213,7 @@ namespace FreeSwitch.EventSocket
                 case "CALBEREL_SetConfigXml":
                     // "<set|delete>][<kind>][<xml>"
                     string[] parts = a_args.Substring(a_words[0].Length + 1).Split("][", 3);
-                    List<string> names = s_names.Matches(parts[2]).Select(a_match => a_match.Groups[1].Value).ToList();
+                    List<string> names = m_nameAttribute.Matches(parts[2]).Select(a_match => a_match.Groups[1].Value).ToList();
                     switch (parts[0] + " " + parts[1])
                     {
                         case "set callcenterSetQueue":

@@ -21,7 +21,6 @@ namespace CALBEREL.Atlas
     public enum ATLogEventType
     {
         None = 0,
-        NONE = None,
         General,
         Calls
     }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using CALBEREL.Atlas.Log;
-using CALBEREL.Atlas.ScheduleCollection;
 
 namespace CALBEREL.Atlas.ScheduleCollection
 {

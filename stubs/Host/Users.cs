@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using CALBEREL.Atlas.User;
-using CALBEREL.Atlas.UserService;
 
 namespace CALBEREL.Atlas
 {
@@ -247,8 +246,7 @@ namespace CALBEREL.Atlas.User
 
         public bool CCUserDelete(ATGuid a_user)
         {
-            ATCCUser user;
-            return m_ccUsers.TryRemove(a_user, out user);
+            return m_ccUsers.TryRemove(a_user, out _);
         }
 
         public ATUri CCUserFormatXmppAddress(ATGuid a_user)
@@ -357,8 +355,7 @@ namespace CALBEREL.Atlas.ContactList.Team
 
         public bool RemoveTeam(ATGuid a_team)
         {
-            CLTeamContainerSerial team;
-            return m_teams.TryRemove(a_team, out team);
+            return m_teams.TryRemove(a_team, out _);
         }
     }
 }
@@ -480,8 +477,7 @@ namespace CALBEREL.Atlas.UserService
 
             public void Unregister(ulong a_subscription)
             {
-                USMSubscription s;
-                Subscriptions.TryRemove(a_subscription, out s);
+                Subscriptions.TryRemove(a_subscription, out _);
             }
 
             public object GetData(ulong a_subscription)
