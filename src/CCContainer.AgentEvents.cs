@@ -12,7 +12,6 @@ namespace CALBEREL.Atlas.CallCenter
 	{
 		private void HandleAgentEvent(CCAgentEventArgs eventArg, CCContainerUser user)
 		{
-
 			ATCallCenterAgentChangedEventArgs agent_args      = null;
 			ATCallCenterAgentInfoStateChangedEventArgs  info_args       = null;
 			List<ATCallCenterQueueStateChangedEventArgs> queue_args      = new List<ATCallCenterQueueStateChangedEventArgs>();
