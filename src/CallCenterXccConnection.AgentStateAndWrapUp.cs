@@ -87,14 +87,14 @@ namespace CALBEREL.Atlas.CallCenter
                     //If not the status goes back to unavailable
                     //If yes proceed
                     XCCAgent agent;
-                    // An unknown agent is reported to a_action, and nothing is sent.
+                    // An unknown agent is reported to a_action, and the method still continues.
                     if (m_agents.TryGetValue(a_agentName, out agent) == false)
                     {
                         a_action?.Invoke(new ResponseEventArgs(false, "Agent " + a_agentName + " not found!"));
-                        return;
                     }
-                    // An agent that needs no auto wrapup gets OnBreak instead of the requested
-                    // Available. Otherwise OnBreak is sent first and the requested status afterwards.
+                    // An agent that is found and needs no auto wrapup gets OnBreak instead of the
+                    // requested Available. In every other case, including an unknown agent,
+                    // OnBreak is sent first and the requested status afterwards.
                     if (agent != null && agent.AutoWrapupIsNeeded == false)
                     {
                         a_status = enumCcAgentStatus.OnBreak;

@@ -5,6 +5,8 @@ using CALBEREL.Atlas.CallCenter.API;
 using CALBEREL.Atlas.CallCenter.Info;
 using CALBEREL.Atlas.Connection;
 using CALBEREL.Atlas.TeamDesk;
+using FreeSwitch.EventSocket;
+using FreeSwitch.EventSocket.General.CallCenter;
 using Xunit;
 
 namespace CALBEREL.Atlas.CallCenter.Tests
@@ -54,10 +56,14 @@ namespace CALBEREL.Atlas.CallCenter.Tests
         [Fact]
         public void AddAgentsAutomatically_OnAddsReadyUsersAndStoresIt_OffStoresIt()
         {
+            // The switch is held a moment, so the new agent's agent_add reaches the module only
+            // after its login has been started, as on a busy switch.
+            EventManager.Instance.Post(() => System.Threading.Thread.Sleep(500));
             ATCallCenterResultEventArgs result = Change(new ATCallCenterQueueActionAddAgentsBehaviour(Guid.NewGuid(), m_c.ID, m_c.Queue.ID, true));
 
             Assert.True(result.Success);
             Assert.NotNull(TestHost.WaitForXccTier(m_c.XccQueue, m_extraXmpp));
+            Assert.NotNull(TestHost.WaitForXccAgent(m_extraXmpp, a => a.Status != enumCcAgentStatus.Logged_Out));
             ATCallCenterQueueAgentsChangedEventArgs evt = m_callback.WaitFor<ATCallCenterQueueAgentsChangedEventArgs>(e => e.Added?.Any(a => a.XmppAddress.Value == m_extraXmpp) == true);
             Assert.Equal(3, evt.Ordered.Length);
             Assert.True(StoredQueue().ContainerUserAsAgent);
